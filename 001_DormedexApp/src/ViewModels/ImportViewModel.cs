@@ -1,0 +1,352 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Dormedex.App.Services;
+using Dormedex.Core.Data;
+using Dormedex.Core.Import;
+using Dormedex.Import.Client;
+using Dormedex.Import.Csv;
+using Dormedex.Import.Gedcom;
+using Microsoft.Extensions.Logging;
+
+namespace Dormedex.App.ViewModels;
+
+/// <summary>
+/// Imports: a AlnoTro client database, a AlnoTro.com CSV export, or
+/// a GEDCOM file — all into the active profile. The CSV import backs up
+/// the database first.
+/// </summary>
+public sealed partial class ImportViewModel : WorkspaceViewModel
+{
+    private readonly DatabaseSession session;
+    private readonly NavigationService navigation;
+    private readonly IFilePickerService filePicker;
+    private readonly ILogger<ImportViewModel> log;
+
+    public ImportViewModel(
+        DatabaseSession session,
+        NavigationService navigation,
+        IFilePickerService filePicker,
+        ILogger<ImportViewModel> log)
+    {
+        this.session = session;
+        this.navigation = navigation;
+        this.filePicker = filePicker;
+        this.log = log;
+    }
+
+    public override string Title => "Import";
+    /// <summary>Built-in templates plus every user template.</summary>
+    public override async Task ActivateAsync()
+    {
+        // With no template store, the list keeps only the built-in templates from the field
+        // initializer.
+        if (session.CsvTemplates is null)
+        {
+            return;
+        }
+
+        try
+        {
+            IReadOnlyList<CsvTemplateDto> user = await session.CsvTemplates.GetAllAsync();
+            // Built-ins come first, then user templates. If loading fails, CsvTemplates keeps its
+            // previous list.
+            List<CsvTemplate> all = [.. BuiltInTemplates.All];
+            all.AddRange(user.Select(CsvTemplate.FromDto));
+            CsvTemplates = all;
+        }
+        catch (Exception ex)
+        {
+            log.LogError(ex, "Loading user CSV templates failed");
+        }
+    }
+
+    [ObservableProperty] private bool isRunning;
+    [ObservableProperty] private string progress = "";
+    [ObservableProperty] private string summary = "";
+
+    [ObservableProperty] private double minCentimorgans = 7;
+    [ObservableProperty] private bool importGedMatch = true;
+    [ObservableProperty] private bool importFtdna = true;
+    [ObservableProperty] private bool importAncestry = true;
+    [ObservableProperty] private bool importMyHeritage = true;
+    [ObservableProperty] private bool importTwentyThree = true;
+
+    // --- AlnoTro.com CSV import ---
+
+    [ObservableProperty] private IReadOnlyList<CsvTemplate> csvTemplates = BuiltInTemplates.All;
+    [ObservableProperty] private CsvTemplate? selectedTemplate;
+    [ObservableProperty] private CsvVendorOption? selectedVendor;
+    [ObservableProperty] private string pasteText = "";
+
+    public IReadOnlyList<CsvVendorOption> CsvVendors { get; } =
+    [
+        new("GEDmatch", 3),
+        new("FTDNA", 2),
+        new("Ancestry", 5),
+        new("MyHeritage", 6),
+        new("23andMe", 1),
+    ];
+
+    // --- Import actions ---
+
+    [RelayCommand]
+    private async Task ImportCsvAsync()
+    {
+        // Checked before the file picker so the user is never asked for a file that cannot be
+        // imported.
+        if (!Ready())
+        {
+            return;
+        }
+
+        if (SelectedTemplate is null || SelectedVendor is null)
+        {
+            Summary = "Choose a template and a company first.";
+            return;
+        }
+
+        string? path = await filePicker.PickFileAsync(
+            "Open AlnoTro CSV", "CSV file", ["*.csv", "*.txt"]);
+        if (path is null)
+        {
+            return;
+        }
+
+        await RunCsvImportAsync(path, deleteAfter: false);
+    }
+
+    [RelayCommand]
+    private async Task ImportPastedAsync()
+    {
+        if (!Ready())
+        {
+            return;
+        }
+
+        if (SelectedTemplate is null || SelectedVendor is null)
+        {
+            Summary = "Choose a template and a company first.";
+            return;
+        }
+
+        if (string.IsNullOrWhiteSpace(PasteText))
+        {
+            Summary = "Paste some rows first.";
+            return;
+        }
+
+        // The importer only reads from a path, so pasted rows go through a temp file. The GUID
+        // keeps repeated pastes from sharing a file.
+        string tmp = Path.Combine(Path.GetTempPath(), $"dormedex-paste-{Guid.NewGuid():N}.csv");
+        await File.WriteAllTextAsync(tmp, PasteText);
+        await RunCsvImportAsync(tmp, deleteAfter: true);
+    }
+
+    private async Task RunCsvImportAsync(string path, bool deleteAfter)
+    {
+        // Both selections are read here, before any await. Changing the template or company while
+        // the import runs has no effect on it.
+        int vendor = SelectedVendor!.Code;
+        CsvTemplate template = SelectedTemplate!;
+        ImportOptions options = new()
+        {
+            Sources = new HashSet<int> { vendor },
+            MinCentimorgans = MinCentimorgans,
+            MinXCentimorgans = MinCentimorgans,
+        };
+
+        await RunAsync(async progress =>
+        {
+            try
+            {
+                progress.Report("Backing up database…");
+                // The backup runs first. If it throws, nothing is imported and RunAsync reports
+                // the error, while the finally block still removes a pasted temp file.
+                await session.Database!.BackupAsync();
+                progress.Report($"Importing {template.Name}…");
+                ImportTally tally = await new CsvImporter().ImportAsync(
+                    session.Database!, session.ActiveProfile!.Id,
+                    session.ActiveProfile!.RelativeId ?? 0,
+                    vendor, template, path, options);
+                return $"{tally.Source}: {tally.PeopleCreated:N0} people, " +
+                    $"{tally.MatchesLinked:N0} matches, {tally.Segments:N0} segments, " +
+                    $"{tally.Icws:N0} ICWs ({tally.Skipped:N0} skipped).";
+            }
+            finally
+            {
+                // The pasted temp file is removed on success and failure alike. A failed delete is
+                // ignored so it cannot replace the import's own result or error.
+                if (deleteAfter)
+                {
+                    try { File.Delete(path); }
+                    catch { /* best effort */ }
+                }
+            }
+        });
+    }
+
+    [RelayCommand]
+    private async Task ImportClientDatabaseAsync()
+    {
+        if (!Ready())
+        {
+            return;
+        }
+
+        string? path = await filePicker.PickFileAsync(
+            "Open AlnoTro Client Database", "SQLite database", ["*.db", "*.sqlite"]);
+        if (path is null)
+        {
+            return;
+        }
+
+        // These codes must stay in step with CsvVendors above. If every box is clear, an empty set
+        // is still passed on.
+        var sources = new HashSet<int>();
+        if (ImportGedMatch)
+        {
+            sources.Add(3);
+        }
+
+        if (ImportFtdna)
+        {
+            sources.Add(2);
+        }
+
+        if (ImportAncestry)
+        {
+            sources.Add(5);
+        }
+
+        if (ImportMyHeritage)
+        {
+            sources.Add(6);
+        }
+
+        if (ImportTwentyThree)
+        {
+            sources.Add(1);
+        }
+
+        var options = new ImportOptions
+        {
+            Sources = sources,
+            // One min-cM rule for autosomal and X.
+            MinCentimorgans = MinCentimorgans,
+            MinXCentimorgans = MinCentimorgans,
+        };
+
+        await RunAsync(async progress =>
+        {
+            var importer = new AlnoTroClientImporter();
+            ImportResult result = await importer.ImportAsync(
+                session.Database!, session.ActiveProfile!.Id, path, options, progress);
+            return Describe(result);
+        });
+    }
+
+    [RelayCommand]
+    private async Task ImportGedcomAsync()
+    {
+        if (!Ready())
+        {
+            return;
+        }
+
+        string? path = await filePicker.PickFileAsync("Open GEDCOM File", "GEDCOM", ["*.ged", "*.gedcom"]);
+        if (path is null)
+        {
+            return;
+        }
+
+        await RunAsync(async progress =>
+        {
+            progress.Report("Reading GEDCOM…");
+            // Throwing here turns the missing kit person into the "Import failed" summary through
+            // RunAsync.
+            long kit = session.ActiveProfile!.RelativeId
+                ?? throw new InvalidOperationException("The active profile has no kit person yet.");
+            ImportTally tally = await new GedcomImporter().ImportAsync(
+                session.Database!, kit, path);
+            if (session.Maintenance is not null)
+            {
+                await session.Maintenance.RecomputeFamilyGroupsAsync(session.ActiveProfile.Id, progress);
+            }
+
+            return $"Imported {tally.MatchesLinked:N0} ancestors into the active profile's tree; " +
+                "family groups recomputed.";
+        });
+    }
+
+    // --- Shared plumbing ---
+
+    private async Task RunAsync(Func<IProgress<string>, Task<string>> work)
+    {
+        IsRunning = true;
+        Summary = "";
+        Progress = "Starting…";
+        // Progress<T> posts callbacks to the context it was created on. It is built here on the UI
+        // thread so the property updates stay there.
+        Progress<string> progress = new(m => Progress = m);
+
+        try
+        {
+            string result = await work(progress);
+            Summary = result;
+            // Reached only when the work returns without throwing, so other views refresh only
+            // then.
+            navigation.RaisePeopleChanged();
+        }
+        catch (Exception ex)
+        {
+            log.LogError(ex, "Import failed");
+            Summary = $"Import failed: {ex.Message}";
+        }
+        finally
+        {
+            // Reset in finally so a failed import never leaves the screen stuck in the running
+            // state.
+            IsRunning = false;
+            Progress = "";
+        }
+    }
+
+    private bool Ready()
+    {
+        if (!session.IsOpen || session.ActiveProfile is null)
+        {
+            Summary = "Open a database and select a profile first.";
+            return false;
+        }
+
+        return true;
+    }
+
+    private static string Describe(ImportResult result)
+    {
+        if (!result.Succeeded)
+        {
+            return $"Import failed: {result.Error}";
+        }
+
+        // Sources with nothing new are omitted from the summary.
+        IEnumerable<string> lines = result.Tallies
+            .Where(t => t.PeopleCreated + t.MatchesLinked + t.Segments + t.Icws > 0)
+            .Select(t => $"{t.Source}: {t.PeopleCreated:N0} new people, " +
+                $"{t.MatchesLinked:N0} matches, {t.Segments:N0} segments, " +
+                $"{t.Icws:N0} ICWs");
+
+        string lineText = string.Join("\n", lines);
+        // Empty when there are no tallies or every one is zero. For example, a tally of 0 people,
+        // 0 matches, 0 segments and 0 ICWs is dropped above.
+        if (string.IsNullOrEmpty(lineText))
+        {
+            lineText = "No new data found in the selected database.";
+        }
+
+        return lineText + "\n\nBackup saved: " + Path.GetFileName(result.BackupPath);
+    }
+}
+
+/// <summary>A AlnoTro.com import company option.</summary>
+public sealed record CsvVendorOption(string Name, int Code);

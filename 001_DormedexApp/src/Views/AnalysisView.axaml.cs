@@ -1,0 +1,92 @@
+#nullable disable
+
+using System.Collections.Generic;
+using System.Linq;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Dormedex.App.Controls;
+using Dormedex.App.ViewModels;
+using Dormedex.Core.Data;
+
+namespace Dormedex.App.Views;
+
+public partial class AnalysisView : UserControl
+{
+    private AnalysisViewModel _boundVm;
+
+    public AnalysisView()
+    {
+        InitializeComponent();
+        DataContextChanged += OnDataContextChanged;
+        Heatmap.CellHovered += OnHeatmapCellHovered;
+    }
+
+    private void OnGroupDoubleTapped(object sender, TappedEventArgs e)
+    {
+        if (sender is DataGrid grid &&
+            grid.SelectedItem is TriangulatedGroupViewModel group)
+        {
+            group.OpenFirstMember();
+        }
+    }
+
+    // Compare(Show Table) 용 — 선택한 행이 있을 때만 갱신하여 선택 해제로
+    // 기존 비교 스냅샷이 사라지지 않도록 한다.
+    private void OnCompareGroupsSelectionChanged(object sender,
+        SelectionChangedEventArgs e)
+    {
+        if (sender is not DataGrid grid || _boundVm is null)
+        {
+            return;
+        }
+
+        var selected = grid.SelectedItems.OfType<MrcaGroupRow>().ToList();
+        if (selected.Count > 0)
+        {
+            // The call is not awaited, so a fast change of selection can start a new comparison
+            // before the last one ends.
+            _boundVm.Compare.ShowGroupsAsync(selected);
+        }
+    }
+
+    private void OnDataContextChanged(object sender, System.EventArgs e)
+    {
+        // Unhook the previous view model first so a replaced DataContext no longer drives this
+        // heatmap and is not kept alive by its events.
+        if (_boundVm is not null)
+        {
+            _boundVm.AncestorPairsReady -= OnAncestorPairsReady;
+            _boundVm.AncestorsCompleted -= OnAncestorsCompleted;
+        }
+
+        _boundVm = DataContext as AnalysisViewModel;
+
+        if (_boundVm is not null)
+        {
+            _boundVm.AncestorPairsReady += OnAncestorPairsReady;
+            _boundVm.AncestorsCompleted += OnAncestorsCompleted;
+        }
+    }
+
+    private void OnHeatmapCellHovered(object sender, HeatmapCellEventArgs e)
+    {
+        _boundVm?.ShowCellInfo(e);
+    }
+
+    private void OnAncestorPairsReady(
+        System.Collections.Generic.List<(string Group1, string Group2)> pairs)
+    {
+        // Pair batches can arrive while results are still coming in, possibly off the UI thread,
+        // so the heatmap is touched only through a UI-thread post; each batch is merged in.
+        Dispatcher.UIThread.Post(() => Heatmap.MergeAncestorPairs(pairs));
+    }
+
+    private void OnAncestorsCompleted()
+    {
+        // Posted after any pair batches already queued, so the rebuild runs once those merges are
+        // applied.
+        Dispatcher.UIThread.Post(() => Heatmap.RebuildAncestorCells());
+    }
+}
