@@ -12,6 +12,6 @@ public interface IAhnentafelRepository
     Task<IReadOnlyList<AhnentafelEntry>> GetForOwnerAsync(long ownerRelativeId, CancellationToken ct = default);
 
     /// <summary>Owners (tree owners with a pedigree), newest first, up to <paramref name="limit"/>.</summary>
-    Task<IReadOnlyList<(long OwnerRelativeId, string OwnerName, long StoredCount)>> GetOwnersAsync(int limit,
+    Task<IReadOnlyList<(long OwnerId, string OwnerName, long EntryCount)>> GetOwnersAsync(int limit,
         CancellationToken ct = default);
 }

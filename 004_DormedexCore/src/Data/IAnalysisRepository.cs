@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Dormedex.Core.Analysis.Cma;
-using Dormedex.Core.Analysis.Triangulation;
+using static Dormedex.Core.Analysis.Triangulation;
 using Dormedex.Core.Analysis.Wic;
 using Dormedex.Core.Dna;
 
@@ -18,7 +18,7 @@ public interface IAnalysisRepository
     // — WIC (GUI_WIC.cs) ——————————————————————————————————————————————————————
 
     /// <summary>Source-database selection: distinct <paramref name="profileId"/> ATDNA_SBJ_ID's ordered by row count (WIC GUI1).</summary>
-    Task<IReadOnlyList<(int SubjectId, long RowCount)>> GetWicSourcesAsync(long profileId,
+    Task<IReadOnlyList<(int Code, long Count)>> GetWicSourcesAsync(long profileId,
         CancellationToken ct = default);
 
     /// <summary>The candidate matches of <paramref name="profileId"/> in the distance window, with evidence — GUI3's eligible list.</summary>
@@ -43,7 +43,7 @@ public interface IAnalysisRepository
 
     /// <summary>Segments of the named <paramref name="profileId"/>'s ICW members (or all members when empty), size-filtered.</summary>
     Task<IReadOnlyList<CmaSegment>> GetCmaSegmentsAsync(long profileId, IReadOnlyCollection<long> memberIds,
-        int minSnps, int? chromosome, CancellationToken ct = default);
+        int minSnps, int? chromosome = null, CancellationToken ct = default);
 
     /// <summary>Surname distribution: standardised surname → number of GEDCOM people, most common first.</summary>
     Task<IReadOnlyList<SurnameCountRow>> GetSurnameDistributionAsync(long profileId,

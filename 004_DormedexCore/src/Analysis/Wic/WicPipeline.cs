@@ -97,8 +97,8 @@ namespace Dormedex.Core.Analysis.Wic
                 threshold: options.Threshold,
                 minClusterSize: options.MinClusterSize,
                 maxClusterSize: options.MaxClusterSize,
-                progress: progress,
-                ct: ct);
+                progressCallback: progress,
+                cancellationToken: ct);
 
             ct.ThrowIfCancellationRequested();
 
@@ -201,7 +201,7 @@ namespace Dormedex.Core.Analysis.Wic
                     result.ClusterAssignments,
                     result.MatchesByIndex,
                     result.RawMatches,
-                    progress: progress,
+                    progressCallback: progress,
                     onNewOverlayPairs: onNewOverlayPairs);
 
                 // Both dictionaries are replaced only after the build finishes, so readers see
