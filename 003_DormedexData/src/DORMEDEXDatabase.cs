@@ -5,23 +5,6 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace Dormedex.Data
 {
     /// <summary>
-    /// Raised for problems with a DORMEDEX database file, with a stable code suitable for
-    /// presenting as a message dialog.
-    /// </summary>
-    public sealed class DormedexDatabaseException : System.Exception
-    {
-        /// <summary>
-        /// The Problem code lets callers choose a dialog without parsing the message text.
-        /// </summary>
-        public DormedexDatabaseException(DormedexDatabaseProblem problem, string message) : base(message)
-        {
-            this.Problem = problem;
-        }
-
-        public DormedexDatabaseProblem Problem { get; }
-    }
-
-    /// <summary>
     /// Handle to a single DORMEDEX database file.
     /// The database is PLAIN: standard SQLite, no encryption, no connection key — the file can
     /// be opened with any SQLite tool. Writes are serialized through one async gate so the

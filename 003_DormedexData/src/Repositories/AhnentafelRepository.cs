@@ -27,14 +27,14 @@ ORDER BY Seq", new { ownerRelativeId }, cancellationToken: ct)))
                 SqlConvert.NullableLong(r.BirthYear), (string?)r.BirthPlace, SqlConvert.NullableLong(r.DeathYear), (string?)r.DeathPlace, (string?)r.GroupName)).ToList()), ct);
 
     /// <summary>
-    /// Owners without a matching Person row are left out by the inner join. Owners with equal
+    /// Owners without a matching Relatives row are left out by the inner join. Owners with equal
     /// counts come back in no fixed order. SQLite treats a negative limit as no limit.
     /// </summary>
     public Task<IReadOnlyList<(long OwnerId, string OwnerName, long EntryCount)>> GetOwnersAsync(int limit, CancellationToken ct = default)
         => _db.ReadAsync(async conn => (IReadOnlyList<(long, string, long)>)((await conn.QueryAsync(new CommandDefinition(
             @"SELECT a.RelativeId, p.RelativeName, COUNT(*) AS EntryCount
 FROM Ahnentafels a
-JOIN Person p ON p.Id = a.RelativeId
+JOIN Relatives p ON p.Id = a.RelativeId
 GROUP BY a.RelativeId, p.RelativeName
 ORDER BY EntryCount DESC
 LIMIT @limit", new { limit }, cancellationToken: ct)))

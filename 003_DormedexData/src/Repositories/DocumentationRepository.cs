@@ -24,8 +24,8 @@ public sealed class DocumentationRepository : IDocumentationRepository
                 SELECT Id, Seq, AncestorName, WorkingDocument, GroupName FROM WorkingDocuments
                 WHERE ProfileId = @profileId AND GroupName = @groupName LIMIT 1
                 """;
-            var row = await conn.QueryFirstOrDefaultAsync(sql,
-                new { profileId, groupName }, cancellationToken: ct);
+            var row = await conn.QueryFirstOrDefaultAsync(new CommandDefinition(sql,
+                new { profileId, groupName }, cancellationToken: ct));
             // A NULL Seq reads as 0 and a NULL document as an empty string, so callers get no null
             // content.
             return row is null ? null : new WorkingDoc(
@@ -46,14 +46,14 @@ public sealed class DocumentationRepository : IDocumentationRepository
             const string chk = """
                 SELECT Id FROM WorkingDocuments WHERE ProfileId = @profileId AND GroupName = @groupName LIMIT 1
                 """;
-            var id = await conn.ExecuteScalarAsync<long?>(chk, new { profileId, groupName }, cancellationToken: ct);
+            var id = await conn.ExecuteScalarAsync<long?>(new CommandDefinition(chk, new { profileId, groupName }, cancellationToken: ct));
 
             if (id.HasValue)
             {
                 // Only the document text changes on update; Seq, AncestorName and GroupName keep
                 // their stored values.
                 const string upd = "UPDATE WorkingDocuments SET WorkingDocument = @content WHERE Id = @id";
-                await conn.ExecuteAsync(upd, new { content, id = id.Value }, cancellationToken: ct);
+                await conn.ExecuteAsync(new CommandDefinition(upd, new { content, id = id.Value }, cancellationToken: ct));
                 return id.Value;
             }
             // A new row starts with Seq 0, empty ColumnAlignments, and AncestorName set to the
@@ -62,10 +62,10 @@ public sealed class DocumentationRepository : IDocumentationRepository
                 INSERT INTO WorkingDocuments (ProfileId, Seq, AncestorName, WorkingDocument, ColumnAlignments, GroupName)
                 VALUES (@profileId, 0, @groupName, @content, '', @groupName)
                 """;
-            await conn.ExecuteAsync(ins, new { profileId, groupName, content }, cancellationToken: ct);
+            await conn.ExecuteAsync(new CommandDefinition(ins, new { profileId, groupName, content }, cancellationToken: ct));
             // last_insert_rowid is per connection, so it must run on the same conn right after the
             // insert to return the new Id.
-            return await conn.ExecuteScalarAsync<long>("SELECT last_insert_rowid()", cancellationToken: ct);
+            return await conn.ExecuteScalarAsync<long>(new CommandDefinition("SELECT last_insert_rowid()", cancellationToken: ct));
         }, ct);
 
     // ── Narrative templates ───────────────────────────────────────────────
@@ -76,7 +76,7 @@ public sealed class DocumentationRepository : IDocumentationRepository
             // Templates are the Narratives rows with ProfileId -1, shared across profiles and
             // keyed by GroupName.
             const string sql = "SELECT Id, GroupName, Narrative FROM Narratives WHERE ProfileId = -1 ORDER BY GroupName";
-            var rows = await conn.QueryAsync(sql, cancellationToken: ct);
+            var rows = await conn.QueryAsync(new CommandDefinition(sql, cancellationToken: ct));
             return rows.Select(r => new NarrativeTemplate(
                 (long)r.Id, (string)(r.GroupName ?? ""), (string)(r.Narrative ?? "")))
                 .ToList() as IReadOnlyList<NarrativeTemplate>;
@@ -88,9 +88,9 @@ public sealed class DocumentationRepository : IDocumentationRepository
             const string upd = "UPDATE Narratives SET Narrative = @content WHERE Id = @id";
             const string ins = "INSERT INTO Narratives (ProfileId, GroupName, Narrative, ColumnAlignments) VALUES (-1, @name, @content, '')";
             const string chk = "SELECT Id FROM Narratives WHERE ProfileId = -1 AND GroupName = @name LIMIT 1";
-            var id = await conn.ExecuteScalarAsync<long?>(chk, new { name }, cancellationToken: ct);
-            if (id.HasValue) await conn.ExecuteAsync(upd, new { content, id = id.Value }, cancellationToken: ct);
-            else             await conn.ExecuteAsync(ins, new { name, content }, cancellationToken: ct);
+            var id = await conn.ExecuteScalarAsync<long?>(new CommandDefinition(chk, new { name }, cancellationToken: ct));
+            if (id.HasValue) await conn.ExecuteAsync(new CommandDefinition(upd, new { content, id = id.Value }, cancellationToken: ct));
+            else             await conn.ExecuteAsync(new CommandDefinition(ins, new { name, content }, cancellationToken: ct));
             // The return value only satisfies WriteAsync's result type and carries no meaning.
             return 0;
         }, ct);
@@ -102,8 +102,8 @@ public sealed class DocumentationRepository : IDocumentationRepository
             // leaves both the document and its pointers in place; disposing without commit rolls
             // back.
             await using var tx = await conn.BeginTransactionAsync(ct);
-            await conn.ExecuteAsync("DELETE FROM WorkingDocuments WHERE Id = @id", new { id }, tx, cancellationToken: ct);
-            await conn.ExecuteAsync("DELETE FROM DocumentPointers WHERE WorkingKey = @id", new { id }, tx, cancellationToken: ct);
+            await conn.ExecuteAsync(new CommandDefinition("DELETE FROM WorkingDocuments WHERE Id = @id", new { id }, tx, cancellationToken: ct));
+            await conn.ExecuteAsync(new CommandDefinition("DELETE FROM DocumentPointers WHERE WorkingKey = @id", new { id }, tx, cancellationToken: ct));
             await tx.CommitAsync(ct);
             return 0;
         }, ct);

@@ -173,7 +173,7 @@ public sealed class MaintenanceRepository(DormedexDatabase db) : IMaintenanceRep
             dynamic c = await conn.QuerySingleAsync("""
                 SELECT
                   (SELECT Version FROM Settings LIMIT 1) AS Version,
-                  (SELECT COUNT(*) FROM Person) AS People,
+                  (SELECT COUNT(*) FROM Relatives) AS People,
                   (SELECT COUNT(*) FROM Matches) AS Matches,
                   (SELECT COUNT(*) FROM ICWs) AS Icws
                 """);
@@ -191,13 +191,13 @@ public sealed class MaintenanceRepository(DormedexDatabase db) : IMaintenanceRep
         {
             string[] statements =
             [
-                """DELETE FROM Matches WHERE RelativeId1 NOT IN (SELECT Id FROM Person) OR RelativeId2 NOT IN (SELECT Id FROM Person)""",
-                """DELETE FROM ICWs WHERE RelativeId1 NOT IN (SELECT Id FROM Person) OR RelativeId2 NOT IN (SELECT Id FROM Person)""",
-                """DELETE FROM ProfileToRelative WHERE RelativeId NOT IN (SELECT Id FROM Person)""",
-                """DELETE FROM MatchKeys WHERE RelativeId NOT IN (SELECT Id FROM Person)""",
-                """DELETE FROM RelativeNotes WHERE RelativeId NOT IN (SELECT Id FROM Person)""",
-                """DELETE FROM RelativeLinks WHERE RelativeId NOT IN (SELECT Id FROM Person)""",
-                """DELETE FROM Ahnentafels WHERE RelativeId NOT IN (SELECT Id FROM Person)""",
+                """DELETE FROM Matches WHERE RelativeId1 NOT IN (SELECT Id FROM Relatives) OR RelativeId2 NOT IN (SELECT Id FROM Relatives)""",
+                """DELETE FROM ICWs WHERE RelativeId1 NOT IN (SELECT Id FROM Relatives) OR RelativeId2 NOT IN (SELECT Id FROM Relatives)""",
+                """DELETE FROM ProfileToRelative WHERE RelativeId NOT IN (SELECT Id FROM Relatives)""",
+                """DELETE FROM MatchKeys WHERE RelativeId NOT IN (SELECT Id FROM Relatives)""",
+                """DELETE FROM RelativeNotes WHERE RelativeId NOT IN (SELECT Id FROM Relatives)""",
+                """DELETE FROM RelativeLinks WHERE RelativeId NOT IN (SELECT Id FROM Relatives)""",
+                """DELETE FROM Ahnentafels WHERE RelativeId NOT IN (SELECT Id FROM Relatives)""",
             ];
             // This is the sum of rows deleted across every table. A Matches or ICWs row counts
             // once even when both sides are missing.

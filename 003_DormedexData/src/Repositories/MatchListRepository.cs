@@ -17,7 +17,7 @@ public sealed class MatchListRepository : IMatchListRepository
     /// </summary>
     private const string FromWhere =
         "FROM ProfileToRelative ptr\r\n" +
-        "JOIN Person p ON p.Id = ptr.RelativeId\r\n" +
+        "JOIN Relatives p ON p.Id = ptr.RelativeId\r\n" +
         "WHERE ptr.ProfileId = @profileId\r\n" +
         "  AND (@name IS NULL OR p.RelativeName LIKE @name ESCAPE '\\')";
 
@@ -38,9 +38,9 @@ public sealed class MatchListRepository : IMatchListRepository
             // than lexically, so "9" sorts below "10".
             var order = sort switch
             {
-                MatchSortColumn.DNAShared     => "CAST(ptr.DNAShared AS REAL)",
+                MatchSortColumn.DnaShared     => "CAST(ptr.DNAShared AS REAL)",
                 MatchSortColumn.LargestSegment => "CAST(ptr.LargestSegment AS REAL)",
-                MatchSortColumn.Segments       => "CAST(ptr.Segments AS INTEGER)",
+                MatchSortColumn.SegmentCount   => "CAST(ptr.Segments AS INTEGER)",
                 MatchSortColumn.Relationship   => "ptr.Relationship",
                 _                              => "p.RelativeName",
             };
@@ -76,7 +76,7 @@ public sealed class MatchListRepository : IMatchListRepository
     public Task<long> CountAsync(long profileId, string? nameFilter, CancellationToken ct = default) =>
         rw.ReadAsync(async conn => await conn.ExecuteScalarAsync<long>(new CommandDefinition(
             "SELECT COUNT(*) FROM ProfileToRelative ptr\r\n" +
-            "JOIN Person p ON p.Id = ptr.RelativeId\r\n" +
+            "JOIN Relatives p ON p.Id = ptr.RelativeId\r\n" +
             "WHERE ptr.ProfileId = @profileId\r\n" +
             "  AND (@name IS NULL OR p.RelativeName LIKE @name ESCAPE '\\')",
             new { profileId, name = ToLikePattern(nameFilter) }, cancellationToken: ct)),
@@ -94,7 +94,7 @@ public sealed class MatchListRepository : IMatchListRepository
                 "       ptr.Segments, ptr.Relationship, ptr.Side, ptr.FamilyGroup,\r\n" +
                 "       p.Status, p.DataSource, p.ContactEmail\r\n" +
                 "FROM ProfileToRelative ptr\r\n" +
-                "JOIN Person p ON p.Id = ptr.RelativeId\r\n" +
+                "JOIN Relatives p ON p.Id = ptr.RelativeId\r\n" +
                 "WHERE ptr.ProfileId = @profileId AND ptr.RelativeId = @relativeId",
                 new { profileId, relativeId });
             // QuerySingleOrDefaultAsync gives null for no row and throws if the pair matches more

@@ -27,7 +27,7 @@ public sealed class PersonAdminRepository : IPersonAdminRepository
             try
             {
                 const string insertPerson = """
-                    INSERT INTO Person (RelativeName, IsTreeAncestor, PersonGuid)
+                    INSERT INTO Relatives (RelativeName, IsTreeAncestor, PersonGuid)
                     VALUES (@name, 0, @guid);
                     SELECT last_insert_rowid();
                     """;
@@ -69,7 +69,7 @@ public sealed class PersonAdminRepository : IPersonAdminRepository
                 // is left pointing at a missing id.
                 await DeleteChildRowsAsync(conn, tx, relativeId, ct);
 
-                const string deletePerson = "DELETE FROM Person WHERE Id = @relativeId";
+                const string deletePerson = "DELETE FROM Relatives WHERE Id = @relativeId";
                 await conn.ExecuteAsync(new CommandDefinition(
                     deletePerson, new { relativeId }, transaction: tx, cancellationToken: ct));
 
@@ -81,7 +81,7 @@ public sealed class PersonAdminRepository : IPersonAdminRepository
 
     /// <summary>
     /// Moves every reference from mergedId to survivorId, records a provenance row, then deletes
-    /// the merged person. Returns the provenance id. All steps share one transaction, so a failure
+    /// the merged person. Returns the survivor id. All steps share one transaction, so a failure
     /// leaves both persons untouched.
     /// </summary>
     public Task<long> MergePersonsAsync(long survivorId, long mergedId, CancellationToken ct = default)
@@ -95,7 +95,7 @@ public sealed class PersonAdminRepository : IPersonAdminRepository
             var tx = await conn.BeginTransactionAsync(ct);
             try
             {
-                const string snapshotSql = "SELECT * FROM Person WHERE Id = @mergedId";
+                const string snapshotSql = "SELECT * FROM Relatives WHERE Id = @mergedId";
                 var merged = await conn.QuerySingleOrDefaultAsync(
                     new CommandDefinition(snapshotSql, new { mergedId }, transaction: tx, cancellationToken: ct))
                     ?? throw new System.InvalidOperationException($"Person {mergedId} not found.");
@@ -155,10 +155,10 @@ public sealed class PersonAdminRepository : IPersonAdminRepository
                     VALUES (@survivorId, @mergedId, @mergedGuid, @snapshot, 'manual', @date, 0);
                     SELECT last_insert_rowid();
                     """;
-                const string deleteOrphan = "DELETE FROM Person WHERE Id = @mergedId";
+                const string deleteOrphan = "DELETE FROM Relatives WHERE Id = @mergedId";
                 // The provenance row is written before the Person row is deleted, inside the same
                 // transaction, so the snapshot is never lost without its record.
-                var provenanceId = await conn.ExecuteScalarAsync<long>(
+                await conn.ExecuteScalarAsync<long>(
                     new CommandDefinition(insertProvenance,
                         new { survivorId, mergedId, mergedGuid, snapshot, date = _clock.Stamp() },
                         transaction: tx, cancellationToken: ct));
@@ -166,7 +166,7 @@ public sealed class PersonAdminRepository : IPersonAdminRepository
                     deleteOrphan, new { mergedId }, transaction: tx, cancellationToken: ct));
 
                 await tx.CommitAsync(ct);
-                return provenanceId;
+                return survivorId;
             }
             finally { await tx.DisposeAsync(); }
         }, ct);

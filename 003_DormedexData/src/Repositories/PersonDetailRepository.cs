@@ -80,7 +80,7 @@ public sealed class PersonDetailRepository : IPersonDetailRepository
 
     /// <summary>
     /// ICWs pairs are unordered like Matches, so the join resolves the other person from whichever
-    /// column isn't relativeId. The inner join drops pairs whose other person has no Person row, so
+    /// column isn't relativeId. The inner join drops pairs whose other person has no Relatives row, so
     /// fewer than limit rows can come back. Rows with null cMs sort last in SQLite's descending
     /// order.
     /// </summary>
@@ -90,7 +90,7 @@ public sealed class PersonDetailRepository : IPersonDetailRepository
             SELECT other.Id AS OtherId, other.RelativeName AS OtherName,
                    i.MatchSource, i.cMs, i.NumSegments
             FROM ICWs i
-            JOIN Person other ON other.Id =
+            JOIN Relatives other ON other.Id =
                 CASE WHEN i.RelativeId1 = @relativeId THEN i.RelativeId2 ELSE i.RelativeId1 END
             WHERE i.RelativeId1 = @relativeId OR i.RelativeId2 = @relativeId
             ORDER BY i.cMs DESC

@@ -18,7 +18,7 @@ public sealed class PersonRepository : IPersonRepository
                        SurnameList, FamilyLocations, ContactName, ContactEmail, Status, StatusDate,
                        DataSource, PersonGuid, WikiTreeId, FamilySearchId, IsTreeAncestor,
                        BirthYear, BirthPlace, DeathYear, DeathPlace
-                FROM Person WHERE Id = @id
+                FROM Relatives WHERE Id = @id
                 """;
             var r = await conn.QuerySingleOrDefaultAsync(new CommandDefinition(sql, new { id }, cancellationToken: ct));
             // A missing id returns null rather than throwing.
@@ -57,7 +57,7 @@ public sealed class PersonRepository : IPersonRepository
         {
             var sql = $"""
                 SELECT Id, RelativeName, Sex, Status, DataSource, ContactEmail
-                FROM Person
+                FROM Relatives
                 WHERE {TesterFilter}
                 ORDER BY RelativeName
                 LIMIT @limit OFFSET @offset
@@ -75,7 +75,7 @@ public sealed class PersonRepository : IPersonRepository
     public Task<long> CountTestersAsync(string? nameFilter, CancellationToken ct = default) =>
         _db.ReadAsync(async conn =>
         {
-            var sql = $"SELECT COUNT(*) FROM Person WHERE {TesterFilter}";
+            var sql = $"SELECT COUNT(*) FROM Relatives WHERE {TesterFilter}";
             return await conn.ExecuteScalarAsync<long>(new CommandDefinition(sql, new { name = ToLikePattern(nameFilter) }, cancellationToken: ct));
         }, ct);
 

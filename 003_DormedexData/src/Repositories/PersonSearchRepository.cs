@@ -26,7 +26,7 @@ public sealed class PersonSearchRepository : IPersonSearchRepository
         {
             var sql = $"""
             SELECT Id, RelativeName, {field.Column} AS MatchedValue
-            FROM Person
+            FROM Relatives
             WHERE {TesterOnly} AND {field.Column} LIKE @pattern ESCAPE '\'
             ORDER BY RelativeName
             LIMIT @limit
@@ -45,7 +45,7 @@ public sealed class PersonSearchRepository : IPersonSearchRepository
             const string sql = """
             SELECT Id, RelativeName,
                    COALESCE(NULLIF(RelativeName,''), ContactEmail) AS MatchedValue
-            FROM Person
+            FROM Relatives
             WHERE (IsTreeAncestor IS NULL OR IsTreeAncestor = 0) AND (
                 RelativeName LIKE @pattern ESCAPE '\' OR
                 ContactEmail LIKE @pattern ESCAPE '\' OR
@@ -85,7 +85,7 @@ public sealed class PersonSearchRepository : IPersonSearchRepository
         // filter.
         var sql = $"""
         SELECT Id, RelativeName, RelativeName AS MatchedValue
-        FROM Person
+        FROM Relatives
         WHERE {TesterOnly} AND ({string.Join(glue, parts)})
         ORDER BY RelativeName
         LIMIT @limit
@@ -102,7 +102,7 @@ public sealed class PersonSearchRepository : IPersonSearchRepository
         return _db.ReadAsync(conn =>
         {
             var sql = $"""
-            SELECT COUNT(*) FROM Person
+            SELECT COUNT(*) FROM Relatives
             WHERE {TesterOnly} AND {field.Column} LIKE @pattern ESCAPE '\'
             """;
             return conn.ExecuteScalarAsync<long>(new CommandDefinition(

@@ -31,7 +31,7 @@ namespace Dormedex.Data.Repositories
             }, ct);
 
         public Task<DormedexProfile?> GetByIdAsync(long id, CancellationToken ct = default)
-            => _db.ReadAsync(async conn =>
+            => _db.ReadAsync<DormedexProfile?>(async conn =>
             {
                 const string sql = """
                     SELECT Id, Name, ProfileInitials, Comments, ProfileOrder, RelativeId, ImportExistingOnly
@@ -237,8 +237,8 @@ namespace Dormedex.Data.Repositories
                 const string sql = """
                     SELECT
                       (SELECT COUNT(*) FROM Profiles)                                              AS ProfileCount,
-                      (SELECT COUNT(*) FROM Person WHERE IsTreeAncestor IS NULL OR IsTreeAncestor=0) AS TesterCount,
-                      (SELECT COUNT(*) FROM Person WHERE IsTreeAncestor=1)                         AS TreeAncestorCount,
+                      (SELECT COUNT(*) FROM Relatives WHERE IsTreeAncestor IS NULL OR IsTreeAncestor=0) AS TesterCount,
+                      (SELECT COUNT(*) FROM Relatives WHERE IsTreeAncestor=1)                         AS TreeAncestorCount,
                       (SELECT COUNT(*) FROM ProfileToRelative)                                     AS MatchListRowCount,
                       (SELECT COUNT(*) FROM Matches)                                               AS SegmentMatchCount,
                       (SELECT COUNT(*) FROM ICWs)                                                  AS IcwCount,
@@ -258,7 +258,7 @@ namespace Dormedex.Data.Repositories
             Name: (string?)row.Name ?? "",
             Initials: (string?)row.ProfileInitials,
             Comments: (string?)row.Comments,
-            Order: (long?)row.ProfileOrder,
+            ProfileOrder: (long?)row.ProfileOrder,
             RelativeId: (long?)row.RelativeId,
             ImportExistingOnly: ToBool(row.ImportExistingOnly));
 

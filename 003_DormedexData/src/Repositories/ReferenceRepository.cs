@@ -2,198 +2,165 @@ using Dapper;
 using Dormedex.Core.Data;
 using Dormedex.Core.Model;
 using Dormedex.Core.Reference;
-using Microsoft.Data.Sqlite;
 
 namespace Dormedex.Data.Repositories;
 
 public sealed class ReferenceRepository : IReferenceRepository
 {
-    private DormedexDatabase _db;
+    private readonly DormedexDatabase _db;
 
-    public ReferenceRepository(DormedexDatabase db)
-    {
-        _db = db;
-    }
+    public ReferenceRepository(DormedexDatabase db) => _db = db;
 
     public Task<ReferenceData> LoadAsync(CancellationToken ct = default) => _db.ReadAsync(async conn =>
     {
-        string sql = "SELECT SourceCode, SourceName, ShortName, ColorMe, DivideBasePairs, HasSegmentData, NoDelete FROM Sources ORDER BY SourceCode";
-        CommandDefinition cmd = new CommandDefinition(sql, null, null, null, null, CommandFlags.Buffered, ct);
-        // SQLite returns integers as long, so codes are unboxed as long before narrowing to int. A
-        // null SourceName becomes "".
-        List<DormedexSource> sources = (await SqlMapper.QueryAsync(conn, cmd)).Select((object r) => new DormedexSource((int)(long)((dynamic)r).SourceCode, (string)((dynamic)r).SourceName ?? "", (string)((dynamic)r).ShortName, (string)((dynamic)r).ColorMe, ProfileRepository.ToBool(((dynamic)r).DivideBasePairs), ProfileRepository.ToBool(((dynamic)r).HasSegmentData), ProfileRepository.ToBool(((dynamic)r).NoDelete))).ToList();
-        string sql2 = "SELECT StatusCode, StatusName, isHidden, NoDelete FROM StatusCodes ORDER BY StatusCode";
-        CommandDefinition cmd2 = new CommandDefinition(sql2, null, null, null, null, CommandFlags.Buffered, ct);
-        // A null StatusName becomes "", and flags go through the same ToBool conversion used for
-        // sources.
-        List<DormedexStatusCode> statuses = (await SqlMapper.QueryAsync(conn, cmd2)).Select((object r) => new DormedexStatusCode((int)(long)((dynamic)r).StatusCode, (string)((dynamic)r).StatusName ?? "", ProfileRepository.ToBool(((dynamic)r).isHidden), ProfileRepository.ToBool(((dynamic)r).NoDelete))).ToList();
+        var sourceRows = await conn.QueryAsync(new CommandDefinition(
+            "SELECT SourceCode, SourceName, ShortName, ColorMe, DivideBasePairs, HasSegmentData, NoDelete FROM Sources ORDER BY SourceCode",
+            cancellationToken: ct));
+        // Dapper returns SQLite integers as long, hence the double cast; a null SourceName becomes
+        // an empty string.
+        var sources = sourceRows.Select(r => new DormedexSource(
+            (int)(long)r.SourceCode, (string?)r.SourceName ?? "", (string?)r.ShortName,
+            (string?)r.ColorMe, ProfileRepository.ToBool(r.DivideBasePairs),
+            ProfileRepository.ToBool(r.HasSegmentData), ProfileRepository.ToBool(r.NoDelete))).ToList();
+
+        var statusRows = await conn.QueryAsync(new CommandDefinition(
+            "SELECT StatusCode, StatusName, isHidden, NoDelete FROM StatusCodes ORDER BY StatusCode",
+            cancellationToken: ct));
+        var statuses = statusRows.Select(r => new DormedexStatusCode(
+            (int)(long)r.StatusCode, (string?)r.StatusName ?? "",
+            ProfileRepository.ToBool(r.isHidden), ProfileRepository.ToBool(r.NoDelete))).ToList();
+
         return new ReferenceData(sources, statuses);
     }, ct);
 
-    public Task<int> AddSourceAsync(string name, string shortName, string colorMe, bool hasSegmentData, CancellationToken ct = default) => _db.WriteAsync(async conn =>
+    // -- Source / status table mutations.
+
+    public Task<int> AddSourceAsync(string name, string shortName, string colorMe, bool hasSegmentData,
+                                    CancellationToken ct = default) => _db.WriteAsync(async conn =>
     {
-        string sql = "SELECT MAX(SourceCode) FROM Sources";
-        CommandDefinition cmd = new CommandDefinition(sql, null, null, null, null, CommandFlags.Buffered, ct);
-        // The next code is one above the current maximum, so an empty table starts at 1. Codes 1,
-        // 2 and 5 give 6. Gaps left by deleted rows are not refilled, but deleting the highest
-        // code lets that code be handed out again.
-        long next = ((await SqlMapper.ExecuteScalarAsync<long?>(conn, cmd)) ?? 0) + 1;
-        // New sources are always created deletable (NoDelete 0) with DivideBasePairs set to 1. The
-        // caller cannot choose either value.
-        string sql2 = "INSERT INTO Sources (SourceCode, SourceName, ShortName, ColorMe, NoDelete, DivideBasePairs, HasSegmentData)\nVALUES (@next, @name, @shortName, @colorMe, 0, 1, @seg)";
-        CommandDefinition cmd2 = new CommandDefinition(sql2, new
-        {
-            next = next,
-            name = name,
-            shortName = shortName,
-            colorMe = colorMe,
-            seg = (hasSegmentData ? 1 : 0)
-        }, null, null, null, CommandFlags.Buffered, ct);
-        await SqlMapper.ExecuteAsync(conn, cmd2);
-        // The code is read as a long and narrowed to int for callers.
+        // The new code is one past the current maximum, or 1 on an empty table. The read and the
+        // insert run inside one WriteAsync call, so the max-plus-one pair depends on that call
+        // keeping other writers out between them.
+        long next = (await conn.ExecuteScalarAsync<long?>(new CommandDefinition(
+            "SELECT MAX(SourceCode) FROM Sources", cancellationToken: ct)) ?? 0) + 1;
+        // New sources are always deletable (NoDelete 0) and always start with DivideBasePairs set
+        // to 1; ColorMe is set only here and UpdateSourceAsync never changes it.
+        await conn.ExecuteAsync(new CommandDefinition(
+            @"INSERT INTO Sources (SourceCode, SourceName, ShortName, ColorMe, NoDelete, DivideBasePairs, HasSegmentData)
+VALUES (@next, @name, @shortName, @colorMe, 0, 1, @seg)",
+            new { next, name, shortName, colorMe, seg = hasSegmentData ? 1 : 0 }, cancellationToken: ct));
         return (int)next;
     }, ct);
 
-    public Task UpdateSourceAsync(int sourceCode, string name, string shortName, bool hasSegmentData, CancellationToken ct = default) => _db.WriteAsync(async conn =>
+    public Task UpdateSourceAsync(int sourceCode, string name, string shortName, bool hasSegmentData,
+                                  CancellationToken ct = default) => _db.WriteAsync(async conn =>
     {
-        // ColorMe and DivideBasePairs are not changed here. An unknown code updates no rows and
-        // raises no error.
-        string sql = "UPDATE Sources SET SourceName = @name, ShortName = @shortName, HasSegmentData = @seg\nWHERE SourceCode = @sourceCode";
-        CommandDefinition cmd = new CommandDefinition(sql, new
-        {
-            name = name,
-            shortName = shortName,
-            seg = (hasSegmentData ? 1 : 0),
-            sourceCode = sourceCode
-        }, null, null, null, CommandFlags.Buffered, ct);
-        await SqlMapper.ExecuteAsync(conn, cmd);
+        await conn.ExecuteAsync(new CommandDefinition(
+            @"UPDATE Sources SET SourceName = @name, ShortName = @shortName, HasSegmentData = @seg
+WHERE SourceCode = @sourceCode",
+            new { sourceCode, name, shortName, seg = hasSegmentData ? 1 : 0 }, cancellationToken: ct));
+        // The 0 only gives WriteAsync a result type; callers get a plain Task.
         return 0;
     }, ct);
 
-    public Task UpdateStatusAsync(int statusCode, string name, bool isHidden, CancellationToken ct = default) => _db.WriteAsync(async conn =>
-    {
-        string sql = "UPDATE StatusCodes SET StatusName = @name, isHidden = @hidden WHERE StatusCode = @statusCode";
-        CommandDefinition cmd = new CommandDefinition(sql, new
+    public Task UpdateStatusAsync(int statusCode, string name, bool isHidden, CancellationToken ct = default) =>
+        _db.WriteAsync(async conn =>
         {
-            name = name,
-            hidden = (isHidden ? 1 : 0),
-            statusCode = statusCode
-        }, null, null, null, CommandFlags.Buffered, ct);
-        await SqlMapper.ExecuteAsync(conn, cmd);
-        return 0;
-    }, ct);
+            await conn.ExecuteAsync(new CommandDefinition(
+                "UPDATE StatusCodes SET StatusName = @name, isHidden = @hidden WHERE StatusCode = @statusCode",
+                new { statusCode, name, hidden = isHidden ? 1 : 0 }, cancellationToken: ct));
+            return 0;
+        }, ct);
 
     public Task<bool> DeleteSourceAsync(int sourceCode, CancellationToken ct = default) => _db.WriteAsync(async conn =>
     {
-        string sql = "SELECT NoDelete FROM Sources WHERE SourceCode = @sourceCode";
-        CommandDefinition cmd = new CommandDefinition(sql, new { sourceCode = sourceCode }, null, null, null, CommandFlags.Buffered, ct);
-        object val = await SqlMapper.ExecuteScalarAsync<object>(conn, cmd);
-        bool noDelete = ProfileRepository.ToBool(val);
-        // Usage counts only Person.DataSource. References from other tables are not checked here.
-        string sql2 = "SELECT COUNT(*) FROM Person WHERE DataSource = @sourceCode";
-        CommandDefinition cmd2 = new CommandDefinition(sql2, new { sourceCode = sourceCode }, null, null, null, CommandFlags.Buffered, ct);
-        long refs = await SqlMapper.ExecuteScalarAsync<long>(conn, cmd2);
-        // A row is removed only when it is not flagged NoDelete and no Person row points at it.
-        // Otherwise nothing is deleted and false is returned.
-        if (noDelete || refs > 0)
-        {
-            return false;
-        }
-        string sql3 = "DELETE FROM Sources WHERE SourceCode = @sourceCode";
-        CommandDefinition cmd3 = new CommandDefinition(sql3, new { sourceCode = sourceCode }, null, null, null, CommandFlags.Buffered, ct);
-        await SqlMapper.ExecuteAsync(conn, cmd3);
+        // A missing row yields no NoDelete value; the delete then depends on the usage count alone
+        // and removes nothing.
+        bool noDelete = ProfileRepository.ToBool(await conn.ExecuteScalarAsync<object?>(new CommandDefinition(
+            "SELECT NoDelete FROM Sources WHERE SourceCode = @sourceCode", new { sourceCode }, cancellationToken: ct)));
+        long usage = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
+            "SELECT COUNT(*) FROM Relatives WHERE DataSource = @sourceCode", new { sourceCode }, cancellationToken: ct));
+        // Protected entries and entries still referenced by any Relatives row are refused with false,
+        // so a person never points at a removed source.
+        if (noDelete || usage > 0) return false;
+        await conn.ExecuteAsync(new CommandDefinition(
+            "DELETE FROM Sources WHERE SourceCode = @sourceCode", new { sourceCode }, cancellationToken: ct));
         return true;
     }, ct);
 
-    public Task<int> AddStatusAsync(string name, bool isHidden, CancellationToken ct = default) => _db.WriteAsync(async conn =>
-    {
-        string sql = "SELECT MAX(StatusCode) FROM StatusCodes";
-        CommandDefinition cmd = new CommandDefinition(sql, null, null, null, null, CommandFlags.Buffered, ct);
-        long next = ((await SqlMapper.ExecuteScalarAsync<long?>(conn, cmd)) ?? 0) + 1;
-        // New statuses are always created deletable (NoDelete 0).
-        string sql2 = "INSERT INTO StatusCodes (StatusCode, StatusName, NoDelete, isHidden)\nVALUES (@next, @name, 0, @hidden)";
-        CommandDefinition cmd2 = new CommandDefinition(sql2, new
+    public Task<int> AddStatusAsync(string name, bool isHidden, CancellationToken ct = default) =>
+        _db.WriteAsync(async conn =>
         {
-            next = next,
-            name = name,
-            hidden = (isHidden ? 1 : 0)
-        }, null, null, null, CommandFlags.Buffered, ct);
-        await SqlMapper.ExecuteAsync(conn, cmd2);
-        return (int)next;
-    }, ct);
+            // Same max-plus-one numbering as sources: 1 when the table is empty.
+            long next = (await conn.ExecuteScalarAsync<long?>(new CommandDefinition(
+                "SELECT MAX(StatusCode) FROM StatusCodes", cancellationToken: ct)) ?? 0) + 1;
+            await conn.ExecuteAsync(new CommandDefinition(
+                @"INSERT INTO StatusCodes (StatusCode, StatusName, NoDelete, isHidden)
+VALUES (@next, @name, 0, @hidden)",
+                new { next, name, hidden = isHidden ? 1 : 0 }, cancellationToken: ct));
+            return (int)next;
+        }, ct);
 
-    public Task<bool> DeleteStatusAsync(int statusCode, CancellationToken ct = default) => _db.WriteAsync(async conn =>
-    {
-        string sql = "SELECT NoDelete FROM StatusCodes WHERE StatusCode = @statusCode";
-        CommandDefinition cmd = new CommandDefinition(sql, new { statusCode = statusCode }, null, null, null, CommandFlags.Buffered, ct);
-        object val = await SqlMapper.ExecuteScalarAsync<object>(conn, cmd);
-        bool noDelete = ProfileRepository.ToBool(val);
-        // Usage counts only Person.Status. References from other tables are not checked here.
-        string sql2 = "SELECT COUNT(*) FROM Person WHERE Status = @statusCode";
-        CommandDefinition cmd2 = new CommandDefinition(sql2, new { statusCode = statusCode }, null, null, null, CommandFlags.Buffered, ct);
-        long refs = await SqlMapper.ExecuteScalarAsync<long>(conn, cmd2);
-        if (noDelete || refs > 0)
+    public Task<bool> DeleteStatusAsync(int statusCode, CancellationToken ct = default) =>
+        _db.WriteAsync(async conn =>
         {
-            return false;
-        }
-        string sql3 = "DELETE FROM StatusCodes WHERE StatusCode = @statusCode";
-        CommandDefinition cmd3 = new CommandDefinition(sql3, new { statusCode = statusCode }, null, null, null, CommandFlags.Buffered, ct);
-        await SqlMapper.ExecuteAsync(conn, cmd3);
-        return true;
-    }, ct);
+            bool noDelete = ProfileRepository.ToBool(await conn.ExecuteScalarAsync<object?>(new CommandDefinition(
+                "SELECT NoDelete FROM StatusCodes WHERE StatusCode = @statusCode", new { statusCode },
+                cancellationToken: ct)));
+            long usage = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
+                "SELECT COUNT(*) FROM Relatives WHERE Status = @statusCode", new { statusCode }, cancellationToken: ct));
+            // Refused when protected or still used as a Relatives status; true means the delete
+            // statement ran.
+            if (noDelete || usage > 0) return false;
+            await conn.ExecuteAsync(new CommandDefinition(
+                "DELETE FROM StatusCodes WHERE StatusCode = @statusCode", new { statusCode }, cancellationToken: ct));
+            return true;
+        }, ct);
 
-    public Task<IReadOnlyDictionary<string, string>> GetGroupColorsAsync(CancellationToken ct = default) => _db.ReadAsync<IReadOnlyDictionary<string, string>>(async conn =>
-    {
-        string sql = "SELECT GroupName, ColorMe FROM GroupColors WHERE GroupName IS NOT NULL AND ColorMe IS NOT NULL";
-        CommandDefinition cmd = new CommandDefinition(sql, null, null, null, null, CommandFlags.Buffered, ct);
-        IEnumerable<dynamic> rows = await SqlMapper.QueryAsync(conn, cmd);
-        // Group names are matched without regard to case. If two rows differ only in case, the
-        // later row read overwrites the earlier one.
-        Dictionary<string, string> res = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (dynamic row in rows)
+    // -- GroupColors.
+
+    public Task<IReadOnlyDictionary<string, string>> GetGroupColorsAsync(CancellationToken ct = default) =>
+        _db.ReadAsync(async conn =>
         {
-            string groupName = (string)row.GroupName;
-            DormedexColor? gc = DormedexColor.TryParse((string)row.ColorMe);
-            // Rows with an empty name or a colour that DormedexColor cannot parse are left out rather
-            // than failing the whole load.
-            if (!string.IsNullOrEmpty(groupName) && gc.HasValue)
+            var rows = await conn.QueryAsync(new CommandDefinition(
+                "SELECT GroupName, ColorMe FROM GroupColors WHERE GroupName IS NOT NULL AND ColorMe IS NOT NULL",
+                cancellationToken: ct));
+            // Group names are matched case-insensitively, so "Smith" and "SMITH" rows collapse
+            // into one key and the later row read wins.
+            var dict = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var r in rows)
             {
-                res[groupName] = gc.GetValueOrDefault().ToHex();
+                string? name = (string?)r.GroupName;
+                DormedexColor? c = DormedexColor.TryParse((string?)r.ColorMe);
+                // Rows whose colour text does not parse, or whose name is empty, are skipped
+                // rather than failing the whole load.
+                if (!string.IsNullOrEmpty(name) && c is { } col) dict[name] = col.ToHex();
             }
-        }
-        return res;
-    }, ct);
+            return (IReadOnlyDictionary<string, string>)dict;
+        }, ct);
 
-    public Task SetGroupColorAsync(string groupName, string hex, CancellationToken ct = default) => _db.WriteAsync(async conn =>
+    public Task SetGroupColorAsync(string groupName, string? hex, CancellationToken ct = default) => _db.WriteAsync(async conn =>
     {
-        // Colours are stored as "&h00" plus the upper-cased hex with any leading '#' removed. For
-        // example, "#1a2b3c" becomes "&h001A2B3C".
+        // A null colour clears the group's colour.
+        if (hex is null)
+            return await conn.ExecuteAsync(new CommandDefinition(
+                "DELETE FROM GroupColors WHERE GroupName = @groupName", new { groupName }, cancellationToken: ct));
+        // Stored in the "&h00RRGGBB" form: "#1a2b3c" becomes "&h001A2B3C". The input is assumed to
+        // be six hex digits after any leading '#'; no length or digit check is made here.
         string stored = "&h00" + hex.TrimStart('#').ToUpperInvariant();
-        string sql = "SELECT Id FROM GroupColors WHERE GroupName = @groupName LIMIT 1";
-        CommandDefinition cmd = new CommandDefinition(sql, new { groupName = groupName }, null, null, null, CommandFlags.Buffered, ct);
-        long? exists = await SqlMapper.ExecuteScalarAsync<long?>(conn, cmd);
-        // An existing name is updated in place, which changes every row carrying that name.
-        // Otherwise one new row is inserted.
-        if (exists.HasValue)
-        {
-            string sql2 = "UPDATE GroupColors SET ColorMe = @stored WHERE GroupName = @groupName";
-            CommandDefinition cmd2 = new CommandDefinition(sql2, new
-            {
-                stored = stored,
-                groupName = groupName
-            }, null, null, null, CommandFlags.Buffered, ct);
-            await SqlMapper.ExecuteAsync(conn, cmd2);
-        }
+        long? existing = await conn.ExecuteScalarAsync<long?>(new CommandDefinition(
+            "SELECT Id FROM GroupColors WHERE GroupName = @groupName LIMIT 1",
+            new { groupName }, cancellationToken: ct));
+        // The lookup is by exact GroupName, so the update rewrites every row with that name, not
+        // only the one whose Id was found.
+        if (existing is not null)
+            await conn.ExecuteAsync(new CommandDefinition(
+                "UPDATE GroupColors SET ColorMe = @stored WHERE GroupName = @groupName",
+                new { stored, groupName }, cancellationToken: ct));
         else
-        {
-            string sql3 = "INSERT INTO GroupColors (GroupName, ColorMe) VALUES (@groupName, @stored)";
-            CommandDefinition cmd3 = new CommandDefinition(sql3, new
-            {
-                groupName = groupName,
-                stored = stored
-            }, null, null, null, CommandFlags.Buffered, ct);
-            await SqlMapper.ExecuteAsync(conn, cmd3);
-        }
+            await conn.ExecuteAsync(new CommandDefinition(
+                "INSERT INTO GroupColors (GroupName, ColorMe) VALUES (@groupName, @stored)",
+                new { groupName, stored }, cancellationToken: ct));
         return 0;
     }, ct);
 }

@@ -8,7 +8,7 @@ namespace Dormedex.Core.Data;
 public interface IDocumentationRepository
 {
     /// <summary>The documentation of the MRCA group an evidence list is built from, for a tester.</summary>
-    Task<WorkingDoc> GetForGroupAsync(long profileId, string groupName, CancellationToken ct = default);
+    Task<WorkingDoc?> GetForGroupAsync(long profileId, string groupName, CancellationToken ct = default);
 
     /// <summary>Saves the documentation (insert or update by its id); returns the id.</summary>
     Task<long> SaveForGroupAsync(long profileId, string groupName, string content,
