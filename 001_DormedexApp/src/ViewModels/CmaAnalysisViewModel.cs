@@ -37,8 +37,8 @@ public sealed partial class CmaAnalysisViewModel : ObservableObject
     [ObservableProperty] private string summary;
     [ObservableProperty] private string progress;
 
-    public ObservableCollection<CmaChromosomeChoice> Chromosomes { get; } = [];
-    [ObservableProperty] private CmaChromosomeChoice? selectedChromosome;
+    public ObservableCollection<ChromosomeChoice> Chromosomes { get; } = [];
+    [ObservableProperty] private ChromosomeChoice? selectedChromosome;
     [ObservableProperty] private CmaMatrixData? matrix;
 
     private CmaResult? _result;
@@ -63,7 +63,7 @@ public sealed partial class CmaAnalysisViewModel : ObservableObject
         if (c != value) { MinSnps = c; }
     }
 
-    partial void OnSelectedChromosomeChanged(CmaChromosomeChoice? value) => BuildMatrix(value);
+    partial void OnSelectedChromosomeChanged(ChromosomeChoice? value) => BuildMatrix(value);
 
     [RelayCommand]
     private async Task RunAsync()
@@ -117,8 +117,8 @@ public sealed partial class CmaAnalysisViewModel : ObservableObject
             Chromosomes.Clear();
             foreach (CmaChromosomeResult ch in result.Chromosomes)
             {
-                Chromosomes.Add(new CmaChromosomeChoice(
-                    ch.Chromosome, $"Chr {Chromosome.Label(ch.Chromosome)}  ·  {ch.Rows.Count} seg, {ch.ClusterCount} cluster(s)"));
+                Chromosomes.Add(new ChromosomeChoice(
+                    $"Chr {Chromosome.Label(ch.Chromosome)}  ·  {ch.Rows.Count} seg, {ch.ClusterCount} cluster(s)", ch.Chromosome));
             }
             // Setting the selection rebuilds the matrix through OnSelectedChromosomeChanged. When
             // no chromosomes came back, the selection is null and Matrix stays null.
@@ -146,13 +146,13 @@ public sealed partial class CmaAnalysisViewModel : ObservableObject
         Matrix = null;
     }
 
-    private void BuildMatrix(CmaChromosomeChoice? choice)
+    private void BuildMatrix(ChromosomeChoice? choice)
     {
         // Clearing first means a null choice or an unknown chromosome leaves no stale matrix on
         // screen.
         Matrix = null;
         if (_result is null || choice is null) { return; }
-        CmaChromosomeResult? ch = _result.Chromosomes.FirstOrDefault(c => c.Chromosome == choice.Chromosome);
+        CmaChromosomeResult? ch = _result.Chromosomes.FirstOrDefault(c => c.Chromosome == choice.Value);
         if (ch is null) { return; }
         List<string> labels = ch.Rows.Select(r => $"{r.Name}  ·  {r.Cm:N0} cM").ToList();
         Matrix = new CmaMatrixData(labels, ch.ClusterMatrix);

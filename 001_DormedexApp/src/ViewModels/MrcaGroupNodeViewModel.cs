@@ -8,12 +8,12 @@ public sealed partial class MrcaGroupNodeViewModel : ObservableObject
 {
     private readonly MrcaGroupRow _group;
     private readonly Func<string, Task<IReadOnlyList<MrcaMemberRow>>> _loadMembers;
-    private readonly Func<string, string, Task> _setColor;
+    private readonly Func<string, string?, Task> _setColor;
 
     public MrcaGroupNodeViewModel(
         MrcaGroupRow group,
         Func<string, Task<IReadOnlyList<MrcaMemberRow>>> loadMembers,
-        Func<string, string, Task> setColor)
+        Func<string, string?, Task> setColor)
     {
         _group = group;
         _loadMembers = loadMembers;

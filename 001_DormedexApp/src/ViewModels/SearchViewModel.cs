@@ -61,6 +61,7 @@ public sealed partial class SearchViewModel : WorkspaceViewModel
     /// <summary>Selecting a result opens that person.</summary>
     public PersonSearchHit? SelectedResult
     {
+        get => null;
         set
         {
             // A null value, such as a cleared selection, is ignored. Only a real hit opens a

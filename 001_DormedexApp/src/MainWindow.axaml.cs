@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Dormedex.App;
+
+public partial class MainWindow : Window
+{
+    public MainWindow()
+    {
+        InitializeComponent();
+    }
+}
