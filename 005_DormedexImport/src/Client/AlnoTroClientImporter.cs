@@ -129,7 +129,7 @@ public sealed class AlnoTroClientImporter
             // If no Profiles row matches, the final SELECT returns nothing and Convert.ToInt64
             // yields 0.
             placeholder.CommandText = """
-                INSERT INTO Person (RelativeName, IsTreeAncestor, isProfileRelative, PersonGuid)
+                INSERT INTO Relatives (RelativeName, IsTreeAncestor, isProfileRelative, PersonGuid)
                 VALUES ((SELECT Name FROM Profiles WHERE Id = $id), 0, 1, $guid);
                 UPDATE Profiles SET RelativeId = last_insert_rowid() WHERE Id = $id;
                 SELECT RelativeId FROM Profiles WHERE Id = $id;

@@ -24,7 +24,7 @@ public sealed class ImportWriter : IDisposable
 
         _insertPerson = Prepare(
             """
-            INSERT INTO Person (RelativeName, Sex, ContactEmail, MaternalHaplogroup, PaternalHaplogroup,
+            INSERT INTO Relatives (RelativeName, Sex, ContactEmail, MaternalHaplogroup, PaternalHaplogroup,
                                 SurnameList, DataSource, IsTreeAncestor, PersonGuid)
             VALUES ($name, $sex, $email, $mat, $pat, $sur, $src, 0, $guid);
             SELECT last_insert_rowid();
