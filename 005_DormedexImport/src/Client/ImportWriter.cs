@@ -1,3 +1,4 @@
+using Dormedex.Core.Ancestry;
 using Microsoft.Data.Sqlite;
 
 namespace Dormedex.Import.Client;
@@ -10,7 +11,8 @@ public sealed class ImportWriter : IDisposable
 {
     private readonly SqliteConnection _conn;
     private readonly SqliteTransaction _tx;
-    private readonly SqliteCommand _insertPerson, _insertKey, _upsertPtr, _insertSegment, _insertIcw;
+    private readonly SqliteCommand _insertPerson, _insertKey, _upsertPtr, _insertSegment, _insertIcw,
+        _clearTree, _insertTree;
     /// <summary>
     /// The key is scoped by source, so the same MatchKey from two sources maps to two different
     /// people.
@@ -59,6 +61,15 @@ public sealed class ImportWriter : IDisposable
             VALUES ($r1, $r2, $src, $cm, $segs)
             """,
             "$r1", "$r2", "$src", "$cm", "$segs");
+
+        _clearTree = Prepare("DELETE FROM Ahnentafels WHERE RelativeId = $rid", "$rid");
+
+        _insertTree = Prepare(
+            """
+            INSERT INTO Ahnentafels (RelativeId, Seq, Surname, StdSurname, Name, Sex, BirthYear, BirthPlace, DeathYear, DeathPlace)
+            VALUES ($rid, $seq, $sur, $std, $name, $sex, $by, $bp, $dy, $dp)
+            """,
+            "$rid", "$seq", "$sur", "$std", "$name", "$sex", "$by", "$bp", "$dy", "$dp");
     }
 
     /// <summary>
@@ -115,7 +126,7 @@ public sealed class ImportWriter : IDisposable
     }
 
     public void UpsertMatchSummary(long profileId, long relativeId,
-        double? sharedCm, double? largest, long? segments, string relationship)
+        double? sharedCm, double? largest, long? segments, string? relationship)
     {
         Set(_upsertPtr, "$pid", profileId);
         Set(_upsertPtr, "$rid", relativeId);
@@ -150,6 +161,30 @@ public sealed class ImportWriter : IDisposable
         _insertIcw.ExecuteNonQuery();
     }
 
+    /// <summary>Removes a person's stored tree, so an import replaces it instead of adding to it.</summary>
+    public void ClearTree(long relativeId)
+    {
+        Set(_clearTree, "$rid", relativeId);
+        _clearTree.ExecuteNonQuery();
+    }
+
+    /// <summary>One Ahnentafel row; StdSurname is the surname through Core's SurnameNormalizer.</summary>
+    public void InsertAncestor(long relativeId, long seq, string? name, string? surname, string? sex,
+        long? birthYear, string? birthPlace, long? deathYear, string? deathPlace)
+    {
+        Set(_insertTree, "$rid", relativeId);
+        Set(_insertTree, "$seq", seq);
+        Set(_insertTree, "$sur", surname);
+        Set(_insertTree, "$std", SurnameNormalizer.ToStdSurname(surname ?? ""));
+        Set(_insertTree, "$name", name);
+        Set(_insertTree, "$sex", sex);
+        Set(_insertTree, "$by", birthYear);
+        Set(_insertTree, "$bp", birthPlace);
+        Set(_insertTree, "$dy", deathYear);
+        Set(_insertTree, "$dp", deathPlace);
+        _insertTree.ExecuteNonQuery();
+    }
+
     public long? TryGetPerson(int source, string key)
         => _personByKey.TryGetValue((source, key), out var id) ? id : null;
 
@@ -181,5 +216,7 @@ public sealed class ImportWriter : IDisposable
         _upsertPtr.Dispose();
         _insertSegment.Dispose();
         _insertIcw.Dispose();
+        _clearTree.Dispose();
+        _insertTree.Dispose();
     }
 }

@@ -158,7 +158,7 @@ FROM MeAnd23W_Matches",
         ResolveMatch(c, source, key!, in info, cm, largest, segments, relationship);
     }
 
-    private static void ResolveMatch(ImportContext c, int source, string? key,
+    internal static void ResolveMatch(ImportContext c, int source, string? key,
         in PersonInfo info, double? cm, double? largest, long? segments, string? relationship)
     {
         if (string.IsNullOrEmpty(key)) { c.Tally.Skipped++; return; }
@@ -168,7 +168,7 @@ FROM MeAnd23W_Matches",
         c.Tally.MatchesLinked++;
     }
 
-    private static void ImportSegment(ImportContext c, int source, string? key,
+    internal static void ImportSegment(ImportContext c, int source, string? key,
         int chr, double? start, double? end, double? cm, long? snps)
     {
         // Segments never create people. An unknown or null key only increments Skipped.
@@ -186,7 +186,7 @@ FROM MeAnd23W_Matches",
         c.Tally.Segments++;
     }
 
-    private static void ImportIcw(ImportContext c, int source, string? keyA, string? keyB,
+    internal static void ImportIcw(ImportContext c, int source, string? keyA, string? keyB,
         double? cm, long? numSegments)
     {
         if (keyA is null || keyB is null) { c.Tally.Skipped++; return; }
