@@ -34,8 +34,9 @@ public sealed class CsvImporter
             using var csv = CsvReader.FromFile(path, new CsvReaderOptions { HasHeader = template.HasHeaderRow });
             var treesCleared = new HashSet<long>();
 
+            // A blank or missing cell reads as null.
             string? F(string field) =>
-                template.Columns.TryGetValue(field, out var col) ? csv.GetStringOrNull(col - 1)?.Trim() : null;
+                template.Columns.TryGetValue(field, out var col) && csv.GetString(col - 1).Trim() is { Length: > 0 } v ? v : null;
             double? D(string field) =>
                 double.TryParse(F(field), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : null;
             long? L(string field) => D(field) is { } v ? (long)v : null;
