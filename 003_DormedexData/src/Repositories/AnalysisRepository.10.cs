@@ -12,14 +12,14 @@ public sealed partial class AnalysisRepository : IAnalysisRepository
     /// the name of the paired ancestor at the neighbouring Ahnentafel number (resolved with one extra query).
     /// </summary>
     public Task<IReadOnlyList<GroupCompareRow>> GetGroupAncestorsAsync(long profileId, string groupName, CancellationToken ct = default)
-        => rq.ReadAsync(async conn =>
+        => _db.ReadAsync(async conn =>
         {
             var rows = (await conn.QueryAsync(new CommandDefinition(
                 "SELECT a.RelativeId, p.RelativeName, a.Name AS AncestorName, a.Seq,\r\n" +
                 "       a.BirthYear, a.BirthPlace, a.DeathYear, a.DeathPlace\r\n" +
                 "FROM Ahnentafels a\r\n" +
                 "JOIN ProfileToRelative ptr ON ptr.RelativeId = a.RelativeId AND ptr.ProfileId = @profileId\r\n" +
-                "JOIN Person p ON p.Id = a.RelativeId\r\n" +
+                "JOIN Relatives p ON p.Id = a.RelativeId\r\n" +
                 "WHERE a.GroupName = @groupName\r\n" +
                 "ORDER BY p.RelativeName, a.Seq",
                 new { profileId, groupName }, cancellationToken: ct))).ToList();

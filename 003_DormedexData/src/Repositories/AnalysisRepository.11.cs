@@ -17,7 +17,7 @@ public sealed partial class AnalysisRepository : IAnalysisRepository
     /// timeline for the group. Stored as "EventSummary".
     /// </summary>
     public Task<IReadOnlyList<GroupEventRow>> GetGroupTimelineAsync(long profileId, string groupName, CancellationToken ct = default)
-        => rq.ReadAsync<IReadOnlyList<GroupEventRow>>(async conn => (await conn.QueryAsync(new CommandDefinition(@"SELECT DISTINCT a.Name AS AncestorName, a.EventSummary, a.BirthYear
+        => _db.ReadAsync<IReadOnlyList<GroupEventRow>>(async conn => (await conn.QueryAsync(new CommandDefinition(@"SELECT DISTINCT a.Name AS AncestorName, a.EventSummary, a.BirthYear
 FROM Ahnentafels a
 JOIN ProfileToRelative ptr ON ptr.RelativeId = a.RelativeId AND ptr.ProfileId = @profileId
 WHERE a.GroupName = @groupName

@@ -1,13 +1,11 @@
 using Dapper;
 using Dormedex.Core.Data;
-using Dormedex.Core.Genealogy;
-using Dormedex.Core.Models;
 using Dormedex.Core.Reference;
 using Microsoft.Extensions.Logging;
 
 namespace Dormedex.Data.Repositories;
 
-public sealed partial class AnalysisRepository(DormedexDatabase db) : IAnalysisRepository
+public sealed partial class AnalysisRepository : IAnalysisRepository
 {
     /// <summary>
     /// Returns at most 5000 segments on chromosomes 1–23, ordered by chromosome then start
@@ -15,7 +13,7 @@ public sealed partial class AnalysisRepository(DormedexDatabase db) : IAnalysisR
     /// are included.
     /// </summary>
     public Task<IReadOnlyList<SegmentAnalysisRow>> GetGroupSegmentsAsync(long profileId, string groupName, CancellationToken ct = default) =>
-        db.ReadAsync<IReadOnlyList<SegmentAnalysisRow>>(async conn =>
+        _db.ReadAsync<IReadOnlyList<SegmentAnalysisRow>>(async conn =>
         {
             // The palette lookup needs the stored group colors, so they are read on the same
             // connection before the query.
@@ -25,7 +23,7 @@ public sealed partial class AnalysisRepository(DormedexDatabase db) : IAnalysisR
                 SELECT m.RelativeId2 AS RelativeId, p.RelativeName, m.Chr, m.StartPoint, m.EndPoint, m.cMs, ptr.Side
                 FROM Matches m
                 JOIN ProfileToRelative ptr ON ptr.RelativeId = m.RelativeId2 AND ptr.ProfileId = @profileId
-                JOIN Person p ON p.Id = m.RelativeId2
+                JOIN Relatives p ON p.Id = m.RelativeId2
                 WHERE m.Chr BETWEEN 1 AND 23
                   AND m.RelativeId2 IN (SELECT DISTINCT a.RelativeId FROM Ahnentafels a WHERE a.GroupName = @groupName)
                 ORDER BY m.Chr, m.StartPoint

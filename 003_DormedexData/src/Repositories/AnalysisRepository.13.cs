@@ -1,5 +1,5 @@
 using Dapper;
-using Dormedex.Core.Analysis.Triangulation;
+using static Dormedex.Core.Analysis.Triangulation;
 using Dormedex.Core.Data;
 using Microsoft.Data.Sqlite;
 
@@ -17,14 +17,14 @@ public sealed partial class AnalysisRepository : IAnalysisRepository
     /// </summary>
     public Task<IcwMatrixInput> GetIcwMatrixInputAsync(
         long profileId, int topN, CancellationToken ct = default)
-        => rq.ReadAsync(async conn =>
+        => _db.ReadAsync(async conn =>
         {
             // Top-N matches by DNA share.
             var rows = await conn.QueryAsync(new CommandDefinition(
                 """
                 SELECT ptr.RelativeId, p.RelativeName, ptr.DNAShared
                 FROM ProfileToRelative ptr
-                JOIN Person p ON p.Id = ptr.RelativeId
+                JOIN Relatives p ON p.Id = ptr.RelativeId
                 WHERE ptr.ProfileId = @profileId
                 ORDER BY CAST(ptr.DNAShared AS REAL) DESC
                 LIMIT @topN
@@ -60,35 +60,5 @@ public sealed partial class AnalysisRepository : IAnalysisRepository
             }
 
             return new IcwMatrixInput(members, pairs);
-        }, ct);
-
-    public Task<IReadOnlyList<MatchSegment>> GetSegmentsAsync(
-        long profileId, int limit, CancellationToken ct = default)
-        => rq.ReadAsync(async conn =>
-        {
-            var rows = await conn.QueryAsync(new CommandDefinition(
-                """
-                SELECT dm.Chromosome, dm.BPStart, dm.BPEnd, p.RelativeName, ptr.DNAShared
-                FROM ProfileToRelative ptr
-                JOIN Person p ON p.Id = ptr.RelativeId
-                JOIN DNAMatches dm ON dm.Id = p.DNAMatchId
-                WHERE ptr.ProfileId = @profileId
-                  AND dm.Chromosome BETWEEN 1 AND 22
-                  AND dm.BPEnd > dm.BPStart
-                ORDER BY CAST(ptr.DNAShared AS REAL) DESC
-                LIMIT @limit
-                """,
-                new { profileId, limit },
-                cancellationToken: ct));
-
-            // Each row is one segment, so LIMIT caps segments, not matches; a match with several
-            // segments uses several of the limit slots. Only autosomes 1 to 22 with a
-            // positive-length span are returned.
-            return (IReadOnlyList<MatchSegment>)rows.Select(r => new MatchSegment(
-                SqlConvert.Long(r.Chromosome),
-                SqlConvert.Long(r.BPStart),
-                SqlConvert.Long(r.BPEnd),
-                (string)r.RelativeName ?? "match",
-                SqlConvert.Double(r.DNAShared))).ToList();
         }, ct);
 }

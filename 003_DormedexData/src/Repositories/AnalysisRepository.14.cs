@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
-using Dormedex.Core.Analysis.Triangulation;
+using static Dormedex.Core.Analysis.Triangulation;
 using Dormedex.Core.Data;
 using Microsoft.Data.Sqlite;
 

@@ -7,7 +7,7 @@ namespace Dormedex.Data.Repositories;
 public sealed partial class AnalysisRepository : IAnalysisRepository
 {
     public Task<List<CL_ICW>> GetWicIcwAsync(IReadOnlyCollection<long> memberIds, int? source = null, CancellationToken ct = default) =>
-        rq.ReadAsync<List<CL_ICW>>(async conn =>
+        _db.ReadAsync<List<CL_ICW>>(async conn =>
         {
             var list = new List<CL_ICW>();
             // An empty set returns early, since an empty IN list would not expand to valid SQL.
@@ -34,7 +34,7 @@ WHERE RelativeId1 IN @ids AND RelativeId2 IN @ids
         }, ct);
 
     public Task<List<CL_Ancestor>> GetWicAncestorsAsync(IReadOnlyCollection<long> memberIds, CancellationToken ct = default) =>
-        rq.ReadAsync<List<CL_Ancestor>>(async conn =>
+        _db.ReadAsync<List<CL_Ancestor>>(async conn =>
         {
             var list = new List<CL_Ancestor>();
             if (memberIds.Count == 0) return list;

@@ -8,7 +8,7 @@ public sealed partial class AnalysisRepository : IAnalysisRepository
 {
     public Task<IReadOnlyDictionary<string, string>> GetOwnerGroupSidesAsync(long profileId, CancellationToken ct = default)
     {
-        return rq.ReadAsync(async conn =>
+        return _db.ReadAsync(async conn =>
         {
             // Group names match case-insensitively, so names differing only in case share one
             // entry.

@@ -5,19 +5,18 @@ using System.Threading.Tasks;
 using Dapper;
 using Dormedex.Core.Analysis;
 using Dormedex.Core.Analysis.Cma;
-using Dormedex.Core.Analysis.Icw;
-using Dormedex.Core.Analysis.Triangulation;
+using static Dormedex.Core.Analysis.Triangulation;
 using Dormedex.Core.Data;
 
 namespace Dormedex.Data.Repositories;
 
 /// <summary>Dapper reads for the CMA and triangulation engines.</summary>
-public sealed class AnalysisRepository(DormedexDatabase db) : IAnalysisRepository
+public sealed partial class AnalysisRepository : IAnalysisRepository
 {
     /// <summary>Segments shared with profile members.</summary>
     public Task<IReadOnlyList<CmaSegment>> GetCmaSegmentsAsync(long profileId, IReadOnlyCollection<long> memberIds,
         int minSnps, int? chromosome, CancellationToken ct = default)
-        => db.ReadAsync<IReadOnlyList<CmaSegment>>(async conn =>
+        => _db.ReadAsync<IReadOnlyList<CmaSegment>>(async conn =>
         {
             // An empty list would make Dapper expand "IN @ids" into an empty list, so the query is
             // skipped and an empty result is returned without opening a command.
@@ -30,7 +29,7 @@ public sealed class AnalysisRepository(DormedexDatabase db) : IAnalysisRepositor
                        m.Chr, m.StartPoint, m.EndPoint, m.cMs, m.SNPs
                 FROM Matches m
                 JOIN ProfileToRelative ptr ON ptr.RelativeId = m.RelativeId2 AND ptr.ProfileId = @profileId
-                JOIN Person p ON p.Id = m.RelativeId2
+                JOIN Relatives p ON p.Id = m.RelativeId2
                 WHERE m.RelativeId2 IN @ids AND m.Chr BETWEEN 1 AND 23
                   AND (@minSnps <= 0 OR m.SNPs >= @minSnps)
                   AND (@chr IS NULL OR m.Chr = @chr)
@@ -53,29 +52,13 @@ public sealed class AnalysisRepository(DormedexDatabase db) : IAnalysisRepositor
                 SqlConvert.Long(r.SNPs))).ToList();
         }, ct);
 
-    /// <summary>All segments (Chr 1–23) with a start position, optionally limited.</summary>
+    /// <summary>All segments (Chr 1–23), optionally limited.</summary>
     public Task<IReadOnlyList<MatchSegment>> GetMatchSegmentsAsync(int limit, CancellationToken ct = default)
-        => db.ReadAsync<IReadOnlyList<MatchSegment>>(async conn =>
-        {
-            // Rows with StartPoint 0 or below are left out, so only segments with a positive start
-            // position reach the triangulation engine.
-            const string sql = """
-                SELECT RelativeId2 AS MatchId1, RelativeId1 AS MatchId2, cMs AS Centimorgans, Chr AS Chromosome,
-                       StartPoint AS MapStart, EndPoint AS MapEnd
-                FROM Matches
-                WHERE Chr BETWEEN 1 AND 23 AND StartPoint > 0
-                ORDER BY Chr, StartPoint
-                LIMIT @limit
-                """;
-            // Columns are aliased to the MatchSegment member names so Dapper can map them;
-            // RelativeId2 becomes MatchId1 and RelativeId1 becomes MatchId2.
-            return (await conn.QueryAsync<MatchSegment>(new CommandDefinition(sql, new { limit },
-                flags: CommandFlags.Buffered, cancellationToken: ct))).ToList();
-        }, ct);
+        => _db.ReadAsync(conn => GetAllMatchSegmentsAsync(conn, limit, ct), ct);
 
     /// <summary>Pairs that match each other (in common with): (testId, matchId) tuples.</summary>
     public Task<HashSet<(long, long)>> GetIcwPairsAsync(int limit, CancellationToken ct = default)
-        => db.ReadAsync<HashSet<(long, long)>>(async conn =>
+        => _db.ReadAsync<HashSet<(long, long)>>(async conn =>
         {
             // Without ORDER BY, which rows survive the limit is not fixed.
             const string sql = "SELECT RelativeId1, RelativeId2 FROM ICWs LIMIT @limit";

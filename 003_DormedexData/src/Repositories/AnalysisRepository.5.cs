@@ -7,7 +7,7 @@ namespace Dormedex.Data.Repositories;
 public sealed partial class AnalysisRepository : IAnalysisRepository
 {
     public Task<IReadOnlyDictionary<long, string>> GetNamesAsync(IReadOnlyCollection<long> relativeIds, CancellationToken ct = default) =>
-        rq.ReadAsync(async conn =>
+        _db.ReadAsync(async conn =>
         {
             // An empty list is answered without a query, since Dapper would expand IN @ids to an
             // empty list, which is not valid SQL.
@@ -15,7 +15,7 @@ public sealed partial class AnalysisRepository : IAnalysisRepository
             // Ids with no Person row are absent from the result; a row whose RelativeName is null
             // maps to "#" plus its id, e.g. 42 gives "#42".
             return (await conn.QueryAsync(new CommandDefinition(
-                "SELECT Id, RelativeName FROM Person WHERE Id IN @ids",
+                "SELECT Id, RelativeName FROM Relatives WHERE Id IN @ids",
                 new { ids = relativeIds }, cancellationToken: ct)))
                 .ToDictionary(r => (long)r.Id, r => (string?)r.RelativeName ?? "#" + (long)r.Id);
         }, ct);
@@ -24,7 +24,7 @@ public sealed partial class AnalysisRepository : IAnalysisRepository
     /// Distribuição agregada de sobrenomes (campo StdSurname) no perfil inteiro, já com a flag IsOwn.
     /// </summary>
     public Task<IReadOnlyList<SurnameCountRow>> GetSurnameDistributionAsync(long profileId, CancellationToken ct = default) =>
-        rq.ReadAsync(async conn =>
+        _db.ReadAsync(async conn =>
         {
             // A missing profile or a null RelativeId leaves ownerId null, so no surname is flagged
             // as the owner's.

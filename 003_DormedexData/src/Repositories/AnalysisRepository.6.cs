@@ -12,7 +12,7 @@ public sealed partial class AnalysisRepository : IAnalysisRepository
     // ===== Surname search ===================================================
 
     public Task<IReadOnlyList<SurnameAncestorRow>> GetAncestorsBySurnameAsync(long profileId, string stdSurname, CancellationToken ct = default)
-        => rq.ReadAsync<IReadOnlyList<SurnameAncestorRow>>(async conn =>
+        => _db.ReadAsync<IReadOnlyList<SurnameAncestorRow>>(async conn =>
         {
             // Joining ProfileToRelative limits results to relatives linked to this profile;
             // ordering by name then Seq keeps each relative's ancestors together before the
@@ -22,7 +22,7 @@ public sealed partial class AnalysisRepository : IAnalysisRepository
                        a.BirthYear, a.BirthPlace, a.DeathYear, a.DeathPlace, a.GroupName
                 FROM Ahnentafels a
                 JOIN ProfileToRelative ptr ON ptr.RelativeId = a.RelativeId AND ptr.ProfileId = @profileId
-                JOIN Person p ON p.Id = a.RelativeId
+                JOIN Relatives p ON p.Id = a.RelativeId
                 WHERE a.StdSurname = @stdSurname
                 ORDER BY p.RelativeName, a.Seq
                 LIMIT 5000
@@ -32,7 +32,7 @@ public sealed partial class AnalysisRepository : IAnalysisRepository
             // row still shows a label.
             return rows.Select(r => new SurnameAncestorRow(
                 RelativeId: (long)r.RelativeId,
-                PersonName: (string)r.RelativeName ?? $"#{r.RelativeId}",
+                RelativeName: (string)r.RelativeName ?? $"#{r.RelativeId}",
                 AncestorName: (string)r.AncestorName ?? "",
                 BirthYear: SqlConvert.NullableLong(r.BirthYear),
                 BirthPlace: (string?)r.BirthPlace,

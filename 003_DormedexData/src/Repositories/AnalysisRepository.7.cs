@@ -12,7 +12,7 @@ public sealed partial class AnalysisRepository : IAnalysisRepository
     /// released.
     /// </summary>
     public Task<IReadOnlyList<MrcaGroupRow>> GetMrcaGroupsAsync(long profileId, CancellationToken ct = default) =>
-        rq.ReadAsync<IReadOnlyList<MrcaGroupRow>>(async conn =>
+        _db.ReadAsync<IReadOnlyList<MrcaGroupRow>>(async conn =>
         {
             // Colours load first so every group is coloured from the same lookup.
             var colors = await LoadGroupColorsAsync(conn, ct);

@@ -12,7 +12,7 @@ public sealed partial class AnalysisRepository : IAnalysisRepository
     /// is left out.
     /// </summary>
     public Task<IReadOnlyList<MrcaMemberRow>> GetMrcaGroupMembersAsync(long profileId, string groupName, CancellationToken ct = default)
-        => rq.ReadAsync<IReadOnlyList<MrcaMemberRow>>(async conn =>
+        => _db.ReadAsync<IReadOnlyList<MrcaMemberRow>>(async conn =>
         {
             // DISTINCT folds a relative who appears several times in the group into one row.
             var rows = await conn.QueryAsync(new CommandDefinition(
@@ -21,7 +21,7 @@ public sealed partial class AnalysisRepository : IAnalysisRepository
                        ptr.DNAShared, ptr.Segments, ptr.Side, ptr.MRCANote
                 FROM Ahnentafels a
                 JOIN ProfileToRelative ptr ON ptr.RelativeId = a.RelativeId AND ptr.ProfileId = @profileId
-                JOIN Person p ON p.Id = a.RelativeId
+                JOIN Relatives p ON p.Id = a.RelativeId
                 WHERE a.GroupName = @groupName
                 ORDER BY ptr.DNAShared DESC
                 """,

@@ -2,7 +2,6 @@ using Dapper;
 using Dormedex.Core.Data;
 using Dormedex.Core.Dna;
 using Dormedex.Core.Reference;
-using Dormedex.Database;
 
 namespace Dormedex.Data.Repositories;
 
@@ -10,7 +9,7 @@ public sealed partial class AnalysisRepository : IAnalysisRepository
 {
     public Task<IReadOnlyList<SegmentAnalysisRow>> GetSegmentAnalysisAsync(long profileId, int? chr,
         IReadOnlyList<FalsePositiveRegion> exclude, int limit, CancellationToken ct = default) =>
-        rq.ReadAsync<IReadOnlyList<SegmentAnalysisRow>>(async conn =>
+        _db.ReadAsync<IReadOnlyList<SegmentAnalysisRow>>(async conn =>
         {
             // Colours are loaded once per call and reused for every row.
             var colors = await LoadGroupColorsAsync(conn, ct);
@@ -20,7 +19,7 @@ public sealed partial class AnalysisRepository : IAnalysisRepository
                        m.cMs, ptr.Side, ptr.FamilyGroup
                 FROM Matches m
                 JOIN ProfileToRelative ptr ON ptr.RelativeId = m.RelativeId2 AND ptr.ProfileId = @profileId
-                JOIN Person p ON p.Id = m.RelativeId2
+                JOIN Relatives p ON p.Id = m.RelativeId2
                 WHERE m.Chr BETWEEN 1 AND 23 AND (@chr IS NULL OR m.Chr = @chr)
                 ORDER BY m.Chr, m.StartPoint
                 LIMIT @limit

@@ -14,7 +14,7 @@ namespace Dormedex.Data.Repositories;
 /// Reads for the WIC cluster analysis: match counts per data source and
 /// the matches of a profile within a shared-cM range.
 /// </summary>
-public sealed class AnalysisRepository : IAnalysisRepository
+public sealed partial class AnalysisRepository : IAnalysisRepository
 {
     private readonly DormedexDatabase _db;
 
@@ -32,7 +32,7 @@ public sealed class AnalysisRepository : IAnalysisRepository
         var rows = await conn.QueryAsync(new CommandDefinition("""
             SELECT p.DataSource AS Code, COUNT(*) AS Cnt
             FROM ProfileToRelative ptr
-            JOIN Person p ON p.Id = ptr.RelativeId
+            JOIN Relatives p ON p.Id = ptr.RelativeId
             WHERE ptr.ProfileId = @profileId AND p.DataSource IS NOT NULL
             GROUP BY p.DataSource
             ORDER BY Cnt DESC
@@ -56,7 +56,7 @@ public sealed class AnalysisRepository : IAnalysisRepository
             SELECT ptr.RelativeId, p.RelativeName, ptr.DNAShared, ptr.LargestSegment,
                    ptr.Segments, ptr.Side, ptr.MRCANote
             FROM ProfileToRelative ptr
-            JOIN Person p ON p.Id = ptr.RelativeId
+            JOIN Relatives p ON p.Id = ptr.RelativeId
             WHERE ptr.ProfileId = @profileId
               AND ptr.DNAShared >= @minCm AND ptr.DNAShared <= @maxCm
               AND (@source IS NULL OR p.DataSource = @source)
