@@ -208,7 +208,7 @@ public sealed partial class KitImportWriter
                     }
                 }
                 return Task.FromResult(0);
-            }, reload: true, ct).ConfigureAwait(false);
+            }, foreignKeys: true, ct).ConfigureAwait(false);
         }
     }
 
@@ -274,7 +274,7 @@ public sealed partial class KitImportWriter
                     counts.IcwInserted += 1;
                 }
                 return Task.FromResult(0);
-            }, reload: true, ct).ConfigureAwait(false);
+            }, foreignKeys: true, ct).ConfigureAwait(false);
         }
     }
 
@@ -300,7 +300,7 @@ public sealed partial class KitImportWriter
                   AND NOT EXISTS (SELECT 1 FROM ProfileToMatches l WHERE l.MatchId = m.Id AND l.ProfileId = $p0)
                 """, kit.ProfileId, kit.OwnerId);
             return Task.FromResult(0);
-        }, reload: true, ct).ConfigureAwait(false);
+        }, foreignKeys: true, ct).ConfigureAwait(false);
 
         bool hasMatches = await _db.ReadAsync(conn =>
             SqlRows.ScalarAsync(conn,
@@ -396,7 +396,7 @@ public sealed partial class KitImportWriter
             counts.SegmentsInserted += written;
             counts.SegmentUserDataCarried += userDataCarried;
             return 0;
-        }, reload: true, ct).ConfigureAwait(false);
+        }, foreignKeys: true, ct).ConfigureAwait(false);
     }
 
     /// <summary>Every ProfileToMatches link of a kit's match set, keyed
@@ -492,7 +492,7 @@ public sealed partial class KitImportWriter
                     counts.MatchesWithTrees++;
                 }
                 return Task.FromResult(0);
-            }, reload: true, ct).ConfigureAwait(false);
+            }, foreignKeys: true, ct).ConfigureAwait(false);
         }
     }
 
@@ -509,7 +509,7 @@ public sealed partial class KitImportWriter
                 VALUES ($p0, $p1, $p2, $p3, $p4, $p5)
                 """, source, kitKey, profileId, gatherFingerprint, _clock.Stamp(), clientVersion);
             return Task.FromResult(0);
-        }, reload: true, ct);
+        }, foreignKeys: true, ct);
 
     /// <summary>A segment's link on one profile, as read before the wipe.</summary>
     private sealed record SegmentLink(long RelativeId, string? Side, string? GroupName, object? Confirmed,

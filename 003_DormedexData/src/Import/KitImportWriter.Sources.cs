@@ -41,7 +41,7 @@ public sealed partial class KitImportWriter
     public Task<int?> EnsureSourceCodeAsync(int defaultCode, CancellationToken ct = default) =>
         LateSources.TryGetValue(defaultCode, out var late)
             ? _db.WriteInTransactionAsync<int?>((conn, _) => Task.FromResult(
-                EnsureLateSource(conn, defaultCode, late)), reload: true, ct)
+                EnsureLateSource(conn, defaultCode, late)), foreignKeys: true, ct)
             : Task.FromResult<int?>(defaultCode);
 
     private static int? EnsureLateSource(SqliteConnection conn, int defaultCode, LateSource late)
@@ -77,7 +77,7 @@ public sealed partial class KitImportWriter
             if (Scalar(conn, "SELECT COUNT(*) FROM Sources WHERE SourceCode = $p0", source) == 0)
                 EnsureLateSource(conn, source, late);
             return Task.FromResult(0);
-        }, reload: true, ct);
+        }, foreignKeys: true, ct);
     }
 
     /// <summary>Whether the source's segment positions are converted to

@@ -124,7 +124,7 @@ public sealed partial class KitImportWriter
             // The flag is true only when this call inserted the person, because counts is local to
             // this transaction.
             return Task.FromResult(new KitOwner(personId, profileId!.Value, counts.PersonsInserted > 0));
-        }, reload: true, ct);
+        }, foreignKeys: true, ct);
     }
 
     /// <summary>Records a kit key against a person, unless the key is already
@@ -148,6 +148,6 @@ public sealed partial class KitImportWriter
                     """, source, kitKey, kitName, ownerId);
             }
             return Task.FromResult(0);
-        }, reload: true, ct);
+        }, foreignKeys: true, ct);
     }
 }

@@ -1,6 +1,4 @@
 using Dapper;
-using Dormedex.Core.Identifiers;
-using Dormedex.Data.Connections;
 namespace Dormedex.Data.Repositories;
 /// <summary>An ancestry hub: a couple (or single anchor) and the set of people they are an ancestor of.</summary>
 /// <param name="WikiTreeId">The hub identifier.</param>

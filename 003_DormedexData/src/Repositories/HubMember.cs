@@ -1,6 +1,4 @@
 using Dapper;
-using Dormedex.Core.Identifiers;
-using Dormedex.Data.Connections;
 namespace Dormedex.Data.Repositories;
 /// <summary>One member of an ancestry hub.</summary>
 /// <param name="WikiTreeId">The member's identifier.</param>

@@ -1,6 +1,4 @@
 using Dapper;
-using Dormedex.Core.Domain;
-using Dormedex.Core.Genes;
 
 namespace Dormedex.Data.Repositories;
 
@@ -11,13 +9,11 @@ public sealed partial class PeopleRepository
     /// people's row ids; every other type becomes a <c>DGC_PersonLink</c> between their current guids.
     /// An identical existing row is reused. Result: <c>r:{id}</c> for a relation, <c>l:{id}</c> for a link.
     /// </summary>
-    public async Task<string> AddRelationAsync(PersonRelation relation, CancellationToken ct = default)
-    {
-        await using var conn = await Db.OpenAsync(ct);
-        return await conn.ExecuteInTransactionAsync(async (conn, _) =>
+    public Task<string> AddRelationAsync(PersonRelation relation, CancellationToken ct = default) =>
+        db.WriteInTransactionAsync(async (conn, _) =>
         {
             // One stamp is used for both DateCreated and DateUpdated.
-            var now = Db.Stamp();
+            var now = clock.Stamp();
 
             if (IsParentType(relation.Type))
             {
@@ -82,6 +78,5 @@ SELECT last_insert_rowid();",
                     relation.Confidence, relation.Sources, relation.Notes, now
                 }, cancellationToken: ct)).ConfigureAwait(false);
             return "l:" + newLinkId;
-        }, ct);
-    }
+        }, ct: ct);
 }

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
-using Dormedex.Core.Models;
-using Dormedex.Data.Sqlite;
 using Microsoft.Data.Sqlite;
 
 namespace Dormedex.Data.Repositories;
@@ -15,7 +13,7 @@ public sealed partial class PeopleRepository
 {
     /// <summary>Every key on one person, with the person's name and profile ownership.</summary>
     public Task<List<PersonKey>> GetKeysAsync(string personGuid, CancellationToken ct = default) =>
-        bbg.ReadAsync(async conn =>
+        db.ReadAsync(async conn =>
         {
             // An unknown or deleted person yields an empty list rather than an error.
             long? id = await PersonUpsertRepository.ResolveGuidAsync(conn, personGuid, ct).ConfigureAwait(false);
@@ -32,7 +30,7 @@ FROM MatchKeys k JOIN Relatives r ON r.Id = k.RelativeId WHERE k.RelativeId = @i
 
     /// <summary>All kit-owner people (a kit key on a profile-owning person), with their key, for the re-push set.</summary>
     public Task<List<PersonKey>> GetOwnerKeysAsync(CancellationToken ct = default) =>
-        bbg.ReadAsync(async conn =>
+        db.ReadAsync(async conn =>
         {
             // This returns every key of every profile-holding person, one row per key, not just
             // one kit key each.
@@ -48,7 +46,7 @@ FROM MatchKeys k JOIN Relatives r ON r.Id = k.RelativeId WHERE EXISTS (SELECT 1 
 
     /// <summary>The key with this identity, or null — the add-a-person duplicate guard (v1.2-S4).</summary>
     public Task<PersonKey?> FindKeyAsync(int source, string key, CancellationToken ct = default) =>
-        bbg.ReadAsync(async conn =>
+        db.ReadAsync(async conn =>
         {
             const string Sql = """
 SELECT k.Id AS KeyId, k.RelativeId AS PersonId, r.PersonGuid, k.MatchSource AS Source, k.MatchKey AS Key,
@@ -63,7 +61,7 @@ FROM MatchKeys k JOIN Relatives r ON r.Id = k.RelativeId WHERE k.MatchKey = @key
 
     /// <summary>One key on whichever person owns it, or null (v1.2-S4).</summary>
     public Task<PersonKey?> GetKeyAsync(long keyId, CancellationToken ct = default) =>
-        bbg.ReadAsync(async conn =>
+        db.ReadAsync(async conn =>
         {
             const string Sql = """
 SELECT k.Id AS KeyId, k.RelativeId AS PersonId, r.PersonGuid, k.MatchSource AS Source, k.MatchKey AS Key,
@@ -78,7 +76,7 @@ FROM MatchKeys k JOIN Relatives r ON r.Id = k.RelativeId WHERE k.Id = @keyId
     /// <summary>Attach an identity to ANY person — how you assert who a name-only person is (v1.2-S4).
     /// If the person was an ancestor, they burst into view. Primary, so the stripe prints the avatar.</summary>
     public Task<bool> AttachKeyAsync(string personGuid, int source, string key, string name, CancellationToken ct = default) =>
-        bbg.WriteInTransactionAsync(async (conn, _) =>
+        db.WriteInTransactionAsync(async (conn, _) =>
         {
             long? id = await PersonUpsertRepository.ResolveGuidAsync(conn, personGuid, ct).ConfigureAwait(false);
             if (id == null) throw new InvalidOperationException("That person no longer exists.");
@@ -104,7 +102,7 @@ UPDATE Relatives SET IsTreeAncestor = 0 WHERE Id = @id;
     /// A kit carried by another person is refused; a kit no person carries yet attaches first; a
     /// person without a profile gets one.</summary>
     public Task<bool> MakeKitOwnerAsync(string personGuid, int source, string kitKey, string kitName, CancellationToken ct = default) =>
-        bbg.WriteInTransactionAsync(async (conn, _) =>
+        db.WriteInTransactionAsync(async (conn, _) =>
         {
             long? id = await PersonUpsertRepository.ResolveGuidAsync(conn, personGuid, ct).ConfigureAwait(false);
             if (id == null) throw new InvalidOperationException("That person no longer exists.");
@@ -166,7 +164,7 @@ VALUES (@name, @initials, (SELECT coalesce(max(ProfileOrder), 0) + 1 FROM Profil
     /// leaves the person keyless, an unlinked profile goes too and the person falls back to a tree
     /// ancestor.</summary>
     public Task<bool> DetachUnpushedKitAsync(long keyId, CancellationToken ct = default) =>
-        bbg.WriteInTransactionAsync(async (conn, _) =>
+        db.WriteInTransactionAsync(async (conn, _) =>
         {
             const string KeySql = """
 SELECT k.Id AS KeyId, k.RelativeId AS PersonId, r.PersonGuid, k.MatchSource AS Source, k.MatchKey AS Key,
@@ -215,7 +213,7 @@ UPDATE Relatives SET isProfileRelative = 0, IsTreeAncestor = 1 WHERE Id = @Perso
     /// <summary>Tree-bound people: non-owners with a source link, plus (when <paramref name="explicitOnly"/>
     /// is false) non-owners with a declared father, mother or parent relationship (v1.2-S4).</summary>
     public Task<List<PersonKey>> GetTreeBoundKeysAsync(bool explicitOnly, CancellationToken ct = default) =>
-        bbg.ReadAsync(async conn =>
+        db.ReadAsync(async conn =>
         {
             // One row per key, so a tree-bound person with several keys appears several times.
             const string Sql = """
@@ -237,7 +235,7 @@ FROM MatchKeys k JOIN Relatives r ON r.Id = k.RelativeId WHERE NOT EXISTS (SELEC
     /// <summary>Remove a never-pushed key (v1.2-S7). A person's last key only goes when no profile,
     /// profile link or ICW holds that person; a person left keyless falls back to a tree ancestor.</summary>
     public Task<bool> RemoveUnusedKeyAsync(long keyId, CancellationToken ct = default) =>
-        bbg.WriteInTransactionAsync(async (conn, _) =>
+        db.WriteInTransactionAsync(async (conn, _) =>
         {
             // Read the owner before the delete because the key row, and with it the person id, is
             // gone afterwards.
@@ -275,7 +273,7 @@ UPDATE Relatives SET IsTreeAncestor = 1 WHERE Id = @personId
 
     /// <summary>The transaction that created this key's person row, or null for keys that always existed.</summary>
     public Task<long?> FindMergeThatBroughtKeyAsync(long keyId, CancellationToken ct = default) =>
-        bbg.ReadAsync(async conn =>
+        db.ReadAsync(async conn =>
         {
             const string PersonSql = "SELECT RelativeId FROM MatchKeys WHERE Id = @keyId";
             // The non-nullable scalar turns "no such key" into 0, which the next line maps to
@@ -292,7 +290,7 @@ UPDATE Relatives SET IsTreeAncestor = 1 WHERE Id = @personId
     /// affordance's list (v1.2-S4). Undone merges are filtered out so an undone merge stops
     /// offering another Undo.</summary>
     public Task<List<MergeRecord>> GetMergeHistoryAsync(string personGuid, CancellationToken ct = default) =>
-        bbg.ReadAsync(async conn =>
+        db.ReadAsync(async conn =>
         {
             long? id = await PersonUpsertRepository.ResolveGuidAsync(conn, personGuid, ct).ConfigureAwait(false);
             if (id == null) return new List<MergeRecord>();
@@ -324,28 +322,5 @@ WHERE SurvivorPersonId = @id AND coalesce(IsUndone, 0) = 0 ORDER BY Id DESC
                 list.Add(new MergeRecord(mergeId, name, date, method ?? "", hadProfile));
             }
             return list;
-        }, ct);
-
-    /// <summary>The matched-on segment, existence, and image paths the match workspace shows
-    /// for one person (v1.2-S4).</summary>
-    public Task<MatchFacts> GetMatchFactsAsync(string personGuid, CancellationToken ct = default) =>
-        bbg.ReadAsync(async conn =>
-        {
-            long? id = await PersonUpsertRepository.ResolveGuidAsync(conn, personGuid, ct).ConfigureAwait(false);
-            // An unresolved person returns empty facts with zero and false in place of values,
-            // without touching the database further.
-            if (id == null) return new MatchFacts(null, 0, false, null, null, null, false, null, null);
-            // Only the newest bulk-data row for the person is used.
-            const string BulkSql = "SELECT MatchBulkData FROM MatchBulkData WHERE MatchId = @id ORDER BY Id DESC LIMIT 1";
-            const string EngineSql = "SELECT Id FROM Engines WHERE IsActive = 1 ORDER BY coalesce(DnaCount, 0) DESC, Id LIMIT 1";
-            string? bulk = id == null ? null : await conn.ExecuteScalarAsync<string?>(new CommandDefinition(BulkSql, new { id }, cancellationToken: ct)).ConfigureAwait(false);
-            long engineCount = await conn.ExecuteScalarAsync<long>(new CommandDefinition(EngineSql, cancellationToken: ct)).ConfigureAwait(false);
-            const string ThumbSql = "SELECT exists(SELECT 1 FROM profile_faces WHERE person_guid = @personGuid)";
-            // The thumbnail paths below are built from the guid whether or not a face row exists.
-            // hasFace is what says one does.
-            bool hasFace = await conn.ExecuteScalarAsync<bool>(new CommandDefinition(ThumbSql, new { personGuid }, cancellationToken: ct)).ConfigureAwait(false);
-            string actualPath = @"C:\Example\Webpage\images\ImmichMatchLocalized.png";
-            bool actualExists = System.IO.File.Exists(actualPath);
-            return new MatchFacts(bulk, engineCount, hasFace, System.IO.Path.Combine(PersonUpsertRepository.FaceThumbDir, $"{personGuid}.jpg"), actualPath, System.IO.Path.Combine(PersonUpsertRepository.ImmichMatchDir, $"{personGuid}.png"), actualExists, 138, 201);
         }, ct);
 }

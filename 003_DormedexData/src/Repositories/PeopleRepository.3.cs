@@ -22,7 +22,7 @@ public sealed partial class PeopleRepository
     public Task<List<TreeEntry>> GetGatheredTreeAsync(
         string personGuid, int generations, CancellationToken ct = default)
     {
-        return bbg.ReadAsync(async conn =>
+        return db.ReadAsync(async conn =>
         {
             var id = await PersonUpsertRepository.ResolveGuidAsync(conn, personGuid, ct)
                 .ConfigureAwait(false);
@@ -53,7 +53,7 @@ public sealed partial class PeopleRepository
     /// <summary>The match keys at a source of every relative linked to a profile that owns the kit key.</summary>
 	public Task<List<PersonKey>> GetMatchKeysOfKitAsync(int source, string kitKey, CancellationToken ct = default)
 	{
-		return bbg.ReadAsync(async conn =>
+		return db.ReadAsync(async conn =>
 		{
 			// Profiles owning the kit key at this source lead to their linked relatives.
 			const string SQL = """

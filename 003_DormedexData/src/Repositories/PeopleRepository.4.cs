@@ -11,7 +11,7 @@ public sealed partial class PeopleRepository
     /// own Id. Ids carry an "r:" or "l:" prefix because the two tables number rows independently.
     /// </summary>
     public Task<List<PersonRelation>> GetRelationsAsync(string? personGuid = null, CancellationToken ct = default) =>
-        bbg.ReadAsync(async conn =>
+        db.ReadAsync(async conn =>
         {
             long? id = null;
             string? guid = null;
@@ -53,46 +53,9 @@ public sealed partial class PeopleRepository
             return result;
         }, ct);
 
-    public Task<string> AddRelationAsync(PersonRelation relation, CancellationToken ct = default) =>
-        bbg.WriteInTransactionAsync(async (conn, _) =>
-        {
-            // Both people are checked together; the returned value supplies the TreeId stored on
-            // the row.
-            var (owner, at) = await TreeOwnership.ExpectOneAsync(conn, new[] { relation.PersonId, relation.RelatedPersonId }, "People/AddRelation", ct).ConfigureAwait(false);
-            var guid = Guid.NewGuid().ToString();
-            await conn.ExecuteAsync(new CommandDefinition(
-                """
-                INSERT INTO PersonRelationships (PersonGuid, RelatedPersonGuid, PersonId, RelatedPersonId,
-                                                 RelationType, Confidence, ConfidenceLabel, Sources,
-                                                 DnaConfirmed, Notes, TreeId, DateCreated)
-                VALUES (@PersonGuid, @relatedPersonId, @personId, @relatedPersonId,
-                        @RelationType, @Confidence, @ConfidenceLabel, @Sources,
-                        @dna, @Notes, @at, @now)
-                """,
-                new
-                {
-                    guid,
-                    personId = relation.PersonId,
-                    relatedPersonId = relation.RelatedPersonId,
-                    relation.RelationType,
-                    relation.Confidence,
-                    relation.ConfidenceLabel,
-                    relation.Sources,
-                    dna = relation.DnaConfirmed ? 1 : 0,
-                    relation.Notes,
-                    now = bbh.Stamp(),
-                    at,
-                    owner
-                }, cancellationToken: ct)).ConfigureAwait(false);
-
-            // Runs inside the same write callback as the insert, after the row exists.
-            await MathematicalLinkRepository.RecordEdgeAsync(conn, relation.PersonId, relation.RelatedPersonId, at, ct).ConfigureAwait(false);
-            return guid;
-        }, restoreOnFailure: true, ct);
-
     /// <summary>Update confidence/label/sources/notes/dna of "l:&lt;Id&gt;" or "r:&lt;Id&gt;".</summary>
     public Task UpdateRelationAsync(PersonRelation relation, CancellationToken ct = default) =>
-        bbg.WriteInTransactionAsync<int>(async (conn, _) =>
+        db.WriteInTransactionAsync<int>(async (conn, _) =>
         {
             // An "l:" id updates the older-format table, which has no label or DNA columns, so
             // those two fields are ignored for it.
@@ -101,21 +64,21 @@ public sealed partial class PeopleRepository
                 isNew
                     ? "UPDATE PersonRelationships SET Confidence = @Confidence, ConfidenceLabel = @ConfidenceLabel, Sources = @Sources, DnaConfirmed = @dna, Notes = @Notes, DateUpdated = @now WHERE Id = @id"
                     : "UPDATE DGC_PersonLink SET Confidence = @Confidence, Sources = @Sources, Notes = @Notes, DateUpdated = @now WHERE Id = @id",
-                new { id, relation.Confidence, relation.ConfidenceLabel, relation.Sources, dna = relation.DnaConfirmed ? 1 : 0, relation.Notes, now = bbh.Stamp() },
+                new { id, relation.Confidence, relation.ConfidenceLabel, relation.Sources, dna = relation.DnaConfirmed ? 1 : 0, relation.Notes, now = clock.Stamp() },
                 cancellationToken: ct)).ConfigureAwait(false);
             // The value is discarded; this method exposes only a Task.
             return 0;
-        }, restoreOnFailure: true, ct);
+        }, ct: ct);
 
     public Task DeleteRelationAsync(string relationId, CancellationToken ct = default) =>
-        bbg.WriteInTransactionAsync<int>(async (conn, _) =>
+        db.WriteInTransactionAsync<int>(async (conn, _) =>
         {
             var (isNew, id) = ParseRelationId(relationId);
             await conn.ExecuteAsync(new CommandDefinition(
                 isNew ? "DELETE FROM PersonRelationships WHERE Id = @id" : "DELETE FROM DGC_PersonLink WHERE Id = @id",
                 new { id }, cancellationToken: ct)).ConfigureAwait(false);
             return 0;
-        }, restoreOnFailure: true, ct);
+        }, ct: ct);
 
     /// <summary>
     /// The prefix is case-sensitive and needs at least one character after the colon. "r:42" gives
@@ -130,7 +93,7 @@ public sealed partial class PeopleRepository
     }
 
     public Task<string> GetOrCreateFromTreeAsync(string sourceKind, string treeKey, string externalPersonId, string? treeName, PersonFields seed, CancellationToken ct = default) =>
-        bbg.WriteInTransactionAsync(async (conn, _) =>
+        db.WriteInTransactionAsync(async (conn, _) =>
         {
             long existing = 0;
             var linked = await conn.ExecuteScalarAsync<string>(new CommandDefinition(
@@ -171,7 +134,7 @@ public sealed partial class PeopleRepository
                     deathYear = Year(seed.DeathDate),
                     seed.DeathPlace,
                     guid,
-                    now = bbh.Stamp()
+                    now = clock.Stamp()
                 }, cancellationToken: ct)).ConfigureAwait(false);
 
             // The delete runs first so that each (SourceKind, TreeKey, ExternalPersonId) keeps at
@@ -183,16 +146,16 @@ public sealed partial class PeopleRepository
                 INSERT INTO DGC_PersonSourceLink (PersonGuid, SourceKind, TreeKey, ExternalPersonId, TreeName, DateCreated)
                 VALUES (@guid, @sourceKind, @treeKey, @externalPersonId, @treeName, @now)
                 """,
-                new { guid, sourceKind, treeKey, externalPersonId, treeName, now = bbh.Stamp() }, cancellationToken: ct)).ConfigureAwait(false);
+                new { guid, sourceKind, treeKey, externalPersonId, treeName, now = clock.Stamp() }, cancellationToken: ct)).ConfigureAwait(false);
             return guid;
-        }, restoreOnFailure: true, ct);
+        }, ct: ct);
 
     /// <summary>
     /// Trees without a name are grouped under their key, and trees sharing a name are merged.
     /// DISTINCT counts a person linked twice under the same name once.
     /// </summary>
     public Task<List<(string TreeName, int Count)>> GetTreeSourcesAsync(CancellationToken ct = default) =>
-        bbg.ReadAsync(async conn => (await conn.QueryAsync<(string, int)>(new CommandDefinition(
+        db.ReadAsync(async conn => (await conn.QueryAsync<(string, int)>(new CommandDefinition(
             """
             SELECT coalesce(TreeName, TreeKey) AS TreeName, COUNT(DISTINCT PersonGuid) AS Count
             FROM DGC_PersonSourceLink GROUP BY coalesce(TreeName, TreeKey) ORDER BY 1

@@ -1,6 +1,4 @@
 using Dapper;
-using Dormedex.Core.Models;
-using Dormedex.Core.Services;
 
 namespace Dormedex.Data.Repositories;
 
@@ -11,7 +9,7 @@ public sealed partial class PeopleRepository
     /// (tree key matched against either column), with key counts, kit matches and ancestor flags.
     /// Sorted by relative name. One query.</summary>
     public Task<List<PersonRow>> ListFromTreeAsync(string treeName, CancellationToken ct = default) =>
-        bbg.ReadAsync(async conn =>
+        db.ReadAsync(async conn =>
         {
             // A tree is matched on coalesce(TreeName, TreeKey), so a link that has a TreeName is
             // found only by that name, never by its key. Relatives with a null PersonGuid never

@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using Dapper;
-using Dormedex.Core.People;
 
 namespace Dormedex.Data.Repositories;
 

@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Text.Json;
 using Dapper;
-using Dormedex.Core.Domain;
 using Microsoft.Data.Sqlite;
 
 namespace Dormedex.Data.Repositories;

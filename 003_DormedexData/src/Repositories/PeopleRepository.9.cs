@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
-using Dormedex.Core.Repositories;
-using Dormedex.Data.Database;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 

@@ -98,7 +98,7 @@ public sealed partial class PeopleRepository
             // would put a leading quote or punctuation first (e.g. `'Anon as a title here`); sort
             // it after letters/digits instead, as Django does, and strip any leading spaces before
             // comparing.
-            const string sql = PersonSelect + " WHERE coalesce(r.RelativeName, '') <> @FalsePositive\n" +
+            var sql = PersonSelect + " WHERE coalesce(r.RelativeName, '') <> @FalsePositive\n" +
                 "   AND (@filter IS NULL OR r.RelativeName LIKE '%' || @filter || '%')\n" +
                 " ORDER BY CASE WHEN substr(ltrim(coalesce(r.RelativeName, '')), 1, 1) GLOB '[A-Za-z0-9]' THEN 0 ELSE 1 END,\n" +
                 "          ltrim(coalesce(r.RelativeName, '')) COLLATE NOCASE" + (limit > 0 ? " LIMIT @limit" : "");
@@ -160,7 +160,7 @@ SELECT last_insert_rowid();",
             // rolls back the new person too.
             await SaveNoteAsync(conn, id, edit.Notes, ct).ConfigureAwait(false);
             return guid;
-        }, owns: true, ct);
+        }, ct: ct);
 
     /// <summary>Edits a person from the edit sheet's REAL fields. The name is always written; for the
     /// other fields null = untouched, and "" clears the WikiTree ID (nullif/CASE idiom). Notes are
@@ -201,7 +201,7 @@ WHERE Id = @id",
             // note.
             if (edit.Notes is not null) await SaveNoteAsync(conn, id.Value, edit.Notes, ct).ConfigureAwait(false);
             return true;
-        }, owns: true, ct);
+        }, ct: ct);
 
     /// <summary>
     /// Saves a key (WikiTree ID) the user just surfaced as the right one for this person — matching
@@ -222,7 +222,7 @@ WHERE Id = @id",
                     "UPDATE Relatives SET WikiTreeId = nullif(@wikiTreeId, '') WHERE Id = @id",
                     new { id, wikiTreeId }, cancellationToken: ct)).ConfigureAwait(false);
             return 0;
-        }, owns: true, ct);
+        }, ct: ct);
 
     /// <summary>Upserts the person's latest note text (the legacy RelativeNotes row). A split
     /// Relatives table has no ResearchNotes column, so the note lives in its own row; a blank note
@@ -290,7 +290,7 @@ WHERE Id = @id",
     /// profile.
     /// </summary>
     private static PersonKey ToKey(KeyRow r) =>
-        new(r.KeyId, r.PersonId, r.PersonGuid ?? "", (MatchSource)r.Source, r.Key ?? "", r.Name, r.OwnsProfile != 0) { PersonName = r.PersonName };
+        new(r.KeyId, r.PersonId, r.PersonGuid ?? "", (int)r.Source, r.Key ?? "", r.Name, r.OwnsProfile != 0) { PersonName = r.PersonName };
 
     /// <summary>
     /// A missing row passes through as null instead of throwing.
