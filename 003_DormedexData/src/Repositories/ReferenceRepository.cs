@@ -35,7 +35,7 @@ public sealed class ReferenceRepository : IReferenceRepository
 
     // -- Source / status table mutations.
 
-    public Task<int> AddSourceAsync(string name, string shortName, string colorMe, bool hasSegmentData,
+    public Task<int> AddSourceAsync(string name, string? shortName, string? colorMe, bool hasSegmentData,
                                     CancellationToken ct = default) => _db.WriteAsync(async conn =>
     {
         // The new code is one past the current maximum, or 1 on an empty table. The read and the
@@ -52,7 +52,7 @@ VALUES (@next, @name, @shortName, @colorMe, 0, 1, @seg)",
         return (int)next;
     }, ct);
 
-    public Task UpdateSourceAsync(int sourceCode, string name, string shortName, bool hasSegmentData,
+    public Task UpdateSourceAsync(int sourceCode, string name, string? shortName, bool hasSegmentData,
                                   CancellationToken ct = default) => _db.WriteAsync(async conn =>
     {
         await conn.ExecuteAsync(new CommandDefinition(
