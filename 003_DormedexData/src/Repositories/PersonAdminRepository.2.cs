@@ -138,15 +138,14 @@ public sealed class PersonAdminRepository : IPersonAdminRepository
                 await conn.ExecuteAsync(new CommandDefinition(
                     deleteSelfComparisons, transaction: tx, cancellationToken: ct));
 
-                // When both persons were linked to the same profile, reassignment leaves two rows
-                // for the pair; only the lowest Id is kept. This runs over the whole table, not
-                // just the merged pair.
+                // When both persons were linked to the same profile, the UNIQUE (ProfileId,
+                // RelativeId) ON CONFLICT IGNORE leaves the merged person's link where it was; the
+                // survivor's link is kept and that leftover row is removed.
                 const string deleteDupeLinks = """
-                    DELETE FROM ProfileToRelative WHERE Id NOT IN (
-                        SELECT MIN(Id) FROM ProfileToRelative GROUP BY ProfileId, RelativeId)
+                    DELETE FROM ProfileToRelative WHERE RelativeId = @mergedId
                     """;
                 await conn.ExecuteAsync(new CommandDefinition(
-                    deleteDupeLinks, transaction: tx, cancellationToken: ct));
+                    deleteDupeLinks, new { mergedId }, transaction: tx, cancellationToken: ct));
 
                 // Write provenance (IsUndone = 0).
                 const string insertProvenance = """

@@ -150,6 +150,8 @@ public class PersonRepositoriesTests
         Assert.Null(await new PersonRepository(t.Db).GetByIdAsync(merged));
         Assert.Equal(["from the duplicate"], (await new PersonDetailRepository(t.Db).GetNotesAsync(survivor)).Select(n => n.Text));
         Assert.Equal(1L, await new MatchListRepository(t.Db).CountAsync(profile, null));
+        // No link of the merged person is left behind (the summary counts every link row).
+        Assert.Equal(1L, (await new ProfileRepository(t.Db).GetSummaryAsync()).MatchListRowCount);
         var (method, snapshot) = await t.Db.ReadAsync(c => c.QuerySingleAsync<(string, string)>(
             "SELECT Method, MergedSnapshot FROM MergeProvenance WHERE SurvivorPersonId = @survivor", new { survivor }));
         Assert.Equal("manual", method);
