@@ -67,7 +67,8 @@ public sealed class CommonAncestorService
                 DELETE FROM AncestorHubMember WHERE HubId IN (SELECT Id FROM AncestorHub WHERE ProfileId=@profileId AND Provider=@Provider);
                 DELETE FROM AncestorHub WHERE ProfileId=@profileId AND Provider=@Provider;
                 DELETE FROM PersonCommonAncestor WHERE Provider=@Provider
-                    AND PersonIdA IN (SELECT RelativeId FROM ProfileToRelative WHERE ProfileId=@profileId);
+                    AND PersonIdA IN (SELECT RelativeId FROM ProfileToRelative WHERE ProfileId=@profileId
+                                      UNION SELECT RelativeId FROM Profiles WHERE Id=@profileId);
                 """,
                 new { profileId, Provider }, cancellationToken: ct));
 

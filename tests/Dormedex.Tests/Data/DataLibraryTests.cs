@@ -50,6 +50,8 @@ public class DataLibraryTests
         var rerun = await service.DiscoverForProfileAsync(k.ProfileId);
         Assert.Equal((0, 2), (rerun.PromotedAncestors, rerun.Hubs));
         Assert.Equal(2L, await k.Db.ReadAsync(c => c.ExecuteScalarAsync<long>("SELECT COUNT(*) FROM AncestorHub")));
+        // The rerun replaces the pair rows, the owner's pairs included.
+        Assert.Equal(6L, await k.Db.ReadAsync(c => c.ExecuteScalarAsync<long>("SELECT COUNT(*) FROM PersonCommonAncestor")));
     }
 
     [Fact]
