@@ -1,4 +1,5 @@
 using Avalonia.Media;
+using Avalonia.Media.Immutable;
 using Dormedex.Core.Model;
 
 namespace Dormedex.App.ViewModels;
@@ -17,9 +18,9 @@ public sealed class MatchRowViewModel : ViewModelBase
         Side = row.Side;
         Source = reference.SourceName((int?)row.DataSource);
         Status = reference.StatusName((int?)row.Status);
-        // A source without a colour leaves the marker blank.
+        // A source without a colour leaves the marker blank. Immutable brushes may be made off the UI thread.
         SourceBrush = reference.Source((int?)row.DataSource)?.Color is { } c
-            ? new SolidColorBrush(Color.FromRgb(c.R, c.G, c.B))
+            ? new ImmutableSolidColorBrush(Color.FromRgb(c.R, c.G, c.B))
             : Brushes.Transparent;
     }
 
