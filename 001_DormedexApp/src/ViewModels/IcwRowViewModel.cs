@@ -4,7 +4,7 @@ using Dormedex.Core.Model;
 namespace Dormedex.App.ViewModels;
 
 /// <summary>A match in common with the person; opening it makes it the working match.</summary>
-public sealed class IcwRowViewModel : ViewModelBase
+public sealed class IcwRowViewModel
 {
     private readonly NavigationService _navigation;
 

@@ -5,7 +5,7 @@ using Dormedex.Core.Model;
 namespace Dormedex.App.ViewModels;
 
 /// <summary>One line of the Matches grid: the match list row with its source and status named.</summary>
-public sealed class MatchRowViewModel : ViewModelBase
+public sealed class MatchRowViewModel
 {
     public MatchRowViewModel(MatchListRow row, ReferenceData reference)
     {
