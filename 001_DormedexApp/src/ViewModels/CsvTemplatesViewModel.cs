@@ -48,25 +48,25 @@ public sealed partial class CsvTemplatesViewModel : ViewModelBase
     public async Task LoadAsync() => Templates = await _session.CsvTemplates.GetAllAsync();
 
     [RelayCommand]
-    private void New() => BeginEdit(0, "", "", nameof(CsvImportKind.Relatives), true, "");
+    private void New() => BeginEdit(0, "", "", nameof(CsvImportKind.Relatives), true);
 
     [RelayCommand]
     private void Edit()
     {
-        if (Selected is { } t) BeginEdit(t.Id, t.Name, t.Vendor ?? "", t.Kind, t.HasHeaderRow, t.InputColumns);
+        if (Selected is { } t) BeginEdit(t.Id, t.Name, t.Vendor ?? "", t.Kind, t.HasHeaderRow, CsvTemplate.FromDto(t).Columns);
     }
 
-    private void BeginEdit(long id, string name, string vendor, string kind, bool hasHeader, string inputColumns)
+    private void BeginEdit(long id, string name, string vendor, string kind, bool hasHeader,
+        IReadOnlyDictionary<string, int>? columns = null)
     {
         _editingId = id;
         EditName = name;
         EditVendor = vendor;
         EditKind = kind;
         EditHasHeader = hasHeader;
-        // InputColumns lists, column by column, the field that column holds; an empty entry skips it.
-        string[] columns = inputColumns.Split(',');
+        // One row per CsvField; a field the template does not map shows a blank column.
         FieldRows = new(typeof(CsvField).GetFields(BindingFlags.Public | BindingFlags.Static).Select(f =>
-            new CsvFieldRow(f.Name) { Column = Array.IndexOf(columns, f.Name) is var i and >= 0 ? (i + 1).ToString() : "" }));
+            new CsvFieldRow(f.Name) { Column = columns?.TryGetValue(f.Name, out int c) == true ? c.ToString() : "" }));
         IsEditing = true;
     }
 
@@ -84,24 +84,20 @@ public sealed partial class CsvTemplatesViewModel : ViewModelBase
     [RelayCommand]
     private async Task SaveAsync()
     {
-        var mapped = FieldRows
-            .Select(r => (r.Field, Column: int.TryParse(r.Column, out int c) ? c : 0))
-            .Where(r => r.Column > 0)
-            .ToList();
-        if (EditName.Trim().Length == 0 || mapped.Count == 0)
+        // InputColumns holds "Field=Column" pairs, as CsvTemplate.FromDto reads them.
+        string columns = string.Join(",", FieldRows
+            .Where(r => int.TryParse(r.Column, out int c) && c > 0)
+            .Select(r => $"{r.Field}={r.Column.Trim()}"));
+        if (EditName.Trim().Length == 0 || columns.Length == 0)
         {
             Status = "A template needs a name and at least one column.";
             return;
         }
 
-        var columns = new string[mapped.Max(r => r.Column)];
-        Array.Fill(columns, "");
-        foreach (var (field, column) in mapped) columns[column - 1] = field;
-
         await RunAsync(async () =>
         {
             await _session.CsvTemplates.SaveAsync(new CsvTemplateDto(
-                _editingId, EditName.Trim(), EditKind, EditHasHeader, string.Join(",", columns), EditVendor.Trim()));
+                _editingId, EditName.Trim(), EditKind, EditHasHeader, columns, EditVendor.Trim()));
             IsEditing = false;
             return $"Saved {EditName.Trim()}.";
         });
