@@ -9,7 +9,7 @@ namespace Dormedex.Tests.App;
 
 public sealed class SettingsTests : IAsyncLifetime
 {
-    private readonly string _path = Path.Combine(Path.GetTempPath(), $"settings-{Guid.NewGuid():N}.db");
+    private readonly string _path = Path.Combine(TestDb.NewFolder(), "settings.dormedex");
     private readonly DatabaseSession _session = new(new SystemClock(), NullLogger<DatabaseSession>.Instance);
     private SettingsViewModel _vm = null!;
 
@@ -25,7 +25,7 @@ public sealed class SettingsTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _session.Database!.DisposeAsync();
-        File.Delete(_path);
+        Directory.Delete(Path.GetDirectoryName(_path)!, recursive: true);
     }
 
     [Fact]
