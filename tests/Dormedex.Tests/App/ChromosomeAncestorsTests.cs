@@ -6,7 +6,6 @@ using Dormedex.Core;
 using Dormedex.Core.Model;
 using Dormedex.Data.Painter;
 using Microsoft.Extensions.Logging.Abstractions;
-using Xunit;
 
 namespace Dormedex.Tests.App;
 
