@@ -27,11 +27,11 @@ public sealed class ChromosomeAncestorsTests : IAsyncLifetime
               (102, 11, 11, 3, 2, 5000000, 20000000, 12);
             INSERT INTO ProfileToMatches (Id, ProfileId, RelativeId, MatchId, Side, GroupName, isConfirmed, isHidden) VALUES
               (1, 1, 10, 100, 'P', 'G1', 0, 0), (2, 1, 11, 101, 'M', 'G2', 0, 0), (3, 1, 11, 102, NULL, NULL, 0, 0);
-            INSERT INTO GroupColors (GroupName, ColorMe) VALUES ('G1', '#112233');
             INSERT INTO Ahnentafels (RelativeId, Seq, Name, Surname, BirthYear) VALUES
               (10, 1, 'Ann', 'Ash', 1950), (10, 2, 'Carl', 'Ash', 1920), (10, 3, 'Dora', 'Birch', 1922),
               (10, 5, 'Emil', 'Birch', 1890), (10, 6, 'Fay', 'Cole', 1895);
             """));
+        await _session.Reference.SetGroupColorAsync("G1", "#112233");
         _session.ActiveProfile = new DormedexProfile(1, "Kit", null, null, null, null, false);
     }
 
