@@ -58,9 +58,10 @@ public sealed partial class AncestorsViewModel : WorkspaceViewModel
 
     public override async Task ActivateAsync()
     {
-        Owners.Clear();
         if (!_session.IsOpen) return;
-        foreach (var (id, name, count) in await _session.Ahnentafel.GetOwnersAsync(500))
+        var owners = await _session.Ahnentafel.GetOwnersAsync(500);
+        Owners.Clear();
+        foreach (var (id, name, count) in owners)
             Owners.Add(new AncestorOwner(id, name, count));
         if (!HasOwner) Status = Owners.Count == 0 ? "No stored Ahnentafels." : $"{Owners.Count} trees.";
     }
@@ -76,7 +77,18 @@ public sealed partial class AncestorsViewModel : WorkspaceViewModel
         OwnerName = name ?? $"#{relativeId}";
         Generations.Clear();
         if (!_session.IsOpen) return;
-        var entries = await _session.Ahnentafel.GetForOwnerAsync(relativeId);
+        IReadOnlyList<AhnentafelEntry> entries;
+        try
+        {
+            entries = await _session.Ahnentafel.GetForOwnerAsync(relativeId);
+        }
+        catch (Exception ex)
+        {
+            // The shell calls this from an async void handler: report, don't throw.
+            _log.LogError(ex, "Could not read the Ahnentafel of {RelativeId}", relativeId);
+            Status = ex.Message;
+            return;
+        }
         foreach (var gen in entries.GroupBy(e => AhnentafelMath.Generation(e.Seq)).Where(g => g.Key > 0).OrderBy(g => g.Key))
         {
             Generations.Add(new AncestorGeneration(gen.Key, gen

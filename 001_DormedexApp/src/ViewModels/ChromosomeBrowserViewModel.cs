@@ -69,17 +69,21 @@ public sealed partial class ChromosomeBrowserViewModel : WorkspaceViewModel
 
     public async Task LoadAsync()
     {
-        Chromosomes.Clear();
-        Segments.Clear();
-        Groups.Clear();
         var profile = _session.ActiveProfile;
         if (!_session.IsOpen || profile is null)
         {
+            Chromosomes.Clear();
+            Segments.Clear();
+            Groups.Clear();
             ScopeText = "No active profile.";
             return;
         }
         var all = await _session.Painter.GetSegmentsAsync(profile.Id);
         var colors = await _session.Reference.GetGroupColorsAsync();
+        // Cleared after the reads, so two loads that overlap do not both add their rows.
+        Chromosomes.Clear();
+        Segments.Clear();
+        Groups.Clear();
         var segments = ScopeRelativeId is { } id ? all.Where(s => s.RelativeId == id).ToList() : all.ToList();
         ScopeText = ScopeRelativeId is null
             ? $"{profile.Name}: whole profile, {segments.Count} segments"
