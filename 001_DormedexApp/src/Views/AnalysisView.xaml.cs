@@ -13,8 +13,6 @@ namespace Dormedex.App.Views;
 
 public partial class AnalysisView : UserControl
 {
-    public AnalysisView() => InitializeComponent();
-
     private static class CompiledViewBuilders
     {
         public static object BuildTextBlockRoot(IServiceProvider serviceProvider)
