@@ -29,12 +29,13 @@ public sealed partial class AnalysisViewModel : WorkspaceViewModel
     private readonly ILogger<AnalysisViewModel> _log;
     private WicClusterResult? _wic;
 
-    public AnalysisViewModel(DatabaseSession session, NavigationService navigation, ILogger<AnalysisViewModel> log)
+    public AnalysisViewModel(DatabaseSession session, NavigationService navigation, ILogger<AnalysisViewModel> log,
+        CmaAnalysisViewModel cma)
     {
         _session = session;
         _navigation = navigation;
         _log = log;
-        Cma = new CmaAnalysisViewModel(session, log);
+        Cma = cma;
         Compare = new GroupCompareViewModel(session);
         ChromosomeChoices = new[] { new ChromosomeChoice("All chromosomes", 0) }
             .Concat(Chromosome.DisplayOrder.Select(c => new ChromosomeChoice($"Chr {Chromosome.Label(c)}", c)))
