@@ -7,9 +7,6 @@ namespace Dormedex.Tests.App;
 
 public class ShellHeadlessTests
 {
-    /// <summary>Workspaces whose view their own issue brings; until then the locator shows a placeholder text.</summary>
-    private static readonly HashSet<string> PendingViews = ["Matches", "Person", "Chromosome Browser", "Ancestors", "Analysis"];
-
     [AvaloniaFact]
     public async Task Main_window_creates_a_database_and_shows_every_workspace_with_its_view()
     {
@@ -29,8 +26,7 @@ public class ShellHeadlessTests
             window.UpdateLayout();
             var view = host.Presenter.Child!;
             Assert.Same(ws, view.DataContext);
-            if (!PendingViews.Contains(ws.Title))
-                Assert.Equal(ws.GetType().Name.Replace("ViewModel", "View"), view.GetType().Name);
+            Assert.Equal(ws.GetType().Name.Replace("ViewModel", "View"), view.GetType().Name);
         }
         await Task.Delay(100);
         Dispatcher.UIThread.RunJobs();
