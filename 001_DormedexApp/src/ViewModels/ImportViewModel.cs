@@ -336,9 +336,10 @@ public sealed partial class ImportViewModel : WorkspaceViewModel
                 $"{t.MatchesLinked:N0} matches, {t.Segments:N0} segments, " +
                 $"{t.Icws:N0} ICWs");
 
-        string lineText = string.Join("\n", lines);
-        // Empty when there are no tallies or every one is zero. For example, a tally of 0 people,
-        // 0 matches, 0 segments and 0 ICWs is dropped above.
+        // A vendor that failed is reported by its warning, after the counts.
+        string lineText = string.Join("\n", lines.Concat(result.Tallies.SelectMany(t => t.Warnings)));
+        // Empty when there are no warnings and no tallies or every one is zero. For example, a
+        // tally of 0 people, 0 matches, 0 segments and 0 ICWs is dropped above.
         if (string.IsNullOrEmpty(lineText))
         {
             lineText = "No new data found in the selected database.";

@@ -19,7 +19,7 @@ public class ClientImportTests
         INSERT INTO GM_ICW VALUES ('B1', 'B2', 12);
         """;
 
-    private const string FtdnaTables = """
+    internal const string FtdnaTables = """
         CREATE TABLE FTDNA_Matches2 (eKit1 TEXT, eKit2 TEXT, Name TEXT, Female INTEGER, Email TEXT, mtHaplo TEXT, yHaplo TEXT,
             userSurnames TEXT, totalCM REAL, longestCentimorgans REAL, strSuggestedRelationship TEXT);
         INSERT INTO FTDNA_Matches2 VALUES ('F0', 'F1', 'Fay', 1, NULL, NULL, NULL, 'Lee', 40, 15, '2C'),
