@@ -1,6 +1,8 @@
+using System.Diagnostics;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Dormedex.App.Services;
+using Dormedex.Core;
 using Dormedex.Core.Data;
 using Dormedex.Core.Import;
 using Dormedex.Import.Client;
@@ -20,17 +22,20 @@ public sealed partial class ImportViewModel : WorkspaceViewModel
     private readonly DatabaseSession session;
     private readonly NavigationService navigation;
     private readonly IFilePickerService filePicker;
+    private readonly IDormedexClock clock;
     private readonly ILogger<ImportViewModel> log;
 
     public ImportViewModel(
         DatabaseSession session,
         NavigationService navigation,
         IFilePickerService filePicker,
+        IDormedexClock clock,
         ILogger<ImportViewModel> log)
     {
         this.session = session;
         this.navigation = navigation;
         this.filePicker = filePicker;
+        this.clock = clock;
         this.log = log;
     }
 
@@ -153,9 +158,10 @@ public sealed partial class ImportViewModel : WorkspaceViewModel
             Sources = new HashSet<int> { vendor },
             MinCentimorgans = MinCentimorgans,
             MinXCentimorgans = MinCentimorgans,
+            ImportExistingOnly = session.ActiveProfile!.ImportExistingOnly,
         };
 
-        await RunAsync(async progress =>
+        await RunAsync(template.Name, async progress =>
         {
             try
             {
@@ -168,9 +174,9 @@ public sealed partial class ImportViewModel : WorkspaceViewModel
                     session.Database!, session.ActiveProfile!.Id,
                     session.ActiveProfile!.RelativeId ?? 0,
                     vendor, template, path, options);
-                return $"{tally.Source}: {tally.PeopleCreated:N0} people, " +
+                return ($"{tally.Source}: {tally.PeopleCreated:N0} people, " +
                     $"{tally.MatchesLinked:N0} matches, {tally.Segments:N0} segments, " +
-                    $"{tally.Icws:N0} ICWs ({tally.Skipped:N0} skipped).";
+                    $"{tally.Icws:N0} ICWs ({tally.Skipped:N0} skipped).", Added(tally));
             }
             finally
             {
@@ -234,14 +240,16 @@ public sealed partial class ImportViewModel : WorkspaceViewModel
             // One min-cM rule for autosomal and X.
             MinCentimorgans = MinCentimorgans,
             MinXCentimorgans = MinCentimorgans,
+            ImportExistingOnly = session.ActiveProfile!.ImportExistingOnly,
         };
 
-        await RunAsync(async progress =>
+        await RunAsync("AlnoTro Client Database", async progress =>
         {
             var importer = new AlnoTroClientImporter();
             ImportResult result = await importer.ImportAsync(
                 session.Database!, session.ActiveProfile!.Id, path, options, progress);
-            return Describe(result);
+            // A failed import is not recorded in the history.
+            return (Describe(result), result.Succeeded ? result.Tallies.Sum(Added) : null);
         });
     }
 
@@ -259,7 +267,7 @@ public sealed partial class ImportViewModel : WorkspaceViewModel
             return;
         }
 
-        await RunAsync(async progress =>
+        await RunAsync("GEDCOM", async progress =>
         {
             progress.Report("Reading GEDCOM…");
             // Throwing here turns the missing kit person into the "Import failed" summary through
@@ -273,15 +281,21 @@ public sealed partial class ImportViewModel : WorkspaceViewModel
                 await session.Maintenance.RecomputeFamilyGroupsAsync(session.ActiveProfile.Id, progress);
             }
 
-            return $"Imported {tally.MatchesLinked:N0} ancestors into the active profile's tree; " +
-                "family groups recomputed.";
+            return ($"Imported {tally.MatchesLinked:N0} ancestors into the active profile's tree; " +
+                "family groups recomputed.", Added(tally));
         });
     }
 
     // --- Shared plumbing ---
 
-    private async Task RunAsync(Func<IProgress<string>, Task<string>> work)
+    /// <summary>
+    /// Runs one import; one that returns a count adds a row named <paramref name="title"/> to the
+    /// active profile's import history.
+    /// </summary>
+    private async Task RunAsync(string title, Func<IProgress<string>, Task<(string Summary, int? Added)>> work)
     {
+        long profileId = session.ActiveProfile!.Id;
+        var elapsed = Stopwatch.StartNew();
         IsRunning = true;
         Summary = "";
         Progress = "Starting…";
@@ -291,11 +305,18 @@ public sealed partial class ImportViewModel : WorkspaceViewModel
 
         try
         {
-            string result = await work(progress);
+            (string result, int? added) = await work(progress);
+            if (added is int count)
+            {
+                await session.Profiles.AddImportHistoryAsync(profileId, title, clock.ImportDate(), count,
+                    (int)elapsed.Elapsed.TotalMinutes);
+            }
+
             Summary = result;
             // Reached only when the work returns without throwing, so other views refresh only
-            // then.
+            // then. An import may have linked the kit person, so the profiles are re-read too.
             navigation.RaisePeopleChanged();
+            navigation.RaiseProfilesChanged();
         }
         catch (Exception ex)
         {
@@ -321,6 +342,9 @@ public sealed partial class ImportViewModel : WorkspaceViewModel
 
         return true;
     }
+
+    /// <summary>The rows an import took: match links, segments, ICWs (and a tree's ancestors).</summary>
+    private static int Added(ImportTally tally) => tally.MatchesLinked + tally.Segments + tally.Icws;
 
     private static string Describe(ImportResult result)
     {

@@ -221,6 +221,19 @@ namespace Dormedex.Data.Repositories
                 return 0;
             }, ct);
 
+        public Task AddImportHistoryAsync(long profileId, string templateName, string importDate, int added,
+            int elapsedMinutes, CancellationToken ct = default)
+            => _db.WriteAsync(async conn =>
+            {
+                await conn.ExecuteAsync(new CommandDefinition(
+                    """
+                    INSERT INTO ImportList (ProfileId, TemplateName, ImportDate, Added, ElapsedTime)
+                    VALUES (@profileId, @templateName, @importDate, @added, @elapsedMinutes)
+                    """,
+                    new { profileId, templateName, importDate, added, elapsedMinutes }, cancellationToken: ct));
+                return 0;
+            }, ct);
+
         public Task DeleteImportHistoryAsync(long id, CancellationToken ct = default)
             => _db.WriteAsync(async conn =>
             {

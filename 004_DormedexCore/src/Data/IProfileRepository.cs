@@ -33,6 +33,10 @@ public interface IProfileRepository
     /// <summary>The profile's import-history rows.</summary>
     Task<IReadOnlyList<ImportHistoryRow>> GetImportHistoryAsync(long profileId, CancellationToken ct = default);
 
+    /// <summary>Adds one import-history row to the profile.</summary>
+    Task AddImportHistoryAsync(long profileId, string templateName, string importDate, int added, int elapsedMinutes,
+        CancellationToken ct = default);
+
     /// <summary>Deletes one import-history row.</summary>
     Task DeleteImportHistoryAsync(long id, CancellationToken ct = default);
 

@@ -27,6 +27,9 @@ public sealed record ImportOptions
     /// <summary>If true, ignore ICW rows whose kit keys aren't both known.</summary>
     public bool RequireKitKey { get; init; }
 
+    /// <summary>If true, only rows of people already in the database are taken; the rest are skipped.</summary>
+    public bool ImportExistingOnly { get; init; }
+
     /// <summary>
     /// Only null means all sources. A non-null empty set matches no code, so every source would be
     /// filtered out.

@@ -78,6 +78,7 @@ public sealed class AlnoTroClientImporter
                         writer.PreloadKeys(vendor.PriorityNum);
                         vendor.Run(new ImportContext(
                             client, writer, profileId, kitRelativeId, options, tally));
+                        writer.LinkSegments(profileId, kitRelativeId);
                         txn.Commit();
                         return Task.FromResult(0);
                     }, ct);

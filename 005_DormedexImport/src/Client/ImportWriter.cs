@@ -151,6 +151,25 @@ public sealed class ImportWriter : IDisposable
         _insertSegment.ExecuteNonQuery();
     }
 
+    /// <summary>
+    /// Gives each segment row of the kit person (RelativeId1; RelativeId2 is the match) one
+    /// unassigned link on the profile unless it has one already, so the painter reads it.
+    /// </summary>
+    public void LinkSegments(long profileId, long kitRelativeId)
+    {
+        using var cmd = _conn.CreateCommand();
+        cmd.Transaction = _tx;
+        cmd.CommandText = """
+            INSERT INTO ProfileToMatches (ProfileId, MatchId, RelativeId, Side, GroupName, isConfirmed, isHidden)
+            SELECT $pid, m.Id, m.RelativeId2, '?', '', 0, 0 FROM Matches m
+            WHERE m.RelativeId1 = $kit
+              AND NOT EXISTS (SELECT 1 FROM ProfileToMatches l WHERE l.MatchId = m.Id AND l.ProfileId = $pid)
+            """;
+        cmd.Parameters.AddWithValue("$pid", profileId);
+        cmd.Parameters.AddWithValue("$kit", kitRelativeId);
+        cmd.ExecuteNonQuery();
+    }
+
     public void InsertIcw(long r1, long r2, int source, double? cm, long? numSegments)
     {
         Set(_insertIcw, "$r1", r1);

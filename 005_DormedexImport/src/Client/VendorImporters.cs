@@ -161,7 +161,9 @@ FROM MeAnd23W_Matches",
     internal static void ResolveMatch(ImportContext c, int source, string? key,
         in PersonInfo info, double? cm, double? largest, long? segments, string? relationship)
     {
-        if (string.IsNullOrEmpty(key)) { c.Tally.Skipped++; return; }
+        // With ImportExistingOnly, a key that names no one in the database is skipped too.
+        if (string.IsNullOrEmpty(key) || (c.Options.ImportExistingOnly && c.Writer.TryGetPerson(source, key) is null))
+        { c.Tally.Skipped++; return; }
         var (personId, created) = c.Writer.ResolvePerson(source, key, in info);
         if (created) c.Tally.PeopleCreated++;
         c.Writer.UpsertMatchSummary(c.ProfileId, personId, cm, largest, segments, relationship);

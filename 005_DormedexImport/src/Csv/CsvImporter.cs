@@ -93,6 +93,7 @@ public sealed class CsvImporter
                         break;
                 }
             }
+            writer.LinkSegments(profileId, kitRelativeId);
             return Task.FromResult(tally);
         }, ct: ct);
 }

@@ -102,7 +102,7 @@ public sealed class SettingsTests : IAsyncLifetime
     public async Task Creates_edits_and_deletes_a_csv_template_seen_by_the_import_list()
     {
         var templates = _vm.CsvTemplates;
-        var import = new ImportViewModel(_session, new NavigationService(), null!, NullLogger<ImportViewModel>.Instance);
+        var import = new ImportViewModel(_session, new NavigationService(), null!, new SystemClock(), NullLogger<ImportViewModel>.Instance);
 
         templates.NewCommand.Execute(null);
         templates.EditName = "Lab export";

@@ -75,10 +75,13 @@ public class ClientImportTests
 
         var again = await new AlnoTroClientImporter().ImportAsync(t.Db, profile, client, new ImportOptions());
         Assert.Equal(0, again.TotalPeople);
-        var counts = await t.Db.ReadAsync(c => c.QuerySingleAsync<(long, long, long)>(
-            "SELECT (SELECT COUNT(*) FROM Relatives), (SELECT COUNT(*) FROM ProfileToRelative), (SELECT COUNT(*) FROM ICWs WHERE MatchSource = 3)"));
-        // Four matches and the placeholder kit person; the ICW rows are written again on a second run.
-        Assert.Equal((5L, 4L, 2L), counts);
+        var counts = await t.Db.ReadAsync(c => c.QuerySingleAsync<(long, long, long, long, long)>(
+            "SELECT (SELECT COUNT(*) FROM Relatives), (SELECT COUNT(*) FROM ProfileToRelative), (SELECT COUNT(*) FROM ICWs WHERE MatchSource = 3), " +
+            "(SELECT COUNT(*) FROM Matches), (SELECT COUNT(DISTINCT MatchId) FROM ProfileToMatches WHERE ProfileId = @profile)", new { profile }));
+        // Four matches and the placeholder kit person; the ICW and segment rows are written again on a
+        // second run, and each segment row has its one painter link.
+        Assert.Equal((5L, 4L, 2L, 6L, 6L), counts);
+        Assert.Equal(6L, await t.Db.ReadAsync(c => c.ExecuteScalarAsync<long>("SELECT COUNT(*) FROM ProfileToMatches")));
     }
 
     [Fact]

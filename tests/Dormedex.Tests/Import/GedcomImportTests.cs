@@ -6,7 +6,7 @@ namespace Dormedex.Tests.Import;
 public class GedcomImportTests
 {
     /// <summary>Ann, her parents and her four grandparents; Ida's family line names a missing record.</summary>
-    private const string ThreeGenerations = """
+    internal const string ThreeGenerations = """
         0 HEAD
         1 SOUR Test
         1 CHAR UTF-8
