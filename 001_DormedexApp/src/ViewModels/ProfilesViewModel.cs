@@ -197,6 +197,17 @@ public sealed partial class ProfilesViewModel : WorkspaceViewModel
     }
 
     [RelayCommand]
+    private async Task DeleteImportHistoryAsync(ImportHistoryRow? row)
+    {
+        if (_session.Profiles is null || row is null || SelectedProfile is null) return;
+        await RunAsync(async () =>
+        {
+            await _session.Profiles.DeleteImportHistoryAsync(row.Id);
+            await LoadDetailAsync(SelectedProfile);
+        });
+    }
+
+    [RelayCommand]
     private async Task NewProfileAsync()
     {
         if (_session.Profiles is null) return;

@@ -57,11 +57,14 @@ public class ImportWorkspaceTests
         await browser.LoadAsync();
         var segment = Assert.Single(browser.Segments);
         Assert.Equal(("Fay", 3), (segment.Name, segment.Chr));
-        var profileId = shell.Session.ActiveProfile!.Id;
-        var history = await shell.Session.Profiles.GetImportHistoryAsync(profileId);
+        var profiles = shell.Get<ProfilesViewModel>();
+        await profiles.ActivateAsync();
+        await ShellHarness.EventuallyAsync(() => profiles.ImportHistory.Count == 2);
         // FTDNA: 2 match links, 1 segment, 1 ICW; GEDCOM: 7 ancestors.
         Assert.Equal([("AlnoTro Client Database", 4), ("GEDCOM", 7)],
-            history.Select(h => (h.TemplateName, h.Added)).OrderBy(h => h.TemplateName));
+            profiles.ImportHistory.Select(h => (h.TemplateName, h.Added)).OrderBy(h => h.TemplateName));
+        await profiles.DeleteImportHistoryCommand.ExecuteAsync(profiles.ImportHistory.Single(h => h.TemplateName == "GEDCOM"));
+        Assert.Equal("AlnoTro Client Database", Assert.Single(profiles.ImportHistory).TemplateName);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using Dormedex.App.Services;
 using Dormedex.App.ViewModels;
 using Dormedex.Core;
@@ -28,7 +29,8 @@ public sealed class SettingsTests : IAsyncLifetime
         Directory.Delete(Path.GetDirectoryName(_path)!, recursive: true);
     }
 
-    [Fact]
+    // On the UI dispatcher, as in the program: the recompute's progress reports land before its result.
+    [AvaloniaFact]
     public async Task Shows_the_database_and_runs_each_maintenance_command()
     {
         Assert.Equal(_path, _vm.Info!.FilePath);
