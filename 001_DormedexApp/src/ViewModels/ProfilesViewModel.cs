@@ -114,13 +114,14 @@ public sealed partial class ProfilesViewModel : WorkspaceViewModel
         // A session with no open database has null Profiles; the list is then left as it was.
         if (_session.Profiles is null) return;
         var profiles = await _session.Profiles.GetAllAsync();
+        // The Id is taken before Clear, which makes the bound list set SelectedProfile to null
+        // (blanking the edit fields until the selection is set again below).
+        var selectedId = SelectedProfile?.Id;
         Profiles.Clear();
         foreach (var p in profiles) Profiles.Add(p);
         // Re-find the selection by Id because the list now holds fresh instances; a kit that no
-        // longer exists yields null, and the next line then falls back to the first kit.
-        if (SelectedProfile is not null)
-            SelectedProfile = Profiles.FirstOrDefault(p => p.Id == SelectedProfile.Id);
-        SelectedProfile ??= Profiles.FirstOrDefault();
+        // longer exists falls back to the first kit.
+        SelectedProfile = Profiles.FirstOrDefault(p => p.Id == selectedId) ?? Profiles.FirstOrDefault();
     }
 
     /// <summary>Describes the selected kit's linked kit person.</summary>

@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using Dormedex.App.ViewModels;
 using Dormedex.Core.Data;
 using Dormedex.Core.Search;
@@ -13,6 +14,8 @@ public class WorkspaceViewModelTests
         await using var shell = new ShellHarness();
         await shell.NewDatabaseAsync();
         var vm = shell.Get<ProfilesViewModel>();
+        // As the bound ListBox does, a reset of the list clears the selection.
+        vm.Profiles.CollectionChanged += (_, e) => { if (e.Action == NotifyCollectionChangedAction.Reset) vm.SelectedProfile = null; };
         await vm.ActivateAsync();
         var start = vm.Profiles.Count;
 
@@ -22,13 +25,16 @@ public class WorkspaceViewModelTests
         Assert.Equal("New Kit", vm.SelectedProfile!.Name);
 
         vm.EditName = "  Renamed  ";
-        await vm.SaveProfileCommand.ExecuteAsync(null);
         var renamed = vm.SelectedProfile!.Id;
+        await vm.SaveProfileCommand.ExecuteAsync(null);
         Assert.Equal("Renamed", (await shell.Session.Profiles.GetByIdAsync(renamed))!.Name);
+        Assert.Equal((renamed, "Renamed"), (vm.SelectedProfile!.Id, vm.EditName));
 
         await vm.MoveUpCommand.ExecuteAsync(null);
         var ids = (await shell.Session.Profiles.GetAllAsync()).Select(p => p.Id).ToList();
         Assert.Equal(vm.Profiles.Count - 2, ids.IndexOf(renamed));
+        await vm.MoveDownCommand.ExecuteAsync(null);
+        Assert.Equal(renamed, vm.SelectedProfile!.Id);
 
         await vm.DeleteProfileCommand.ExecuteAsync(null);
         Assert.DoesNotContain(await shell.Session.Profiles.GetAllAsync(), p => p.Id == renamed);
