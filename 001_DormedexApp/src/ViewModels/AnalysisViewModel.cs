@@ -169,7 +169,7 @@ public sealed partial class AnalysisViewModel : WorkspaceViewModel
         var icw = await _session.Analysis.GetWicIcwAsync(ids, source);
         // Progress posts to the UI thread; the pipeline reports from worker threads.
         IProgress<string> progress = new Progress<string>(s => Status = s);
-        var result = await WicPipeline.RunAsync(matches, icw, new WicOptions { MinCm = WicMinCm }, progress.Report);
+        var result = await WicPipeline.RunAsync(matches, icw, new WicOptions(), progress.Report);
         if (result.MatchCount == 0)
         {
             Status = "No ICW links among these matches — nothing to cluster.";

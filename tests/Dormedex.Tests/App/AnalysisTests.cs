@@ -109,6 +109,11 @@ public sealed class AnalysisTests : IAsyncLifetime
         Assert.True(completed);
         Assert.Equal([("2", "3"), ("2", "4"), ("3", "4"), ("5", "6")], pairs.Order());
         Assert.Equal(["2", "3", "4", "5", "6"], _vm.WicHeatmap!.Ids);
+
+        // The cM range picks the matches (Ann, Dee, Bob, Eve); their weaker ICW links still count.
+        _vm.WicMinCm = 85;
+        await _vm.RunWicCommand.ExecuteAsync(null);
+        Assert.Equal(["Ann, Bob", "Dee, Eve"], _vm.WicClusters.Select(c => c.Members).Order());
     }
 
     [Fact]
