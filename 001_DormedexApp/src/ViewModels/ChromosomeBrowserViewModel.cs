@@ -80,6 +80,8 @@ public sealed partial class ChromosomeBrowserViewModel : WorkspaceViewModel
         }
         var all = await _session.Painter.GetSegmentsAsync(profile.Id);
         var colors = await _session.Reference.GetGroupColorsAsync();
+        // Taken before Groups.Clear, which makes the bound list drop the chosen group.
+        var group = SelectedGroup;
         // Cleared after the reads, so two loads that overlap do not both add their rows.
         Chromosomes.Clear();
         Segments.Clear();
@@ -91,6 +93,8 @@ public sealed partial class ChromosomeBrowserViewModel : WorkspaceViewModel
         foreach (var s in segments) Segments.Add(s);
         foreach (var g in all.Select(s => s.GroupName).Where(g => !string.IsNullOrEmpty(g)).Distinct().Order())
             Groups.Add(g!);
+        // The chosen group stays chosen while it still exists.
+        SelectedGroup = Groups.FirstOrDefault(g => g == group);
 
         double scale = TrackWidth / (Chromosome.LengthBp(1) / 1_000_000.0);
         foreach (var chr in Chromosome.DisplayOrder)

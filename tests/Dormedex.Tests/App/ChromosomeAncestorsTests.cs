@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using Avalonia.Media;
 using Dapper;
 using Dormedex.App.Services;
@@ -66,6 +67,8 @@ public sealed class ChromosomeAncestorsTests : IAsyncLifetime
     public async Task EachPainterWriteIsReadBack()
     {
         var vm = Browser();
+        // As the bound ComboBox does, a reset of the list clears the chosen group.
+        vm.Groups.CollectionChanged += (_, e) => { if (e.Action == NotifyCollectionChangedAction.Reset) vm.SelectedGroup = null; };
         await vm.ActivateAsync();
         PainterSegment Seg(long linkId) => vm.Segments.Single(s => s.LinkId == linkId);
 
@@ -81,6 +84,7 @@ public sealed class ChromosomeAncestorsTests : IAsyncLifetime
         vm.SelectedGroup = "G1";
         await vm.SetGroupSideCommand.ExecuteAsync("M");
         Assert.All(vm.Segments.Where(s => s.GroupName == "G1"), s => Assert.Equal(PainterSide.Maternal, s.Side));
+        Assert.Equal("G1", vm.SelectedGroup);
 
         vm.SelectedGroup = "G2";
         vm.TargetGroup = "G1";
