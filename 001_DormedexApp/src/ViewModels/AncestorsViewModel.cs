@@ -14,7 +14,8 @@ public sealed record AncestorOwner(long RelativeId, string Name, long EntryCount
 /// <summary>One ancestor placed in its generation: position and side come from the Ahnentafel number.</summary>
 public sealed record AncestorCell(AhnentafelEntry Entry, long Position, string SideCode)
 {
-    public string Display => $"{Entry.Seq}. {Entry.Name} {Entry.Surname}".TrimEnd() +
+    // Name holds the whole name; the surname stands in only when there is no name.
+    public string Display => $"{Entry.Seq}. {Entry.Name ?? Entry.Surname}".TrimEnd() +
         (Entry.BirthYear is null && Entry.DeathYear is null ? "" : $" ({Entry.BirthYear}–{Entry.DeathYear})");
 }
 

@@ -46,14 +46,21 @@ WHERE RelativeId IN @ids AND Surname IS NOT NULL AND Surname <> ''",
                 new { ids = memberIds },
                 cancellationToken: ct));
             foreach (var r in rows)
+            {
+                // Name holds the whole name and the overlay shows Given + " " + Surname, so a Name
+                // ending in the surname (any case) is split there; any other Name is the given name.
+                string? name = r.Name;
+                string surname = r.Surname;
+                bool split = name?.EndsWith(" " + surname, StringComparison.OrdinalIgnoreCase) == true;
                 list.Add(new CL_Ancestor
                 {
                     MatchID = ((long)r.RelativeId).ToString(),
-                    Surname = (string)r.Surname,
-                    Given = (string)r.Name,
+                    Surname = split ? name![^surname.Length..] : surname,
+                    Given = split ? name![..^(surname.Length + 1)] : name,
                     BirthDate = SqlConvert.NullableLong(r.BirthYear)?.ToString(),
                     DeathDate = SqlConvert.NullableLong(r.DeathYear)?.ToString()
                 });
+            }
             return list;
         }, ct);
 }

@@ -29,8 +29,8 @@ public sealed class ChromosomeAncestorsTests : IAsyncLifetime
             INSERT INTO ProfileToMatches (Id, ProfileId, RelativeId, MatchId, Side, GroupName, isConfirmed, isHidden) VALUES
               (1, 1, 10, 100, 'P', 'G1', 0, 0), (2, 1, 11, 101, 'M', 'G2', 0, 0), (3, 1, 11, 102, NULL, NULL, 0, 0);
             INSERT INTO Ahnentafels (RelativeId, Seq, Name, Surname, BirthYear) VALUES
-              (10, 1, 'Ann', 'Ash', 1950), (10, 2, 'Carl', 'Ash', 1920), (10, 3, 'Dora', 'Birch', 1922),
-              (10, 5, 'Emil', 'Birch', 1890), (10, 6, 'Fay', 'Cole', 1895);
+              (10, 1, 'Ann Ash', 'Ash', 1950), (10, 2, 'Carl Ash', 'Ash', 1920), (10, 3, 'Dora Birch', 'Birch', 1922),
+              (10, 5, 'Emil Birch', 'Birch', 1890), (10, 6, 'Fay Cole', 'Cole', 1895);
             """));
         await _session.Reference.SetGroupColorAsync("G1", "#112233");
         _session.ActiveProfile = new DormedexProfile(1, "Kit", null, null, null, null, false);
@@ -118,6 +118,7 @@ public sealed class ChromosomeAncestorsTests : IAsyncLifetime
         Assert.True(vm.HasOwner);
         Assert.Equal([1, 2, 3], vm.Generations.Select(g => g.Number));
         Assert.Equal([2L, 3L], vm.Generations[1].Ancestors.Select(a => a.Entry.Seq));
+        Assert.Equal("2. Carl Ash (1920–)", vm.Generations[1].Ancestors[0].Display);
         // Seq 5 is the father's mother's line (paternal), seq 6 the mother's father (maternal).
         Assert.Equal(["P", "M"], vm.Generations[2].Ancestors.Select(a => a.SideCode));
         Assert.Equal([1L, 2L], vm.Generations[2].Ancestors.Select(a => a.Position));

@@ -32,7 +32,8 @@ public sealed class AnalysisRepositoryTests(AnalysisDbFixture f) : IClassFixture
         Assert.Contains(icw, i => i.MatchID == K.Bob.ToString() && i.ICWID == K.Ann.ToString() && i.ICWSharedCM == 50m);
 
         var ancestors = await f.Repo.GetWicAncestorsAsync([K.Ann]);
-        Assert.Equal(["Ann Smith", "John Smith", "Mary Jones"], ancestors.Select(a => a.Given).Order().ToArray());
+        // Name holds the whole name; the overlay's "Given Surname" shows it once.
+        Assert.Equal(["Ann Smith", "John Smith", "Mary Jones"], ancestors.Select(a => $"{a.Given} {a.Surname}").Order().ToArray());
         Assert.Contains(ancestors, a => a.Surname == "Smith" && a.BirthDate == "1850");
 
         var sides = await f.Repo.GetOwnerGroupSidesAsync(K.ProfileId);
