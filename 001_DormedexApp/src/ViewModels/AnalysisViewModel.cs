@@ -64,6 +64,7 @@ public sealed partial class AnalysisViewModel : WorkspaceViewModel
         {
             var sources = await _session.Analysis.GetWicSourcesAsync(_session.ActiveProfile.Id);
             WicSources.Clear();
+            WicSources.Add(new WicSourceItem(null, 0));
             foreach (var (code, count) in sources) WicSources.Add(new WicSourceItem(code, count));
         }
         catch (Exception ex) { _log.LogError(ex, "Loading the WIC sources failed"); }
@@ -293,10 +294,10 @@ public sealed partial class AnalysisViewModel : WorkspaceViewModel
     });
 }
 
-/// <summary>One WIC data source (vendor code) with its match count.</summary>
-public sealed record WicSourceItem(int Code, long Count)
+/// <summary>One WIC data source (vendor code) with its match count; a null code is all sources.</summary>
+public sealed record WicSourceItem(int? Code, long Count)
 {
-    public string WicSourceName => $"{VendorSource.DisplayName(Code)} ({Count:N0})";
+    public string WicSourceName => Code is { } code ? $"{VendorSource.DisplayName(code)} ({Count:N0})" : "All sources";
 }
 
 /// <summary>One WIC primary cluster: its number, size and member names.</summary>
