@@ -197,6 +197,9 @@ public sealed partial class AnalysisViewModel : WorkspaceViewModel
         Status = $"{result.PrimaryClusters.Count:N0} cluster(s) among {n:N0} matches; {result.AncestorOverlay.Count:N0} pair(s) share an ancestor.";
     });
 
+    /// <summary>The match-id pairs of the last WIC run that share an ancestor, kept for a view made afterwards.</summary>
+    public List<(string Group1, string Group2)> WicAncestorPairs => _wic?.AncestorOverlay.Keys.ToList() ?? new();
+
     /// <summary>The ordinal-ordered key the WIC lookups use for a pair of match ids.</summary>
     private static (string, string) PairKey(string a, string b) => string.CompareOrdinal(a, b) <= 0 ? (a, b) : (b, a);
 

@@ -67,6 +67,9 @@ public partial class AnalysisView : UserControl
         {
             _boundVm.AncestorPairsReady += OnAncestorPairsReady;
             _boundVm.AncestorsCompleted += OnAncestorsCompleted;
+            // A view made on return to the workspace missed the run's events; posted so the
+            // heatmap has taken its data (which clears the outlines) first.
+            Dispatcher.UIThread.Post(ShowKeptAncestorPairs);
         }
     }
 
@@ -86,7 +89,17 @@ public partial class AnalysisView : UserControl
     private void OnAncestorsCompleted()
     {
         // Posted after any pair batches already queued, so the rebuild runs once those merges are
-        // applied.
-        Dispatcher.UIThread.Post(() => Heatmap.RebuildAncestorCells());
+        // applied; the kept pairs add any batch sent before this view was made.
+        Dispatcher.UIThread.Post(ShowKeptAncestorPairs);
+    }
+
+    private void ShowKeptAncestorPairs()
+    {
+        if (_boundVm is not null)
+        {
+            Heatmap.MergeAncestorPairs(_boundVm.WicAncestorPairs);
+        }
+
+        Heatmap.RebuildAncestorCells();
     }
 }
