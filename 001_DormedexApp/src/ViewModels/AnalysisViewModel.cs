@@ -64,6 +64,7 @@ public sealed partial class AnalysisViewModel : WorkspaceViewModel
         {
             var sources = await _session.Analysis.GetWicSourcesAsync(_session.ActiveProfile.Id);
             WicSources.Clear();
+            WicSources.Add(new WicSourceItem(null, 0));
             foreach (var (code, count) in sources) WicSources.Add(new WicSourceItem(code, count));
         }
         catch (Exception ex) { _log.LogError(ex, "Loading the WIC sources failed"); }
@@ -169,7 +170,7 @@ public sealed partial class AnalysisViewModel : WorkspaceViewModel
         var icw = await _session.Analysis.GetWicIcwAsync(ids, source);
         // Progress posts to the UI thread; the pipeline reports from worker threads.
         IProgress<string> progress = new Progress<string>(s => Status = s);
-        var result = await WicPipeline.RunAsync(matches, icw, new WicOptions { MinCm = WicMinCm }, progress.Report);
+        var result = await WicPipeline.RunAsync(matches, icw, new WicOptions(), progress.Report);
         if (result.MatchCount == 0)
         {
             Status = "No ICW links among these matches — nothing to cluster.";
@@ -195,6 +196,9 @@ public sealed partial class AnalysisViewModel : WorkspaceViewModel
         AncestorsCompleted?.Invoke();
         Status = $"{result.PrimaryClusters.Count:N0} cluster(s) among {n:N0} matches; {result.AncestorOverlay.Count:N0} pair(s) share an ancestor.";
     });
+
+    /// <summary>The match-id pairs of the last WIC run that share an ancestor, kept for a view made afterwards.</summary>
+    public List<(string Group1, string Group2)> WicAncestorPairs => _wic?.AncestorOverlay.Keys.ToList() ?? new();
 
     /// <summary>The ordinal-ordered key the WIC lookups use for a pair of match ids.</summary>
     private static (string, string) PairKey(string a, string b) => string.CompareOrdinal(a, b) <= 0 ? (a, b) : (b, a);
@@ -293,10 +297,10 @@ public sealed partial class AnalysisViewModel : WorkspaceViewModel
     });
 }
 
-/// <summary>One WIC data source (vendor code) with its match count.</summary>
-public sealed record WicSourceItem(int Code, long Count)
+/// <summary>One WIC data source (vendor code) with its match count; a null code is all sources.</summary>
+public sealed record WicSourceItem(int? Code, long Count)
 {
-    public string WicSourceName => $"{VendorSource.DisplayName(Code)} ({Count:N0})";
+    public string WicSourceName => Code is { } code ? $"{VendorSource.DisplayName(code)} ({Count:N0})" : "All sources";
 }
 
 /// <summary>One WIC primary cluster: its number, size and member names.</summary>
