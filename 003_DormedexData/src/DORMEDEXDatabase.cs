@@ -224,7 +224,7 @@ namespace Dormedex.Data
         /// </summary>
         public async Task<string> BackupAsync(CancellationToken ct = default)
         {
-            string stamp = System.DateTime.Now.ToString("yyyyMMdd-HHmmss");
+            string stamp = System.DateTime.Now.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture);
             string backupPath = this.FilePath + "." + stamp + ".bak";
             int suffix = 2;
             while (System.IO.File.Exists(backupPath))

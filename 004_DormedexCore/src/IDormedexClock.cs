@@ -12,9 +12,10 @@ public interface IDormedexClock
     DateTime Now { get; }
 
     /// <summary>
-    /// The transaction stamp. It is the current date and time as yyyy-MM-dd HH:mm:ss.
+    /// The transaction stamp. It is the current date and time as yyyy-MM-dd HH:mm:ss, formatted with
+    /// the invariant culture.
     /// </summary>
-    string Stamp() => Now.ToString("yyyy-MM-dd HH:mm:ss");
+    string Stamp() => Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// The import date. It is the current date as MM/dd/yyyy, formatted with the invariant culture.

@@ -58,7 +58,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // SelectedWorkspace is left unset, so no workspace activates before a database is open.
         CurrentContent = new WelcomeViewModel();
         _navigation.PersonRequested += OnPersonRequested;
-        _navigation.ProfilesChanged += async (_, _) => await ReloadProfilesAsync();
+        _navigation.ProfilesChanged += async (_, _) =>
+        {
+            try { await ReloadProfilesAsync(); }
+            catch (Exception ex) { _log.LogError(ex, "Reloading the profiles failed"); StatusMessage = ex.Message; }
+        };
         _navigation.WorkspaceRequested += (_, title) =>
             SelectedWorkspace = Workspaces.FirstOrDefault(w => w.Title == title) ?? SelectedWorkspace;
     }
@@ -172,11 +176,16 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             return;
         }
-        if (File.Exists(path))
+        // The delete runs inside the load, so a file that cannot be replaced is reported like any
+        // other failed open.
+        await LoadDatabaseAsync(() =>
         {
-            File.Delete(path); // Replacing an existing file: start clean.
-        }
-        await LoadDatabaseAsync(() => _session.CreateNewAsync(path), path);
+            if (File.Exists(path))
+            {
+                File.Delete(path); // Replacing an existing file: start clean.
+            }
+            return _session.CreateNewAsync(path);
+        }, path);
     }
 
     /// <summary>Re-reads the Database's Profiles and picks an active one (same id preferred).</summary>
@@ -288,9 +297,18 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         _session.ActiveProfile = value;
         // Switching the represented kit starts the match story over.
         SelectedMatchName = null;
+        // This handler is async void too, so a failing activation is shown, not thrown.
         if (SelectedWorkspace != null && _session.IsOpen)
         {
-            await SelectedWorkspace.ActivateAsync();
+            try
+            {
+                await SelectedWorkspace.ActivateAsync();
+            }
+            catch (Exception ex)
+            {
+                _log.LogError(ex, "Failed activating workspace {Workspace}", SelectedWorkspace.Title);
+                StatusMessage = ex.Message;
+            }
         }
     }
 

@@ -65,8 +65,7 @@ public sealed partial class ProfilesViewModel : WorkspaceViewModel
         ImportExistingOnly = value?.ImportExistingOnly ?? false;
         OnPropertyChanged(nameof(KitPersonDisplay));
         // Fire-and-forget: LoadDetailAsync catches and logs its own errors, so nothing is awaited
-        // here. Two fast selection changes can interleave their loads, and rows from both may land
-        // in the lists.
+        // here. Of two fast selection changes, only the later kit's rows land in the lists.
         _ = LoadDetailAsync(value);
     }
 
@@ -136,9 +135,13 @@ public sealed partial class ProfilesViewModel : WorkspaceViewModel
         if (profile is null || _session.Profiles is null) return;
         try
         {
-            foreach (var row in await _session.Profiles.GetImportHistoryAsync(profile.Id))
+            var history = await _session.Profiles.GetImportHistoryAsync(profile.Id);
+            var keys = await _session.Profiles.GetKitKeysAsync(profile.Id);
+            // Another kit selected meanwhile wins: its own load fills the lists.
+            if (!ReferenceEquals(profile, SelectedProfile)) return;
+            foreach (var row in history)
                 ImportHistory.Add(row);
-            foreach (var key in await _session.Profiles.GetKitKeysAsync(profile.Id))
+            foreach (var key in keys)
                 KitKeys.Add(new KitKeyDisplay(key.Id, key.Source, VendorSource.DisplayName(key.Source), key.Key, key.MatchName, key.IsPrimary));
         }
         catch (Exception ex) { _log.LogError(ex, "Load profile detail failed"); }

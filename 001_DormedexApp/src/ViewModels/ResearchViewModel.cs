@@ -123,8 +123,8 @@ public sealed partial class ResearchViewModel : WorkspaceViewModel
 
     /// <summary>
     /// Fire-and-forget: the setter cannot await, so load failures are caught and logged inside
-    /// LoadGroupAsync rather than surfacing here. Rapid reselection can let an earlier load finish
-    /// after a later one.
+    /// LoadGroupAsync rather than surfacing here. A load that finishes after the selection moved on
+    /// leaves the lists to the newer one.
     /// </summary>
     partial void OnSelectedGroupChanged(MrcaGroupRow? value) => _ = LoadGroupAsync(value);
 
@@ -139,8 +139,11 @@ public sealed partial class ResearchViewModel : WorkspaceViewModel
         try
         {
             var doc = await _session.Documentation.GetForGroupAsync(_session.ActiveProfile.Id, group.GroupName);
+            var members = await _session.Analysis.GetMrcaGroupMembersAsync(_session.ActiveProfile.Id, group.GroupName);
+            // Another group selected meanwhile wins: its own load fills the narrative and list.
+            if (!ReferenceEquals(group, SelectedGroup)) return;
             Narrative = doc?.Content ?? "";
-            foreach (var m in await _session.Analysis.GetMrcaGroupMembersAsync(_session.ActiveProfile.Id, group.GroupName))
+            foreach (var m in members)
                 Members.Add(m);
         }
         catch (Exception ex) { _log.LogError(ex, "Research load group failed"); }

@@ -13,7 +13,7 @@ namespace Dormedex.App.Views;
 
 public partial class AnalysisView : UserControl
 {
-    private static class CompiledViewBuilders
+    private partial class CompiledViewBuilders
     {
         public static object BuildTextBlockRoot(IServiceProvider serviceProvider)
         {

@@ -8,11 +8,6 @@ namespace Dormedex.App.Views;
 
 public partial class SettingsView : UserControl
 {
-    public SettingsView()
-    {
-        InitializeComponent();
-    }
-
     private partial class SettingsLayoutBuilder
     {
         // Row template for a false-positive region: chromosome, start/end (Mbp) and a delete button.

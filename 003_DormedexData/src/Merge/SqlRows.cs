@@ -113,7 +113,7 @@ internal static class SqlRows
         foreach (var prop in json.EnumerateObject())
             row[prop.Name] = prop.Value.ValueKind switch
             {
-                JsonValueKind.Number => prop.Value.TryGetInt64(out var l) ? l : prop.Value.GetDouble(),
+                JsonValueKind.Number => prop.Value.TryGetInt64(out var l) ? l : (object)prop.Value.GetDouble(),
                 JsonValueKind.String => prop.Value.GetString(),
                 JsonValueKind.True => 1L,
                 JsonValueKind.False => 0L,

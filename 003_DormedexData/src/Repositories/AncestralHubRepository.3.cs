@@ -150,9 +150,9 @@ public sealed partial class AncestralHubRepository
         // sort as empty text, so nameless people come first among equal totals.
         const string sql = """
             SELECT p.id              AS Id,
-                   CAST(fn.given_name        AS TEXT) AS GivenName,
-                   CAST(fn.last_name         AS TEXT) AS LastName,
-                   CAST(pn.preferred_name    AS TEXT) AS PreferredName,
+                   CAST(MAX(fn.given_name)     AS TEXT) AS GivenName,
+                   CAST(MAX(fn.last_name)      AS TEXT) AS LastName,
+                   CAST(MAX(pn.preferred_name) AS TEXT) AS PreferredName,
                    p.birth_datetime  AS BirthDatetimeId,
                    p.death_datetime  AS DeathDatetimeId,
                    p.gender          AS Sex,
@@ -178,9 +178,10 @@ public sealed partial class AncestralHubRepository
                                           AND fn.name_type = @firstNameType
             WHERE p.delete_ind = 0
               AND (COALESCE(pr.partner_count, 0) + COALESCE(pc.child_count, 0)) >= 2
+            GROUP BY p.id
             ORDER BY (COALESCE(pr.partner_count, 0) + COALESCE(pc.child_count, 0)) DESC,
-                     COALESCE(fn.last_name, '') ASC,
-                     COALESCE(fn.given_name, '') ASC
+                     COALESCE(LastName, '') ASC,
+                     COALESCE(GivenName, '') ASC
             LIMIT @limit
             """;
         // The query is read untyped because each row is projected into AncestorHub by hand below.
@@ -193,16 +194,14 @@ public sealed partial class AncestralHubRepository
         // Select is lazy, so the projection runs again each time the result is enumerated.
         return rows.Select(r =>
         {
-            // Null values become empty strings for the two constructor arguments.
-            return new AncestorHub((string?)r.WikiTreeId ?? "", (string?)r.RelativeName ?? "")
+            // The hub is keyed by the person id and named by the preferred name, else given and
+            // last name. The query selects date ids, not years, and no generation or compute date,
+            // so those stay unset. Gender is an integer column, kept as its text.
+            return new AncestorHub(((long)r.Id).ToString(), (string?)r.PreferredName ?? $"{r.GivenName} {r.LastName}".Trim())
             {
                 Id = (long)r.Id,
-                BirthYear = SqlConvert.NullableInt(r.BirthYear),
-                DeathYear = SqlConvert.NullableInt(r.DeathYear),
-                Sex = r.Sex as string,
-                MemberCount = SqlConvert.Int(r.MemberCount),
-                MinGeneration = SqlConvert.Int(r.MinGeneration),
-                Date = r.ComputeDate as string,
+                Sex = ((object?)r.Sex)?.ToString(),
+                MemberCount = SqlConvert.Int(r.PartnerCount) + SqlConvert.Int(r.ChildCount),
             };
         });
     }

@@ -18,10 +18,10 @@ public sealed partial class AncestralHubRepository
         // A null kitKey compares as NULL in SQL and matches no owner, so it returns an empty list.
         // Ties in member count fall back to the smallest generation and then to Id, which keeps
         // the order stable.
-        var rows = await conn.QueryAsync(new CommandDefinition("SELECT h.Id, anc.WikiTreeId, anc.RelativeName, anc.BirthYear, anc.DeathYear, anc.Sex,\n       h.MemberCount, h.MinGeneration, h.ComputeDate\nFROM AncestorHub h\nJOIN Relatives anc ON anc.Id = h.AncestorPersonId\nWHERE h.Provider = @Provider AND h.ProfileId IN (SELECT p.Id FROM Profiles p JOIN MatchKeys owner ON owner.RelativeId = p.RelativeId\nWHERE owner.MatchKey = @kitKey AND owner.MatchSource = @source)\nORDER BY h.MemberCount DESC, h.MinGeneration, h.Id", new { source, kitKey, Provider }, cancellationToken: ct)).ConfigureAwait(false);
+        var rows = await conn.QueryAsync(new CommandDefinition("SELECT h.AncestorPersonId, anc.WikiTreeId, anc.RelativeName, anc.BirthYear, anc.DeathYear, anc.Sex,\n       h.MemberCount, h.MinGeneration, h.ComputeDate\nFROM AncestorHub h\nJOIN Relatives anc ON anc.Id = h.AncestorPersonId\nWHERE h.Provider = @Provider AND h.ProfileId IN (SELECT p.Id FROM Profiles p JOIN MatchKeys owner ON owner.RelativeId = p.RelativeId\nWHERE owner.MatchKey = @kitKey AND owner.MatchSource = @source)\nORDER BY h.MemberCount DESC, h.MinGeneration, h.Id", new { source, kitKey, Provider }, cancellationToken: ct)).ConfigureAwait(false);
         return rows.Select(h => new AncestorHub
         {
-            AncestorPersonId = Convert.ToInt64(h.Id),
+            AncestorPersonId = Convert.ToInt64(h.AncestorPersonId),
             AncestorWikiTreeId = h.WikiTreeId as string,
             AncestorName = h.RelativeName ?? "",
             AncestorBirthYear = (int?)h.BirthYear,

@@ -244,14 +244,12 @@ ORDER BY m.Generation, m.Id", new { hubId, source }, cancellationToken: ct)).Con
         IReadOnlyList<SharedAncestor> ancestors, CancellationToken ct = default)
         => db.WriteInTransactionAsync(async (conn, _) =>
         {
-            // This clears every shared-ancestor row that involves either person, not only rows for
-            // this pair. For example, replacing (A, B) also removes A's rows with C. An unknown
-            // GUID resolves to NULL and matches nothing.
-            foreach (string guid in new[] { personGuidA, personGuidB })
-                await conn.ExecuteAsync(new CommandDefinition(
-                    @"DELETE FROM SharedAncestor WHERE Provider = @Provider
-  AND (PersonIdA = (SELECT Id FROM People WHERE GUID = @g) OR PersonIdB = (SELECT Id FROM People WHERE GUID = @g))",
-                    new { Provider, g = guid }, cancellationToken: ct)).ConfigureAwait(false);
+            // This clears the pair's shared-ancestor rows in either orientation; A's rows with C
+            // stay. An unknown GUID resolves to nothing and matches nothing.
+            await conn.ExecuteAsync(new CommandDefinition(
+                @"DELETE FROM SharedAncestor WHERE Provider = @Provider
+  AND PersonIdA IN (SELECT Id FROM People WHERE GUID IN (@a, @b)) AND PersonIdB IN (SELECT Id FROM People WHERE GUID IN (@a, @b))",
+                new { Provider, a = personGuidA, b = personGuidB }, cancellationToken: ct)).ConfigureAwait(false);
             string now = clock.Stamp();
             foreach (SharedAncestor sa in ancestors)
             {
@@ -266,7 +264,7 @@ ORDER BY m.Generation, m.Id", new { hubId, source }, cancellationToken: ct)).Con
                        await PersonUpsertRepository.EnsurePersonAsync(conn, personGuidA, ct: ct).ConfigureAwait(false));
                 await conn.ExecuteAsync(new CommandDefinition(
                     @"INSERT INTO SharedAncestor (PersonIdA, PersonIdB, AncestorPersonId, Provider, MeiosisA, MeiosisB, AverageMeioses, ComputeDate)
-VALUES (@first, @second, @ancestorId, @Provider, @MeiosisA, @MeiosisB, @avg, @now)",
+VALUES (@first, @second, @ancestorId, @Provider, @MeiosisA, @MeiosisB, @AverageMeioses, @now)",
                     new { first, second, ancestorId, Provider, sa.MeiosisA, sa.MeiosisB,
                         sa.AverageMeioses, now }, cancellationToken: ct)).ConfigureAwait(false);
             }

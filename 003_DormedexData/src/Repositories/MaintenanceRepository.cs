@@ -143,10 +143,9 @@ public sealed class MaintenanceRepository(DormedexDatabase db) : IMaintenanceRep
                     for (int i = 0; i < missing.Count; i++)
                     {
                         pG.Value = missing[i];
-                        // The palette position counts from zero within this call's missing names,
-                        // not from the number of rows already in GroupColors. With 12 missing
-                        // names, the 11th and 12th reuse the first two colors.
-                        pC.Value = GroupPalette[i % GroupPalette.Length];
+                        // The palette position goes on from the groups already colored, so new
+                        // groups take the next colors round-robin instead of repeating the first.
+                        pC.Value = GroupPalette[(existing.Count + i) % GroupPalette.Length];
                         insert.ExecuteNonQuery();
                     }
                 }

@@ -113,6 +113,7 @@ public sealed class PersonAdminRepository : IPersonAdminRepository
 
                 // Reassign FKs.
                 const string reassign = """
+                    UPDATE Profiles         SET RelativeId  = @survivorId WHERE RelativeId  = @mergedId;
                     UPDATE MatchKeys        SET RelativeId  = @survivorId WHERE RelativeId  = @mergedId;
                     UPDATE ProfileToRelative SET RelativeId = @survivorId WHERE RelativeId  = @mergedId;
                     UPDATE ProfileToMatches SET RelativeId  = @survivorId WHERE RelativeId  = @mergedId;

@@ -196,7 +196,7 @@ namespace Dormedex.Data.Repositories
         /// If the profile is missing or has no RelativeId, nothing changes.
         /// </summary>
         public Task SetPrimaryKitKeyAsync(long profileId, long id, CancellationToken ct = default)
-            => _db.WriteAsync(async conn =>
+            => _db.WriteInTransactionAsync(async (conn, _) =>
             {
                 long? relativeId = await conn.ExecuteScalarAsync<long?>(new CommandDefinition(
                     "SELECT RelativeId FROM Profiles WHERE Id = @profileId", new { profileId },
@@ -211,7 +211,7 @@ namespace Dormedex.Data.Repositories
                     "UPDATE MatchKeys SET isPrimaryKey = 1 WHERE Id = @id", new { id },
                     cancellationToken: ct));
                 return 0;
-            }, ct);
+            }, ct: ct);
 
         public Task DeleteKitKeyAsync(long id, CancellationToken ct = default)
             => _db.WriteAsync(async conn =>

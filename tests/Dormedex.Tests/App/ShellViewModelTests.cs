@@ -71,6 +71,34 @@ public class ShellViewModelTests
     }
 
     [Fact]
+    public async Task Failed_activation_reload_or_replace_shows_in_the_status_instead_of_crashing()
+    {
+        await using var shell = new ShellHarness();
+        await shell.NewDatabaseAsync();
+        await shell.Session.Profiles.CreateAsync(new ProfileEdit("Kit A", null, null, false));
+        await shell.Session.Profiles.CreateAsync(new ProfileEdit("Kit B", null, null, false));
+        await shell.Main.OpenDatabaseCommand.ExecuteAsync(null);
+        shell.Main.SelectedWorkspace = shell.Get<AncestorsViewModel>();
+        await shell.Session.Database!.WriteAsync(c => Dapper.SqlMapper.ExecuteAsync(c, "DROP TABLE Ahnentafels"));
+
+        // Switching the profile re-activates the Ancestors workspace, whose read now fails.
+        shell.Main.ActiveProfile = shell.Main.Profiles.Single(p => p.Name == "Kit B");
+        await ShellHarness.EventuallyAsync(() => shell.Main.StatusMessage != null);
+        Assert.Contains("Ahnentafels", shell.Main.StatusMessage);
+
+        shell.Main.StatusMessage = null;
+        await shell.Session.Database!.WriteAsync(c => Dapper.SqlMapper.ExecuteAsync(c, "ALTER TABLE Profiles RENAME TO Kits"));
+        shell.Get<Dormedex.App.Services.NavigationService>().RaiseProfilesChanged();
+        await ShellHarness.EventuallyAsync(() => shell.Main.StatusMessage != null);
+        Assert.Contains("Profiles", shell.Main.StatusMessage);
+
+        // A file that cannot be deleted (a read-only file system) is not replaced by New.
+        shell.Picker.Next = "/proc/version";
+        await shell.Main.NewDatabaseCommand.ExecuteAsync(null);
+        Assert.StartsWith("Could not open database", shell.Main.StatusMessage);
+    }
+
+    [Fact]
     public async Task Dashboard_counts_the_database_and_reloads_when_people_change()
     {
         await using var shell = new ShellHarness();

@@ -96,6 +96,21 @@ public class AnalysisTests
     }
 
     [Fact]
+    public void Wic_clustering_keeps_a_singleton_merged_into_one_that_later_joins_a_cluster()
+    {
+        var ids = new[] { "a", "b", "c", "d" };
+        var matches = ids.ToDictionary(id => id, id => new CL_Match { MatchID = id, SharedCM = 60 });
+        var icw = new[] { ("a", "b"), ("b", "d"), ("c", "a"), ("c", "d"), ("d", "c") }
+            .Select(p => new CL_ICW { MatchID = p.Item1, ICWID = p.Item2 }).ToList();
+
+        var clusters = new WicClusteringEngine().Cluster(matches, icw, WicThreshold.Standard);
+
+        // Every match comes out exactly once, and no cluster is left empty.
+        Assert.Equal(ids, clusters.SelectMany(c => c).Order());
+        Assert.DoesNotContain(clusters, c => c.Count == 0);
+    }
+
+    [Fact]
     public async Task Wic_pipeline_without_icw_returns_no_clusters()
     {
         var matches = new Dictionary<string, CL_Match> { ["x"] = new() { MatchID = "x", SharedCM = 50 } };

@@ -18,6 +18,19 @@ public class RulesTests
         Assert.Equal(expected, RelationshipEstimator.Estimate(cm));
 
     [Fact]
+    public void Transaction_stamp_keeps_its_fixed_format_under_a_non_gregorian_culture()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+        try
+        {
+            Dormedex.Core.IDormedexClock clock = new Dormedex.Core.SystemClock();
+            Assert.Matches($@"^{DateTime.Now.Year}-\d\d-\d\d \d\d:\d\d:\d\d$", clock.Stamp());
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+    }
+
+    [Fact]
     public void False_positive_filter_excludes_overlaps_on_the_same_chromosome_only()
     {
         var regions = FalsePositiveDefaults.Regions

@@ -144,8 +144,12 @@ public class PersonRepositoriesTests
         await notes.AddNoteAsync(merged, "from the duplicate");
         await t.Db.WriteAsync(c => c.ExecuteAsync(
             "INSERT INTO MatchKeys (MatchSource, MatchKey, RelativeId) VALUES (2, 'B1', @merged)", new { merged }));
+        var kitOfMerged = await NewProfileAsync(t, "Kit of J.");
+        await t.Db.WriteAsync(c => c.ExecuteAsync("UPDATE Profiles SET RelativeId = @merged WHERE Id = @kitOfMerged", new { merged, kitOfMerged }));
 
         Assert.Equal(survivor, await admin.MergePersonsAsync(survivor, merged));
+        // A profile whose kit person was merged now has the survivor as its kit person.
+        Assert.Equal(survivor, (await new ProfileRepository(t.Db).GetByIdAsync(kitOfMerged))!.RelativeId);
 
         Assert.Null(await new PersonRepository(t.Db).GetByIdAsync(merged));
         Assert.Equal(["from the duplicate"], (await new PersonDetailRepository(t.Db).GetNotesAsync(survivor)).Select(n => n.Text));

@@ -21,9 +21,8 @@ public class OverlapWeightedEuclideanDistanceSquared : IDistanceMetric
             if (larger.TryGetValue(kvp.Key, out var largerValue))
             {
                 sumOfCommonPositiveCoordinates += Math.Min(smallerValue, largerValue);
-                // Only the larger side is clamped here, so a small value on the smaller side still
-                // adds its raw difference.
-                double diff = kvp.Value - (largerValue >= 1 ? largerValue : 0);
+                // Both sides are clamped, so a value below 1 counts as absent on either side.
+                double diff = smallerValue - (largerValue >= 1 ? largerValue : 0);
                 euclideanDistanceSquared += diff * diff;
             }
             else if (kvp.Value >= 1)

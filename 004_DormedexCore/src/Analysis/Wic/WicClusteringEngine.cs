@@ -317,12 +317,14 @@ public class WicClusteringEngine
             }
         }
 
-        // Remove the singleton clusters that got combined
+        // Take each combined singleton out of its own list, which may have taken in other
+        // singletons meanwhile; a list left empty is removed.
         foreach (var addedCluster in addedClusters)
         {
             if (singleLookup.TryGetValue(addedCluster, out var clusterToRemove))
             {
-                clusterList.Remove(clusterToRemove);
+                clusterToRemove.Remove(addedCluster);
+                if (clusterToRemove.Count == 0) clusterList.Remove(clusterToRemove);
             }
         }
     }
