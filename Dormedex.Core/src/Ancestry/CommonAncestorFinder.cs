@@ -1,23 +1,10 @@
 namespace Dormedex.Core.Ancestry;
 
-/// <summary>One analyzed tree member's ancestor entry, reduced to the fields named-ancestor
-/// finding needs (§9). <paramref name="Seq"/> is the Ahnentafel number (1 = subject); the two
-/// people share an ancestor at Ahnentafel number <c>S</c> when both have ancestor number
-/// <c>S</c> in their chart.</summary>
-public readonly record struct AncestorEntry(
-    long Seq,
-    string StdSurname,
-    string Name,
-    int? BirthYear,
-    string BirthPlace,
-    int? DeathYear,
-    string DeathPlace);
-
-/// <summary>An ancestor shared by the profile person and a match person. <paramref name="Canonical"/>
-/// carries the ancestor's name and events (the profile person's own entry); the two sequence
-/// fields say where the ancestor sits in each person's own chart, which is what the UI needs to
-/// open both charts at the ancestor (§9.7). The generation fields are each sequence number's
-/// generation (0 = root).</summary>
+/// <summary>
+/// A shared ancestor: the same commonality reduced to one record, carrying the
+/// generation depth in each profile. This type only carries the overlap and
+/// its depths.
+/// </summary>
 public readonly record struct SharedAncestor(
     AncestorEntry Canonical,
     long ProfileSeq,
@@ -25,105 +12,111 @@ public readonly record struct SharedAncestor(
     int ProfileGeneration,
     int MatchGeneration);
 
-/// <summary>Named known-ancestor finding (§9).</summary>
+/// <summary>
+/// Common-ancestor matching: the Seq convention for generation depth, a
+/// surname index, and a birth year and birthplace filter.
+/// </summary>
 public static class CommonAncestorFinder
 {
-    /// <summary>Generation of an Ahnentafel sequence number — its binary length minus one
-    /// (§9.3 step 1): 1 → 0, 2–3 → 1, 4–7 → 2.</summary>
+    /// <summary>Generation depth of an ahnentafel number. Seq 0 has no defined depth.</summary>
     public static int GenerationOf(long seq) =>
-        seq <= 0 ? 0 : (int)Math.Floor(Math.Log2(seq));
-
-    /// <summary>Birth place → location key (§9.3 step 3): the first comma-separated piece with
-    /// digits, spaces, dashes, punctuation and fractions removed, lower-cased.</summary>
-    public static string PlaceKey(string? place)
-    {
-        // A null or blank place yields an empty key, and PlacesCompatible accepts an empty key
-        // against any other key.
-        if (string.IsNullOrWhiteSpace(place))
-            return "";
-        // Only the part before the first comma counts, so "Uppsala, Sweden" gives "uppsala". A
-        // place with no comma is kept whole.
-        var first = place.Split(',')[0];
-        // Keep only letters (char.IsLetter) — accented letters count.
-        return new string(first.Where(char.IsLetter).ToArray()).ToLowerInvariant();
-    }
+        seq > 0 ? (int)Math.Floor(Math.Log2(seq)) : 0;
 
     /// <summary>
-    /// The "Unknown" placeholder is matched case-insensitively, so such ancestors never take part
-    /// in matching.
+    /// Place identity: the letters of the first comma-separated part of the
+    /// place, lower-cased. Empty when the place is absent.
     /// </summary>
-    private static bool IsUsableSurname(string s) =>
-        !string.IsNullOrWhiteSpace(s) && !string.Equals(s, "Unknown", StringComparison.OrdinalIgnoreCase);
+    public static string PlaceKey(string? place) =>
+        string.IsNullOrWhiteSpace(place) ? "" : new string(place.Split(',')[0].Where(char.IsLetter).ToArray()).ToLowerInvariant();
 
-    /// <summary>Step 4: locations compatible when one is empty or they are equal.</summary>
+    /// <summary>
+    /// "Unknown" placeholders are excluded so they are not indexed or matched as a surname.
+    /// </summary>
+    private static bool IsUsableSurname(string? s) =>
+        !string.IsNullOrWhiteSpace(s) && !s.Equals("Unknown", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>True when either place is absent or both name the same location.</summary>
     private static bool PlacesCompatible(string a, string b) =>
         a.Length == 0 || b.Length == 0 || a == b;
 
-    /// <summary>Finds ancestors shared by the profile person and a match person, each described
-    /// by their analyzed chart (<paramref name="profile"/> / <paramref name="match"/> entries,
-    /// subject excluded). For each match ancestor, in the given order, the profile ancestor with
-    /// the same standardized surname, a birth year within tolerance, a compatible birth place and
-    /// the smallest birth-year difference wins (the first such on a tie; spec §9.3 step 5); each
-    /// profile ancestor is used at most once.</summary>
-    public static IReadOnlyList<SharedAncestor> Find(
-        IReadOnlyList<AncestorEntry> profile,
-        IReadOnlyList<AncestorEntry> match,
+    /// <summary>
+    /// Shared-ancestor query. Both inputs are canonical anonymised profiles and
+    /// the output carries no real names. Profile entries are indexed by
+    /// surname in memory; each match entry is then looked up in that index.
+    /// <para>
+    /// Matching: standardized surname equality, then birth year within
+    /// tolerance, and a compatible birthplace.
+    /// </para>
+    /// </summary>
+    public static System.Collections.Generic.IReadOnlyList<SharedAncestor> Find(
+        System.Collections.Generic.IReadOnlyList<AncestorEntry> profile,
+        System.Collections.Generic.IReadOnlyList<AncestorEntry> match,
         int birthYearTolerance = 2)
     {
-        // Profile ancestors grouped by StdSurname (step 1 & 2: usable, known birth year).
-        var byName = new Dictionary<string, List<AncestorEntry>>(StringComparer.OrdinalIgnoreCase);
-        // Each group keeps profile order, and that order decides the winner when birth-year
-        // differences are equal.
-        foreach (var p in profile)
+        // Index the profile by surname. A surname may be held by several
+        // distinct ancestors (different seqs), so the bucket is a list and the
+        // nearest birth year within tolerance is taken below.
+        var bySurname =
+            new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<AncestorEntry>>(
+                System.StringComparer.OrdinalIgnoreCase);
+
+        foreach (var entry in profile)
         {
-            if (!IsUsableSurname(p.StdSurname) || p.BirthYear is null)
-                continue;
-            if (!byName.TryGetValue(p.StdSurname, out var group))
-                byName[p.StdSurname] = group = new();
-            group.Add(p);
-        }
-
-        var shared = new List<SharedAncestor>();
-        // Entries are keyed by Seq, so two profile entries with the same Seq count as one
-        // ancestor.
-        var usedProfileSeqs = new HashSet<long>();
-
-        foreach (var m in match)
-        {
-            if (!IsUsableSurname(m.StdSurname) || m.BirthYear is null)
-                continue;
-            if (!byName.TryGetValue(m.StdSurname, out var group))
-                continue;
-
-            var mPlace = PlaceKey(m.BirthPlace);
-            AncestorEntry? best = null;
-            // The start value is above any tolerated difference, so the first candidate within
-            // tolerance always takes the slot.
-            var bestDiff = int.MaxValue;
-            foreach (var p in group)
+            if (IsUsableSurname(entry.StdSurname) && entry.BirthYear is not null)
             {
-                // The tolerance is inclusive: 1850 against 1852 gives 2, which the default
-                // tolerance of 2 accepts.
-                var diff = Math.Abs(p.BirthYear!.Value - m.BirthYear!.Value);
-                if (diff > birthYearTolerance || !PlacesCompatible(PlaceKey(p.BirthPlace), mPlace))
-                    continue;
-                // A strict `<` keeps the first entry on a tie.
-                if (diff < bestDiff)
-                {
-                    bestDiff = diff;
-                    best = p;
-                }
+                // Lookup ignores case, so "Smith" and "SMITH" share one bucket keyed by whichever
+                // spelling came first.
+                if (!bySurname.TryGetValue(entry.StdSurname!, out var bucket))
+                    bySurname[entry.StdSurname!] = bucket = [];
+                bucket.Add(entry);
             }
-            // A match ancestor whose best candidate was already claimed is dropped, and the
-            // next-best candidate is not tried.
-            if (best is not { } found || !usedProfileSeqs.Add(found.Seq))
-                continue;
-
-            // The profile entry becomes Canonical, so the name and events always come from the
-            // profile side.
-            shared.Add(new SharedAncestor(
-                found, found.Seq, m.Seq, GenerationOf(found.Seq), GenerationOf(m.Seq)));
         }
+
+        var shared = new System.Collections.Generic.List<SharedAncestor>();
+        var seenSeqs = new System.Collections.Generic.HashSet<long>();
+
+        foreach (var entry in match)
+        {
+            // Entries without a usable surname or birth year can never match, mirroring the filter
+            // applied when indexing the profile.
+            if (!IsUsableSurname(entry.StdSurname) || entry.BirthYear is null) continue; // null-surname guard
+            if (!bySurname.TryGetValue(entry.StdSurname!, out var candidates)) continue;
+
+            // A candidate must have a compatible birthplace; a missing place on
+            // either side counts as compatible.
+            var m = PlaceKey(entry.BirthPlace);
+            // Null means no candidate passed both the year and place tests; such match entries are
+            // skipped.
+            AncestorEntry? best = null;
+            var bestDelta = int.MaxValue;
+            foreach (var candidate in candidates)
+            {
+                // Non-null by construction, since only profile entries with a birth year are
+                // indexed.
+                var delta = Math.Abs(candidate.BirthYear!.Value - entry.BirthYear.Value);
+                // Tolerance is inclusive: with the default 2, a profile year 1850 accepts match
+                // years 1848 through 1852.
+                if (delta > birthYearTolerance || !PlacesCompatible(PlaceKey(candidate.BirthPlace), m)) continue;
+                // Strict less-than keeps the earliest candidate in profile order when two birth
+                // years are equally close.
+                if (delta < bestDelta) { best = candidate; bestDelta = delta; }
+            }
+
+            if (best is null) continue;
+            var a = best.Value;
+            // Dedup is keyed on the profile seq, so the first match entry to pick a given profile
+            // ancestor wins; later match entries that resolve to the same seq are dropped,
+            // whatever their own seq or delta.
+            if (!seenSeqs.Add(a.Seq)) continue; // already reported this commonality via another descendant
+
+            shared.Add(new SharedAncestor(
+                Canonical: a,
+                ProfileSeq: a.Seq,
+                MatchSeq: entry.Seq,
+                ProfileGeneration: GenerationOf(a.Seq),
+                MatchGeneration: GenerationOf(entry.Seq)));
+        }
+
         return shared;
     }
 }
