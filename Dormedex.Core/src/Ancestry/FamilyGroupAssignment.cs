@@ -41,24 +41,24 @@ public static class FamilyGroupAssignment
         var group = "Unknown-"; // overwritten when the father has a usable surname
 
         // Father (seq 2k) → the first half of the name.
-        if (bySeq.TryGetValue(seq * 2, out var fem)
-            && NonEmptySurname(fem.StdSurname) is { } femSurname)
+        if (bySeq.TryGetValue(seq * 2, out var father)
+            && NonEmptySurname(father.StdSurname) is { } fatherSurname)
         {
-            group = femSurname + "-";
+            group = fatherSurname + "-";
         }
 
         // Mother (seq 2k+1) → the second half of the name.
-        if (bySeq.TryGetValue(seq * 2 + 1, out var male))
+        if (bySeq.TryGetValue(seq * 2 + 1, out var mother))
         {
-            var male2 = male.StdSurname ?? "";
+            var motherSurname = mother.StdSurname ?? "";
             // With the flag off, an «Unknown» surname is kept as the mother part, giving for
             // example «Smith-Unknown».
-            if (IsUnknown(male2) && assumeSingleNameIsSurname)
-                male2 = ""; // fall back to Name below, as if no surname
+            if (IsUnknown(motherSurname) && assumeSingleNameIsSurname)
+                motherSurname = ""; // fall back to Name below, as if no surname
             // The name fallback can be empty, which leaves a name like «Smith-».
-            group += male2.Length == 0
-                ? SurnameNormalizer.KeepLettersAndSpaces(male.Name)
-                : male2;
+            group += motherSurname.Length == 0
+                ? SurnameNormalizer.KeepLettersAndSpaces(mother.Name)
+                : motherSurname;
         }
         else
         {
