@@ -27,10 +27,10 @@ public static class Triangulation
         IEnumerable<MatchSegment> segments,
         IReadOnlySet<(long, long)> icw,
         int minGroupSize = 3,
-        double slack = 5_000_000)
+        double slack = Dormedex.Core.Dna.SegmentGeometry.DefaultOverlapSlack)
     {
         // A pair may be recorded in either order.
-        bool AreIcw(long a, long ts) => icw.Contains((a, ts)) || icw.Contains((ts, a));
+        bool AreIcw(long a, long b) => icw.Contains((a, b)) || icw.Contains((b, a));
 
         var groups = new List<Group>();
 
