@@ -63,7 +63,7 @@ public class WicClusteringEngine
         }
 
         // Find highest clusters (iterative refinement)
-        var highestCluster = FindHighestClusters(matches, clusterList, threshold);
+        var highestCluster = FindHighestCluster(matches, clusterList, threshold);
 
         // Takes the strongest remaining cluster each round until nothing is left to cluster.
         do
@@ -90,7 +90,7 @@ public class WicClusteringEngine
                     continue;
                 }
 
-                highestCluster = FindHighestClusters(matches, clusterList, threshold);
+                highestCluster = FindHighestCluster(matches, clusterList, threshold);
             }
         }
         while (highestCluster != null && highestCluster.Count > 0);
@@ -154,7 +154,7 @@ public class WicClusteringEngine
     /// Finds the cluster with the most shared DNA among unclustered matches.
     /// Uses iterative refinement with a weighted split factor.
     /// </summary>
-    private List<string>? FindHighestClusters(
+    private List<string>? FindHighestCluster(
         Dictionary<string, CL_Match> matches,
         List<List<string>> clusterList,
         WicThreshold threshold)
@@ -180,12 +180,12 @@ public class WicClusteringEngine
         var localClusterSet = new HashSet<string>(localClusterList);
 
         // Initialize the link count dictionary
-        var linkCounts = new HashSet<string>();
+        var removedMatches = new HashSet<string>();
         var sharedNoDict = new Dictionary<string, double>();
 
         foreach (var item in localClusterList)
         {
-            if (!linkCounts.Contains(item))
+            if (!removedMatches.Contains(item))
             {
                 int icwCount = _icwByIcwId.TryGetValue(item, out var icwMatchIds)
                     ? icwMatchIds.Count(mid => localClusterSet.Contains(mid))
@@ -229,7 +229,7 @@ public class WicClusteringEngine
                 needToRecount = true;
 
                 // Remove this match from the local cluster
-                linkCounts.Add(minKey);
+                removedMatches.Add(minKey);
                 sharedNoDict.Remove(minKey);
 
                 // Update common ancestry hits for connected matches
