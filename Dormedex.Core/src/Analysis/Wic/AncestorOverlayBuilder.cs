@@ -116,8 +116,8 @@ public static class AncestorOverlayBuilder
             var ancestorKey = KeyOf(ancestor);
 
             AncestorStatEntry? entry = null;
-            if (ancestorDic.TryGetValue(ancestorKey, out var rep))
-            foreach (var g in rep)
+            if (ancestorDic.TryGetValue(ancestorKey, out var rows))
+            foreach (var g in rows)
                 if (ReferenceEquals(g.Row, ancestor)) { entry = g.Entry; break; }
 
             if (entry != null)
@@ -157,17 +157,17 @@ public static class AncestorOverlayBuilder
                         {
                             string ancestorName = $"{ancestor.Given} {ancestor.Surname}";
                             var pairId = (matchId, similar.MatchID);
-                            var reversePairId = string.CompareOrdinal(pairId.matchId, pairId.MatchID) <= 0
+                            var pairKey = string.CompareOrdinal(pairId.matchId, pairId.MatchID) <= 0
                                 ? pairId
                                 : (similar.MatchID, matchId);
 
-                            if (!dic.TryGetValue(reversePairId, out var list))
+                            if (!dic.TryGetValue(pairKey, out var list))
                             {
                                 list = new List<string>();
-                                dic[reversePairId] = list;
+                                dic[pairKey] = list;
                                 // Only newly created pairs are reported. Names added later to an
                                 // already reported pair are not sent again.
-                                pendingCollected?.Add(reversePairId);
+                                pendingCollected?.Add(pairKey);
                             }
                             if (!list.Contains(ancestorName))
                                 list.Add(ancestorName);

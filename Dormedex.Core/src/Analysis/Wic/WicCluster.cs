@@ -40,7 +40,7 @@ namespace Dormedex.Core.Analysis.Wic
         /// <summary>
         /// Ancestor → display strings: MatchIDs overlay.
         /// </summary>
-        public Dictionary<(string MatchName, string MatchId), List<string>> AncestorOverlay { get; set; } = new();
+        public Dictionary<(string M1, string M2), List<string>> AncestorOverlay { get; set; } = new();
 
         /// <summary>
         /// Maps each ancestor to the parallel match name, ID and cluster lists of the matches tied

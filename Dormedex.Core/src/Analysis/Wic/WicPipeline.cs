@@ -188,7 +188,7 @@ namespace Dormedex.Core.Analysis.Wic
             WicClusterResult result,
             List<CL_Ancestor> ancestors,
             Action<string>? progress = null,
-            Action<List<(string MatchName, string MatchId)>>? onNewOverlayPairs = null,
+            Action<List<(string M1, string M2)>>? onNewOverlayPairs = null,
             CancellationToken ct = default)
         {
             // Runs on the thread pool and writes its results back into the given result object.
