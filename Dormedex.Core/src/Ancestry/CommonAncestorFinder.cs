@@ -48,17 +48,17 @@ public static class CommonAncestorFinder
     /// tolerance, and a compatible birthplace.
     /// </para>
     /// </summary>
-    public static System.Collections.Generic.IReadOnlyList<SharedAncestor> Find(
-        System.Collections.Generic.IReadOnlyList<AncestorEntry> profile,
-        System.Collections.Generic.IReadOnlyList<AncestorEntry> match,
+    public static IReadOnlyList<SharedAncestor> Find(
+        IReadOnlyList<AncestorEntry> profile,
+        IReadOnlyList<AncestorEntry> match,
         int birthYearTolerance = 2)
     {
         // Index the profile by surname. A surname may be held by several
         // distinct ancestors (different seqs), so the bucket is a list and the
         // nearest birth year within tolerance is taken below.
         var bySurname =
-            new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<AncestorEntry>>(
-                System.StringComparer.OrdinalIgnoreCase);
+            new Dictionary<string, List<AncestorEntry>>(
+                StringComparer.OrdinalIgnoreCase);
 
         foreach (var entry in profile)
         {
@@ -72,8 +72,8 @@ public static class CommonAncestorFinder
             }
         }
 
-        var shared = new System.Collections.Generic.List<SharedAncestor>();
-        var seenSeqs = new System.Collections.Generic.HashSet<long>();
+        var shared = new List<SharedAncestor>();
+        var seenSeqs = new HashSet<long>();
 
         foreach (var entry in match)
         {

@@ -39,5 +39,5 @@ public sealed record PersonSearchHit(
     string MatchedValue);
 
 public sealed record SearchCriterion(
-    global::Dormedex.Core.Search.PersonSearchField Field,
+    Search.PersonSearchField Field,
     string Text);

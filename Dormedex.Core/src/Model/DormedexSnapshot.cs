@@ -1,5 +1,3 @@
-using Dormedex.Core.Model;
-
 namespace Dormedex.Core.Model;
 
 /// <summary>
