@@ -1,7 +1,7 @@
 namespace Dormedex.Core.Ancestry;
 
 /// <summary>One analyzed tree member's ancestor entry, reduced to the fields named-ancestor
-/// finding needs (§9). <paramref name="Seq"/> is the Ahnentafel number (1 = subject); the two
+/// finding needs. <paramref name="Seq"/> is the Ahnentafel number (1 = subject); the two
 /// people share an ancestor at Ahnentafel number <c>S</c> when both have ancestor number
 /// <c>S</c> in their chart.</summary>
 public readonly record struct AncestorEntry(
@@ -16,7 +16,7 @@ public readonly record struct AncestorEntry(
 /// <summary>An ancestor shared by the profile person and a match person. <paramref name="Canonical"/>
 /// carries the ancestor's name and events (the profile person's own entry); the two sequence
 /// fields say where the ancestor sits in each person's own chart, which is what the UI needs to
-/// open both charts at the ancestor (§9.7). The generation fields are each sequence number's
+/// open both charts at the ancestor. The generation fields are each sequence number's
 /// generation (0 = root).</summary>
 public readonly record struct SharedAncestor(
     AncestorEntry Canonical,
@@ -25,15 +25,15 @@ public readonly record struct SharedAncestor(
     int ProfileGeneration,
     int MatchGeneration);
 
-/// <summary>Named known-ancestor finding (§9).</summary>
+/// <summary>Named known-ancestor finding.</summary>
 public static class CommonAncestorFinder
 {
     /// <summary>Generation of an Ahnentafel sequence number — its binary length minus one
-    /// (§9.3 step 1): 1 → 0, 2–3 → 1, 4–7 → 2.</summary>
+    /// (1 → 0, 2–3 → 1, 4–7 → 2).</summary>
     public static int GenerationOf(long seq) =>
         seq <= 0 ? 0 : (int)Math.Floor(Math.Log2(seq));
 
-    /// <summary>Birth place → location key (§9.3 step 3): the first comma-separated piece with
+    /// <summary>Birth place → location key: the first comma-separated piece with
     /// digits, spaces, dashes, punctuation and fractions removed, lower-cased.</summary>
     public static string PlaceKey(string? place)
     {
@@ -63,7 +63,7 @@ public static class CommonAncestorFinder
     /// by their analyzed chart (<paramref name="profile"/> / <paramref name="match"/> entries,
     /// subject excluded). For each match ancestor, in the given order, the profile ancestor with
     /// the same standardized surname, a birth year within tolerance, a compatible birth place and
-    /// the smallest birth-year difference wins (the first such on a tie; spec §9.3 step 5); each
+    /// the smallest birth-year difference wins (the first such on a tie); each
     /// profile ancestor is used at most once.</summary>
     public static IReadOnlyList<SharedAncestor> Find(
         IReadOnlyList<AncestorEntry> profile,

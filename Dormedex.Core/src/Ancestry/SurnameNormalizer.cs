@@ -3,8 +3,7 @@ using System.Globalization;
 
 namespace Dormedex.Core.Ancestry;
 
-/// <summary>Name → standardized-surname pipeline: FixSurname, then an alias map
-/// (spec §5.1, §5.5).</summary>
+/// <summary>Name → standardized-surname pipeline: FixSurname, then an alias map.</summary>
 public static class SurnameNormalizer
 {
     /// <summary>letters → lower → title case, with "Unknown"/"Private" removed first
@@ -25,7 +24,7 @@ public static class SurnameNormalizer
         return alpha.Length == 0 ? "" : CultureInfo.InvariantCulture.TextInfo.ToTitleCase(alpha);
     }
 
-    /// <summary>Surname → standardized surname: FixSurname, then the alias map (§5.5). The map is
+    /// <summary>Surname → standardized surname: FixSurname, then the alias map. The map is
     /// keyed by the fixed surname; a surname with no alias maps to itself.</summary>
     public static string ToStdSurname(string surname, IReadOnlyDictionary<string, string>? aliases = null)
     {
