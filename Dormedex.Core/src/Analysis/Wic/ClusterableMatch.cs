@@ -1,4 +1,3 @@
-using Dormedex.Core.Analysis.Wic;
 using System.Collections.Generic;
 
 namespace Dormedex.Core.Analysis.Wic

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using Dormedex.Core.Analysis.Wic;
 
 namespace Dormedex.Core.Analysis.Wic
 {
@@ -69,8 +68,7 @@ namespace Dormedex.Core.Analysis.Wic
                     if (usedIndices.Contains(cm.Index))
                         continue;
 
-                    var leaf = new LeafNode(cm.Index, coords, distanceMetric);
-                    members.Add(leaf);
+                    members.Add(new LeafNode(cm.Index, coords, distanceMetric));
                     usedIndices.Add(cm.Index);
                 }
 
@@ -99,8 +97,7 @@ namespace Dormedex.Core.Analysis.Wic
 
                     // Leaves are added to orderedLeaves right after sorting, so each cluster's
                     // members stay next to each other in the leaf order.
-                    var node = new WicClusterNode(members, distanceMetric);
-                    primaryClusters.Add(node);
+                    primaryClusters.Add(new WicClusterNode(members, distanceMetric));
                     orderedLeaves.AddRange(members);
                 }
             }
@@ -113,8 +110,7 @@ namespace Dormedex.Core.Analysis.Wic
                 if (usedIndices.Contains(cm.Index)) continue;
                 if (correlationMatrix.TryGetValue(cm.Index, out var coords))
                 {
-                    var leaf = new LeafNode(cm.Index, coords, distanceMetric);
-                    orderedLeaves.Add(leaf);
+                    orderedLeaves.Add(new LeafNode(cm.Index, coords, distanceMetric));
                 }
             }
 
