@@ -16,7 +16,7 @@ public static class AncestorOverlayBuilder
     /// <summary>
     /// Builds the match-pair overlay and the per-ancestor stat entries.
     /// </summary>
-    public static (Dictionary<(string, string), List<string>> Dic, Dictionary<CL_Ancestor, AncestorStatEntry> Original) Build(
+    public static (Dictionary<(string, string), List<string>> Overlay, Dictionary<CL_Ancestor, AncestorStatEntry> Original) Build(
         List<CL_Ancestor> ancestors,
         List<LeafNode> orderedLeaves,
         List<int> clusterAssignments,
@@ -26,11 +26,11 @@ public static class AncestorOverlayBuilder
         Action<List<(string M1, string M2)>>? onNewOverlayPairs = null,
         int batchSize = 100)
     {
-        var dic = new Dictionary<(string M1, string M2), List<string>>();
+        var overlay = new Dictionary<(string M1, string M2), List<string>>();
         var original = new Dictionary<CL_Ancestor, AncestorStatEntry>();
 
         if (ancestors.Count == 0)
-            return (dic, original);
+            return (overlay, original);
 
         // Numeric index -> match id (TestGuid).
         var indexToMatchId = new Dictionary<int, string>();
@@ -79,15 +79,15 @@ public static class AncestorOverlayBuilder
             group.Add((a, entry));
         }
 
-        // Build lookup dictionary for quick prefix checks
-        var allAncestorsByPrefix = new Dictionary<string, List<CL_Ancestor>>();
+        // Build lookup dictionary for quick key checks
+        var allAncestorsByKey = new Dictionary<string, List<CL_Ancestor>>();
         foreach (var a in filteredAncestors)
         {
             string key = KeyOf(a);
-            if (!allAncestorsByPrefix.TryGetValue(key, out var list))
+            if (!allAncestorsByKey.TryGetValue(key, out var list))
             {
                 list = new List<CL_Ancestor>();
-                allAncestorsByPrefix[key] = list;
+                allAncestorsByKey[key] = list;
             }
             list.Add(a);
         }
@@ -145,8 +145,8 @@ public static class AncestorOverlayBuilder
                         entry.MatchNames.Add(matchName);
                 }
 
-                // Find similar matches (same prefix, different MatchID)
-                if (allAncestorsByPrefix.TryGetValue(ancestorKey, out var similarList))
+                // Find similar matches (same key, different MatchID)
+                if (allAncestorsByKey.TryGetValue(ancestorKey, out var similarList))
                 {
                     // Each pair is reached from both of its rows. The ordered key and the Contains
                     // check keep one entry per pair and name. Names keep each row's own spelling,
@@ -161,10 +161,10 @@ public static class AncestorOverlayBuilder
                                 ? pairId
                                 : (similar.MatchID, matchId);
 
-                            if (!dic.TryGetValue(pairKey, out var list))
+                            if (!overlay.TryGetValue(pairKey, out var list))
                             {
                                 list = new List<string>();
-                                dic[pairKey] = list;
+                                overlay[pairKey] = list;
                                 // Only newly created pairs are reported. Names added later to an
                                 // already reported pair are not sent again.
                                 pendingCollected?.Add(pairKey);
@@ -190,8 +190,8 @@ public static class AncestorOverlayBuilder
             onNewOverlayPairs!(pendingCollected);
 
         if (progressCallback != null)
-            progressCallback($"Found {dic.Count} match pairs with shared ancestors");
+            progressCallback($"Found {overlay.Count} match pairs with shared ancestors");
 
-        return (dic, original);
+        return (overlay, original);
     }
 }
