@@ -15,14 +15,14 @@ public partial class AnalysisView : UserControl
 {
     private partial class CompiledViewBuilders
     {
-        public static object BuildTextBlockRoot(IServiceProvider serviceProvider)
+        public static object BuildWicSourceNameTextBlock(IServiceProvider serviceProvider)
         {
             var textBlock = new TextBlock();
             textBlock.Bind(TextBlock.TextProperty, new Binding("WicSourceName"));
             return textBlock;
         }
 
-        public static object BuildExpanderRoot(IServiceProvider serviceProvider)
+        public static object BuildMrcaGroupExpander(IServiceProvider serviceProvider)
         {
             var expander = new Expander
             {

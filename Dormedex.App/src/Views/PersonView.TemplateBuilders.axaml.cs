@@ -10,24 +10,24 @@ public partial class PersonView : UserControl
 {
     private static class PersonViewBuilders
     {
-        public static object BuildTextBlock(IServiceProvider serviceProvider)
+        public static object BuildIcwNameTextBlock(IServiceProvider serviceProvider)
         {
             var textBlock = new TextBlock();
             textBlock.Bind(TextBlock.TextProperty, new Binding("Name"));
             return textBlock;
         }
 
-        public static object BuildDeleteButton(IServiceProvider serviceProvider)
+        public static object BuildNoteDeleteButton(IServiceProvider serviceProvider)
         {
             return CreateRowDeleteButton(nameof(PersonViewModel.DeleteNoteCommand));
         }
 
-        public static object BuildRowDeleteButton(IServiceProvider serviceProvider)
+        public static object BuildLinkDeleteButton(IServiceProvider serviceProvider)
         {
             return CreateRowDeleteButton(nameof(PersonViewModel.DeleteLinkCommand));
         }
 
-        public static object BuildButtonPanel(IServiceProvider serviceProvider)
+        public static object BuildTreeGroupPanel(IServiceProvider serviceProvider)
         {
             return new WrapPanel();
         }

@@ -11,7 +11,7 @@ public partial class SettingsView : UserControl
     private partial class SettingsLayoutBuilder
     {
         // Row template for a false-positive region: chromosome, start/end (Mbp) and a delete button.
-        public static object BuildView(IServiceProvider serviceProvider)
+        public static object BuildFalsePositiveRow(IServiceProvider serviceProvider)
         {
             var row = new StackPanel
             {
