@@ -85,11 +85,11 @@ public sealed partial class ImportViewModel : WorkspaceViewModel
 
     public IReadOnlyList<CsvVendorOption> CsvVendors { get; } =
     [
-        new("GEDmatch", 3),
-        new("FTDNA", 2),
-        new("Ancestry", 5),
-        new("MyHeritage", 6),
-        new("23andMe", 1),
+        new("GEDmatch", VendorSource.GedMatch),
+        new("FTDNA", VendorSource.Ftdna),
+        new("Ancestry", VendorSource.Ancestry),
+        new("MyHeritage", VendorSource.MyHeritage),
+        new("23andMe", VendorSource.TwentyThreeAndMe),
     ];
 
     // --- Import actions ---
@@ -211,27 +211,27 @@ public sealed partial class ImportViewModel : WorkspaceViewModel
         var sources = new HashSet<int>();
         if (ImportGedMatch)
         {
-            sources.Add(3);
+            sources.Add(VendorSource.GedMatch);
         }
 
         if (ImportFtdna)
         {
-            sources.Add(2);
+            sources.Add(VendorSource.Ftdna);
         }
 
         if (ImportAncestry)
         {
-            sources.Add(5);
+            sources.Add(VendorSource.Ancestry);
         }
 
         if (ImportMyHeritage)
         {
-            sources.Add(6);
+            sources.Add(VendorSource.MyHeritage);
         }
 
         if (ImportTwentyThree)
         {
-            sources.Add(1);
+            sources.Add(VendorSource.TwentyThreeAndMe);
         }
 
         var options = new ImportOptions

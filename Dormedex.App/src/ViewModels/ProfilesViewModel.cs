@@ -98,11 +98,11 @@ public sealed partial class ProfilesViewModel : WorkspaceViewModel
     /// <summary>Vendors the kit-key picker offers, in dropdown order.</summary>
     public IReadOnlyList<CsvVendorOption> KeyVendors { get; } =
     [
-        new CsvVendorOption("GEDmatch", 3),
-        new CsvVendorOption("FTDNA", 2),
-        new CsvVendorOption("Ancestry", 5),
-        new CsvVendorOption("MyHeritage", 6),
-        new CsvVendorOption("23andMe", 1),
+        new CsvVendorOption("GEDmatch", VendorSource.GedMatch),
+        new CsvVendorOption("FTDNA", VendorSource.Ftdna),
+        new CsvVendorOption("Ancestry", VendorSource.Ancestry),
+        new CsvVendorOption("MyHeritage", VendorSource.MyHeritage),
+        new CsvVendorOption("23andMe", VendorSource.TwentyThreeAndMe),
     ];
 
     /// <summary>Reload the kits when the workspace is shown.</summary>
