@@ -32,8 +32,8 @@ public partial class AnalysisView : UserControl
         }
     }
 
-    // Compare(Show Table) 용 — 선택한 행이 있을 때만 갱신하여 선택 해제로
-    // 기존 비교 스냅샷이 사라지지 않도록 한다.
+    // Group Compare: updates only while rows are selected, so clearing the selection does not
+    // wipe the comparison already shown.
     private void OnCompareGroupsSelectionChanged(object sender,
         SelectionChangedEventArgs e)
     {
@@ -51,7 +51,7 @@ public partial class AnalysisView : UserControl
         }
     }
 
-    private void OnDataContextChanged(object sender, System.EventArgs e)
+    private void OnDataContextChanged(object sender, EventArgs e)
     {
         // Unhook the previous view model first so a replaced DataContext no longer drives this
         // heatmap and is not kept alive by its events.
@@ -79,7 +79,7 @@ public partial class AnalysisView : UserControl
     }
 
     private void OnAncestorPairsReady(
-        System.Collections.Generic.List<(string Group1, string Group2)> pairs)
+        List<(string Group1, string Group2)> pairs)
     {
         // Pair batches can arrive while results are still coming in, possibly off the UI thread,
         // so the heatmap is touched only through a UI-thread post; each batch is merged in.
