@@ -47,20 +47,20 @@ public sealed class AlnoTroClientImporter
             // rollback never undoes a placeholder Person.
             var kitRelativeId = await ResolveKitRelativeIdAsync(target, profileId, ct);
 
-            // Array order is run order; PriorityNum is only the key for option filtering and key
+            // Array order is run order; Source is only the key for option filtering and key
             // preloading, so 23andMe (1) still runs last.
-            var vendors = new (int PriorityNum, string Name, Action<ImportContext> Run)[]
+            var vendors = new (int Source, string Name, Action<ImportContext> Run)[]
             {
-                (3, "GEDmatch", VendorImporters.ImportGedMatch),
-                (2, "FTDNA", VendorImporters.ImportFtdna),
-                (5, "Ancestry", VendorImporters.ImportAncestry),
-                (6, "MyHeritage", VendorImporters.ImportMyHeritage),
-                (1, "23andMe", VendorImporters.ImportTwentyThreeAndMe),
+                (VendorSource.GedMatch, "GEDmatch", VendorImporters.ImportGedMatch),
+                (VendorSource.Ftdna, "FTDNA", VendorImporters.ImportFtdna),
+                (VendorSource.Ancestry, "Ancestry", VendorImporters.ImportAncestry),
+                (VendorSource.MyHeritage, "MyHeritage", VendorImporters.ImportMyHeritage),
+                (VendorSource.TwentyThreeAndMe, "23andMe", VendorImporters.ImportTwentyThreeAndMe),
             };
 
             foreach (var vendor in vendors)
             {
-                if (!options.Includes(vendor.PriorityNum)) continue;
+                if (!options.Includes(vendor.Source)) continue;
                 // Outside the inner try, so cancellation here ends the whole import through the
                 // outer catch instead of becoming a vendor warning.
                 ct.ThrowIfCancellationRequested();
@@ -75,7 +75,7 @@ public sealed class AlnoTroClientImporter
                         // transaction uncommitted, rolling back just this vendor's rows.
                         using var txn = conn.BeginTransaction();
                         using var writer = new ImportWriter(conn, txn);
-                        writer.PreloadKeys(vendor.PriorityNum);
+                        writer.PreloadKeys(vendor.Source);
                         vendor.Run(new ImportContext(
                             client, writer, profileId, kitRelativeId, options, tally));
                         writer.LinkSegments(profileId, kitRelativeId);
@@ -137,7 +137,6 @@ public sealed class AlnoTroClientImporter
                 """;
             placeholder.Parameters.AddWithValue("$id", profileId);
             placeholder.Parameters.AddWithValue("$guid", Guid.NewGuid().ToString());
-            var placeholderResult = await placeholder.ExecuteScalarAsync(ct);
-            return Convert.ToInt64(placeholderResult);
+            return Convert.ToInt64(await placeholder.ExecuteScalarAsync(ct));
         }, ct);
 }
