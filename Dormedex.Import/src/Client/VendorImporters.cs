@@ -174,11 +174,11 @@ FROM MeAnd23W_Matches",
         int chr, double? start, double? end, double? cm, long? snps)
     {
         // Segments never create people. An unknown or null key only increments Skipped.
-        var personId = key is null ? (long?)null : c.Writer.TryGetPerson(source, key);
+        var personId = key is null ? null : c.Writer.TryGetPerson(source, key);
         if (personId is null) { c.Tally.Skipped++; return; }
         // A NULL chromosome reads as 0 and lands here. Start is not checked against end, so only a
         // non-positive end rejects a range.
-        if (chr < 1 || chr > 23 || start is null || end is null || end <= 0) { c.Tally.Skipped++; return; }
+        if (chr < 1 || chr > ChrX || start is null || end is null || end <= 0) { c.Tally.Skipped++; return; }
         var min = chr == ChrX ? c.Options.MinXCentimorgans : c.Options.MinCentimorgans;
         // A segment without a cM value passes the size filter.
         if (cm is not null && cm < min) { c.Tally.Skipped++; return; }
@@ -223,7 +223,7 @@ FROM MeAnd23W_Matches",
         cmd.CommandText = sql;
         // A C# null is replaced by DBNull so the parameter binds as SQL NULL. "= NULL" then yields
         // no rows.
-        cmd.Parameters.AddWithValue(param, value ?? (object)DBNull.Value);
+        cmd.Parameters.AddWithValue(param, value ?? DBNull.Value);
         using var reader = cmd.ExecuteReader();
         while (reader.Read()) onRow(reader);
     }
@@ -249,8 +249,8 @@ FROM MeAnd23W_Matches",
     }
 
     private static string? Str(SqliteDataReader r, int i) => r.IsDBNull(i) ? null : r.GetValue(i)?.ToString();
-    private static double? Dbl(SqliteDataReader r, int i) => r.IsDBNull(i) ? (double?)null : Convert.ToDouble(r.GetValue(i));
-    private static long? Long(SqliteDataReader r, int i) => r.IsDBNull(i) ? (long?)null : Convert.ToInt64(r.GetValue(i));
+    private static double? Dbl(SqliteDataReader r, int i) => r.IsDBNull(i) ? null : Convert.ToDouble(r.GetValue(i));
+    private static long? Long(SqliteDataReader r, int i) => r.IsDBNull(i) ? null : Convert.ToInt64(r.GetValue(i));
     /// <summary>
     /// NULL maps to 0, which callers treat as out of range rather than as a real value.
     /// </summary>
