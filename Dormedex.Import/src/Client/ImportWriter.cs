@@ -11,7 +11,7 @@ public sealed class ImportWriter : IDisposable
 {
     private readonly SqliteConnection _conn;
     private readonly SqliteTransaction _tx;
-    private readonly SqliteCommand _insertPerson, _insertKey, _upsertPtr, _insertSegment, _insertIcw,
+    private readonly SqliteCommand _insertPerson, _insertKey, _upsertMatchSummary, _insertSegment, _insertIcw,
         _clearTree, _insertTree;
     /// <summary>
     /// The key is scoped by source, so the same MatchKey from two sources maps to two different
@@ -40,7 +40,7 @@ public sealed class ImportWriter : IDisposable
             """,
             "$src", "$key", "$name", "$rid");
 
-        _upsertPtr = Prepare(
+        _upsertMatchSummary = Prepare(
             """
             INSERT INTO ProfileToRelative (ProfileId, RelativeId, DNAShared, LargestSegment, Segments, Relationship, Side)
             VALUES ($pid, $rid, $cm, $largest, $segs, $rel, '?')
@@ -128,13 +128,13 @@ public sealed class ImportWriter : IDisposable
     public void UpsertMatchSummary(long profileId, long relativeId,
         double? sharedCm, double? largest, long? segments, string? relationship)
     {
-        Set(_upsertPtr, "$pid", profileId);
-        Set(_upsertPtr, "$rid", relativeId);
-        Set(_upsertPtr, "$cm", sharedCm);
-        Set(_upsertPtr, "$largest", largest);
-        Set(_upsertPtr, "$segs", segments);
-        Set(_upsertPtr, "$rel", relationship);
-        _upsertPtr.ExecuteNonQuery();
+        Set(_upsertMatchSummary, "$pid", profileId);
+        Set(_upsertMatchSummary, "$rid", relativeId);
+        Set(_upsertMatchSummary, "$cm", sharedCm);
+        Set(_upsertMatchSummary, "$largest", largest);
+        Set(_upsertMatchSummary, "$segs", segments);
+        Set(_upsertMatchSummary, "$rel", relationship);
+        _upsertMatchSummary.ExecuteNonQuery();
     }
 
     public void InsertSegment(long r1, long r2, int source, int chr,
@@ -232,7 +232,7 @@ public sealed class ImportWriter : IDisposable
     {
         _insertPerson.Dispose();
         _insertKey.Dispose();
-        _upsertPtr.Dispose();
+        _upsertMatchSummary.Dispose();
         _insertSegment.Dispose();
         _insertIcw.Dispose();
         _clearTree.Dispose();
