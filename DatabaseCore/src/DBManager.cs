@@ -69,8 +69,7 @@ namespace DatabaseCore
                 ORDER BY mg.sharedCentimorgans DESC";
                 // Any error other than cancellation gives an empty list, so a query failure looks
                 // the same as having no matches.
-                var lst = await dbConnection.QueryAsync<CommonAncestorMatchInfo>(sql, testGuid);
-                return lst;
+                return await dbConnection.QueryAsync<CommonAncestorMatchInfo>(sql, testGuid);
             }
             catch (OperationCanceledException)
             {
@@ -311,12 +310,11 @@ namespace DatabaseCore
         // Returns GedMatch matches that have a WikiTree with an id
         public async Task<List<GmMatchWithWikiTree>> GetGedMatchMatchesWithWikiTree(string kitGuid)
         {
-            var lst = await dbConnection.QueryAsync<GmMatchWithWikiTree>(
+            return await dbConnection.QueryAsync<GmMatchWithWikiTree>(
                 "SELECT m.kitb, k.WTId, k.WTNameID, k.name as KitName " +
                 "FROM GM_Match m " +
                 "INNER JOIN GM_Kit k ON upper(m.kitb) = upper(k.kit_num) " +
                 "WHERE upper(m.kita) = ? AND k.WTId > 0", kitGuid.ToUpper());
-            return lst;
         }
 
         public async Task<List<MatchImportRow>> GetAncestryMatchesForImport()
@@ -432,8 +430,7 @@ WHERE Name IS NOT NULL AND Name != ''");
         public async Task<List<Ancestry_matchTrees>> GetMatchTreeData()
         {
             string sql = "select * from Ancestry_matchTrees";
-            var lst = await dbConnection.QueryAsync<Ancestry_matchTrees>(sql);
-            return lst;
+            return await dbConnection.QueryAsync<Ancestry_matchTrees>(sql);
         }
 
         // Returns tree data for a specific set of match GUIDs
@@ -446,8 +443,7 @@ WHERE Name IS NOT NULL AND Name != ''");
             // AddMatchTreeItem(s) do.
             var guidList = string.Join(",", matchGuids.Select(g => "'" + g.ToUpper().Replace("'", "''") + "'"));
             string sql = "select * from Ancestry_matchTrees where matchid in (" + guidList + ") order by matchid, relid";
-            var lst = await dbConnection.QueryAsync<Ancestry_matchTrees>(sql);
-            return lst;
+            return await dbConnection.QueryAsync<Ancestry_matchTrees>(sql);
         }
 
         /// <summary>
@@ -516,11 +512,11 @@ WHERE Name IS NOT NULL AND Name != ''");
             obj.guid = strId;
             try
             {
-                string strTestGuid = "select COUNT(*) from Ancestry_Profiles where upper(guid)=? limit 1";
+                string sql = "select COUNT(*) from Ancestry_Profiles where upper(guid)=? limit 1";
                 // If this check throws, the error is only logged and the insert still goes ahead,
                 // so a duplicate profile row can end up stored.
-                int iTest = await dbConnection.ExecuteScalarAsync<int>(strTestGuid, strId);
-                if (iTest > 0)
+                int existing = await dbConnection.ExecuteScalarAsync<int>(sql, strId);
+                if (existing > 0)
                     return;
             }
             catch (OperationCanceledException)
@@ -546,13 +542,12 @@ WHERE Name IS NOT NULL AND Name != ''");
 
         // Returns true if the match has tree data in Ancestry_matchTrees
         // matchGuid: the match we are checking for a tree
-        public async Task<bool> HasUserTree(string testGuid)
+        public async Task<bool> HasUserTree(string matchGuid)
         {
-            // The parameter is named testGuid but is compared against matchid. Using upper() on
-            // the column means this lookup cannot use an index on matchid.
+            // Using upper() on the column means this lookup cannot use an index on matchid.
             var items = await dbConnection.QueryAsync<Ancestry_matchTrees>(
               "SELECT Id FROM Ancestry_matchTrees WHERE upper(matchid) = upper(?) LIMIT 1",
-              testGuid);
+              matchGuid);
             return items.Count > 0;
         }
 
@@ -598,8 +593,8 @@ WHERE Name IS NOT NULL AND Name != ''");
                 // The first check skips the insert when the same match already holds this
                 // personId. The row that is already stored stays as it is.
                 string sql = "select COUNT(*) from Ancestry_matchTrees where upper(matchid)=? and personid=? limit 1";
-                int iTest = await dbConnection.ExecuteScalarAsync<int>(sql, strId, obj.personId);
-                if (iTest > 0)
+                int existing = await dbConnection.ExecuteScalarAsync<int>(sql, strId, obj.personId);
+                if (existing > 0)
                     return;
             }
             catch (OperationCanceledException)
@@ -618,8 +613,8 @@ WHERE Name IS NOT NULL AND Name != ''");
                 // keeps at most one person per relid and the newest insert wins. This comes after
                 // the personId check, so a duplicate person never deletes anything.
                 string sqlRel = "select COUNT(*) from Ancestry_matchTrees where upper(matchid)=? and relid=? limit 1";
-                int iRel = await dbConnection.ExecuteScalarAsync<int>(sqlRel, strId, obj.relid);
-                if (iRel > 0)
+                int existingRel = await dbConnection.ExecuteScalarAsync<int>(sqlRel, strId, obj.relid);
+                if (existingRel > 0)
                     await dbConnection.ExecuteAsync("delete from Ancestry_matchTrees where upper(matchid)=? and relid=?", strId, obj.relid);
             }
             catch (OperationCanceledException)
