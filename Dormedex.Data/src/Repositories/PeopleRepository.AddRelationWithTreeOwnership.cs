@@ -2,7 +2,7 @@ using Dapper;
 
 namespace Dormedex.Data.Repositories;
 
-// Left out of the build: the kept AddRelationAsync is PeopleRepository.10's. This one takes
+// Left out of the build: the kept AddRelationAsync is in PeopleRepository.AddRelation.cs. This one takes
 // PersonRelation members that the record lacks (PersonId, RelatedPersonId, RelationType) and
 // PersonRelationships columns no schema has (PersonGuid, RelatedPersonGuid, TreeId), and calls
 // TreeOwnership and MathematicalLinkRepository, which exist nowhere.
