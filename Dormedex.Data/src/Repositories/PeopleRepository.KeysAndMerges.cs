@@ -8,7 +8,7 @@ using Microsoft.Data.Sqlite;
 
 namespace Dormedex.Data.Repositories;
 
-/// <summary>Kit-centric person management — keys, tree-bound people, merges (v1.2-S4).</summary>
+/// <summary>Kit-centric person management — keys, tree-bound people, merges.</summary>
 public sealed partial class PeopleRepository
 {
     /// <summary>Every key on one person, with the person's name and profile ownership.</summary>
@@ -44,7 +44,7 @@ FROM MatchKeys k JOIN Relatives r ON r.Id = k.RelativeId WHERE EXISTS (SELECT 1 
             return rows.Select(ToKey).ToList();
         }, ct);
 
-    /// <summary>The key with this identity, or null — the add-a-person duplicate guard (v1.2-S4).</summary>
+    /// <summary>The key with this identity, or null — the add-a-person duplicate guard.</summary>
     public Task<PersonKey?> FindKeyAsync(int source, string key, CancellationToken ct = default) =>
         db.ReadAsync(async conn =>
         {
@@ -59,7 +59,7 @@ FROM MatchKeys k JOIN Relatives r ON r.Id = k.RelativeId WHERE k.MatchKey = @key
             return ToKeyOrNull(row);
         }, ct);
 
-    /// <summary>One key on whichever person owns it, or null (v1.2-S4).</summary>
+    /// <summary>One key on whichever person owns it, or null.</summary>
     public Task<PersonKey?> GetKeyAsync(long keyId, CancellationToken ct = default) =>
         db.ReadAsync(async conn =>
         {
@@ -73,7 +73,7 @@ FROM MatchKeys k JOIN Relatives r ON r.Id = k.RelativeId WHERE k.Id = @keyId
             return ToKeyOrNull(row);
         }, ct);
 
-    /// <summary>Attach an identity to ANY person — how you assert who a name-only person is (v1.2-S4).
+    /// <summary>Attach an identity to ANY person — how you assert who a name-only person is.
     /// If the person was an ancestor, they burst into view. Primary, so the stripe prints the avatar.</summary>
     public Task<bool> AttachKeyAsync(string personGuid, int source, string key, string name, CancellationToken ct = default) =>
         db.WriteInTransactionAsync(async (conn, _) =>
@@ -98,7 +98,7 @@ UPDATE Relatives SET IsTreeAncestor = 0 WHERE Id = @id;
             return true;
         }, true, ct);
 
-    /// <summary>Make ANY kit person a profile-owning member, the kit becoming its owner key (v1.2-S8).
+    /// <summary>Make ANY kit person a profile-owning member, the kit becoming its owner key.
     /// A kit carried by another person is refused; a kit no person carries yet attaches first; a
     /// person without a profile gets one.</summary>
     public Task<bool> MakeKitOwnerAsync(string personGuid, int source, string kitKey, string kitName, CancellationToken ct = default) =>
@@ -160,7 +160,7 @@ VALUES (@name, @initials, (SELECT coalesce(max(ProfileOrder), 0) + 1 FROM Profil
         };
     }
 
-    /// <summary>Remove a key that was never pushed and has no ICW on its source (v1.2-S4). If that
+    /// <summary>Remove a key that was never pushed and has no ICW on its source. If that
     /// leaves the person keyless, an unlinked profile goes too and the person falls back to a tree
     /// ancestor.</summary>
     public Task<bool> DetachUnpushedKitAsync(long keyId, CancellationToken ct = default) =>
@@ -211,7 +211,7 @@ UPDATE Relatives SET isProfileRelative = 0, IsTreeAncestor = 1 WHERE Id = @Perso
         }, true, ct);
 
     /// <summary>Tree-bound people: non-owners with a source link, plus (when <paramref name="explicitOnly"/>
-    /// is false) non-owners with a declared father, mother or parent relationship (v1.2-S4).</summary>
+    /// is false) non-owners with a declared father, mother or parent relationship.</summary>
     public Task<List<PersonKey>> GetTreeBoundKeysAsync(bool explicitOnly, CancellationToken ct = default) =>
         db.ReadAsync(async conn =>
         {
@@ -232,7 +232,7 @@ FROM MatchKeys k JOIN Relatives r ON r.Id = k.RelativeId WHERE NOT EXISTS (SELEC
             return rows.Select(ToKey).ToList();
         }, ct);
 
-    /// <summary>Remove a never-pushed key (v1.2-S7). A person's last key only goes when no profile,
+    /// <summary>Remove a never-pushed key. A person's last key only goes when no profile,
     /// profile link or ICW holds that person; a person left keyless falls back to a tree ancestor.</summary>
     public Task<bool> RemoveUnusedKeyAsync(long keyId, CancellationToken ct = default) =>
         db.WriteInTransactionAsync(async (conn, _) =>

@@ -7,7 +7,7 @@ namespace Dormedex.Data.Repositories;
 public sealed partial class PeopleRepository
 {
     /// <summary>The matched-on segment, existence, and image paths the match workspace shows
-    /// for one person (v1.2-S4).</summary>
+    /// for one person.</summary>
     public Task<MatchFacts> GetMatchFactsAsync(string personGuid, CancellationToken ct = default) =>
         db.ReadAsync(async conn =>
         {

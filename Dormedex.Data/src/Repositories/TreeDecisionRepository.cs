@@ -5,7 +5,7 @@ using Microsoft.Data.Sqlite;
 
 namespace Dormedex.Data.Repositories;
 
-// Persistence for the operator's standing tree judgements (Tree Analyzer doc §3):
+// Persistence for the operator's standing tree judgements:
 //   - SAME per-record: the operator says pedigree people named differently are the same
 //     person, so a saved tree reloads under one merged node. An alias→canonical mapping.
 //   - DISTINCT per-record: the operator says two people sharing a merged node are genuinely
@@ -143,7 +143,7 @@ WHERE NOT EXISTS (SELECT 1 FROM DGC_TreeNodeDecision WHERE Kind = @Distinct AND 
         }, ct: ct);
     }
 
-    // ---- A/B identity (doc Part 2) -----------------------------------------------------------
+    // ---- A/B identity -----------------------------------------------------------
     // The opaque handle each tree needs to fetch profile A and profile B: a person's MergeKey
     // per provider. DGC_TreeNodeIdentity.
 
