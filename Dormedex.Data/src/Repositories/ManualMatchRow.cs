@@ -38,7 +38,7 @@ public sealed record ManualMatchRow
     public string? DateUpdated { get; init; }
 
     /// <summary>Match logical key — "manual:{Guid}". Carries the Guid because a VM has no natural (KitSource, KitKey) primary key.</summary>
-    public string MatchKey => "manual:" + Guid;
+    public string MatchKey => ManualMatchRepository.KeyPrefix + Guid;
 
     /// <summary>
     /// Returns only the four constructor values, in constructor order, so deconstructing a row

@@ -10,7 +10,7 @@ namespace Dormedex.Data.Repositories;
 /// </summary>
 public sealed class MatchListRepository : IMatchListRepository
 {
-    private DormedexDatabase rw;
+    private DormedexDatabase db;
     /// <summary>
     /// Shared by the page query; CountAsync repeats the same filter inline, so the two must stay in
     /// step or the total will disagree with the pages.
@@ -24,14 +24,14 @@ public sealed class MatchListRepository : IMatchListRepository
 
     public MatchListRepository(DormedexDatabase db)
     {
-        rw = db;
+        this.db = db;
     }
 
 
     public Task<IReadOnlyList<MatchListRow>> GetPageAsync(
         long profileId, string? nameFilter, MatchSortColumn sort, bool descending, int offset, int limit,
         CancellationToken ct = default) =>
-        rw.ReadAsync<IReadOnlyList<MatchListRow>>(async conn =>
+        db.ReadAsync<IReadOnlyList<MatchListRow>>(async conn =>
         {
             // Only fixed column expressions reach the SQL text; the enum picks one, so no caller
             // string is ever spliced in. The CASTs sort numbers stored as text by value rather
@@ -74,7 +74,7 @@ public sealed class MatchListRepository : IMatchListRepository
     /// Counts the same rows GetPageAsync pages through, for sizing the pager.
     /// </summary>
     public Task<long> CountAsync(long profileId, string? nameFilter, CancellationToken ct = default) =>
-        rw.ReadAsync(async conn => await conn.ExecuteScalarAsync<long>(new CommandDefinition(
+        db.ReadAsync(async conn => await conn.ExecuteScalarAsync<long>(new CommandDefinition(
             "SELECT COUNT(*) FROM ProfileToRelative ptr\r\n" +
             "JOIN Relatives p ON p.Id = ptr.RelativeId\r\n" +
             "WHERE ptr.ProfileId = @profileId\r\n" +
@@ -87,7 +87,7 @@ public sealed class MatchListRepository : IMatchListRepository
     /// Returns null when the relative is not linked to this profile.
     /// </summary>
     public Task<MatchListRow?> GetRowAsync(long profileId, long relativeId, CancellationToken ct = default) =>
-        rw.ReadAsync<MatchListRow?>(async conn =>
+        db.ReadAsync<MatchListRow?>(async conn =>
         {
             var r = await conn.QuerySingleOrDefaultAsync(
                 "SELECT ptr.RelativeId, p.RelativeName, p.Sex, ptr.DNAShared, ptr.LargestSegment,\r\n" +

@@ -17,7 +17,6 @@ public sealed class NoteLinkWriteRepository : INoteLinkWriteRepository
         {
             // One stamp feeds both columns, so a new note starts with DateCreated equal to
             // DateUpdated.
-            var now = _clock.Stamp();
             // last_insert_rowid() is per connection, so it must run in this batch on the inserting
             // connection to return the new Id.
             return await conn.ExecuteScalarAsync<long>(new CommandDefinition(
@@ -25,7 +24,7 @@ public sealed class NoteLinkWriteRepository : INoteLinkWriteRepository
                 INSERT INTO RelativeNotes (RelativeId, DateCreated, DateUpdated, ResearchNotes)
                 VALUES (@relativeId, @stamp, @stamp, @text);
                 SELECT last_insert_rowid();
-                """, new { relativeId, stamp = now, text }, cancellationToken: ct));
+                """, new { relativeId, stamp = _clock.Stamp(), text }, cancellationToken: ct));
         }, ct);
 
     /// <summary>

@@ -282,12 +282,11 @@ UPDATE Relatives SET IsTreeAncestor = 1 WHERE Id = @personId
             if (personId == 0) return null;
             // Most recent first: a person born twice belongs to its most recent birth.
             const string Sql = "SELECT MergeSource FROM MergeProvenance WHERE MergedPersonId = @personId ORDER BY Id DESC";
-            long? merge = await conn.ExecuteScalarAsync<long?>(new CommandDefinition(Sql, new { personId = personId }, cancellationToken: ct)).ConfigureAwait(false);
-            return merge;
+            return await conn.ExecuteScalarAsync<long?>(new CommandDefinition(Sql, new { personId }, cancellationToken: ct)).ConfigureAwait(false);
         }, ct);
 
     /// <summary>The merges this person was the most recent survivor of, newest first — the undo
-    /// affordance's list (v1.2-S4). Undone merges are filtered out so an undone merge stops
+    /// affordance's list. Undone merges are filtered out so an undone merge stops
     /// offering another Undo.</summary>
     public Task<List<MergeRecord>> GetMergeHistoryAsync(string personGuid, CancellationToken ct = default) =>
         db.ReadAsync(async conn =>

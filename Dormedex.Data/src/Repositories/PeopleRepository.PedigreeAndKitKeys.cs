@@ -38,11 +38,11 @@ public sealed partial class PeopleRepository
                 SELECT Seq, Name, Sex, BirthYear, BirthPlace, DeathYear, DeathPlace
                 FROM Ahnentafels WHERE RelativeId = @id AND Seq >= 1 AND Seq < @below ORDER BY Seq, Id
                 """;
-			var e = await conn.QueryAsync(new CommandDefinition(SQL, new { id, below }, cancellationToken: ct))
+			var rows = await conn.QueryAsync(new CommandDefinition(SQL, new { id, below }, cancellationToken: ct))
                 .ConfigureAwait(false);
             // Rows arrive ordered by Seq then Id, and GroupBy keeps first-seen order, so each
             // number keeps its lowest-Id row and the list stays in ascending number order.
-            return e.Select(r => new TreeEntry(
+            return rows.Select(r => new TreeEntry(
                     SqlConvert.Long(r.Seq), r.Name as string, r.Sex as string,
                     SqlConvert.NullableInt(r.BirthYear), r.BirthPlace as string,
                     SqlConvert.NullableInt(r.DeathYear), r.DeathPlace as string))

@@ -152,8 +152,8 @@ SELECT last_insert_rowid();",
                 {
                     Name = edit.Name, GivenName = edit.GivenName, Surname = edit.Surname,
                     Sex = NormalizeSex(edit.Sex), WikiTreeId = edit.WikiTreeId,
-                    BirthDate = edit.BirthDate, birthYear = (long?)Year(edit.BirthDate), BirthPlace = edit.BirthPlace,
-                    DeathDate = edit.DeathDate, deathYear = (long?)Year(edit.DeathDate), DeathPlace = edit.DeathPlace,
+                    BirthDate = edit.BirthDate, birthYear = Year(edit.BirthDate), BirthPlace = edit.BirthPlace,
+                    DeathDate = edit.DeathDate, deathYear = Year(edit.DeathDate), DeathPlace = edit.DeathPlace,
                     Email = edit.Email, tree = edit.IsTreeOnly ? 1 : 0, guid, now = this.clock.Stamp(),
                 }, cancellationToken: ct)).ConfigureAwait(false);
             // The note is saved in the same transaction as the person, so a failed note insert
@@ -194,8 +194,8 @@ WHERE Id = @id",
                 {
                     id, Name = edit.Name, GivenName = edit.GivenName, Surname = edit.Surname,
                     sex = edit.Sex is null ? null : NormalizeSex(edit.Sex), edit.WikiTreeId,
-                    edit.BirthDate, birthYear = (long?)Year(edit.BirthDate), edit.BirthPlace,
-                    edit.DeathDate, deathYear = (long?)Year(edit.DeathDate), edit.DeathPlace, edit.Email,
+                    edit.BirthDate, birthYear = Year(edit.BirthDate), edit.BirthPlace,
+                    edit.DeathDate, deathYear = Year(edit.DeathDate), edit.DeathPlace, edit.Email,
                 }, cancellationToken: ct)).ConfigureAwait(false);
             // Null Notes leaves notes alone. "" still reaches SaveNoteAsync and blanks an existing
             // note.

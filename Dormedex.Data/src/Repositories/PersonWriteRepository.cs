@@ -26,18 +26,18 @@ public sealed class PersonWriteRepository : IPersonWriteRepository
             // Supplying a status always restamps StatusDate, even when the value is unchanged.
             if (edit.Status.HasValue)
             {
-                Add("Status", "status", (object?)edit.Status.Value);
+                Add("Status", "status", edit.Status.Value);
                 Add("StatusDate", "statusDate", _clock.Stamp());
             }
             // Null means leave the column alone, so these edits can never set a column to NULL.
-            if (edit.MaternalHaplogroup != null) Add("MaternalHaplogroup", "matHap", (object?)edit.MaternalHaplogroup);
-            if (edit.PaternalHaplogroup != null) Add("PaternalHaplogroup", "patHap", (object?)edit.PaternalHaplogroup);
-            if (edit.Ethnicity != null)          Add("Ethnicity", "eth", (object?)edit.Ethnicity);
-            if (edit.SurnameList != null)        Add("SurnameList", "sur", (object?)edit.SurnameList);
-            if (edit.FamilyLocations != null)    Add("FamilyLocations", "loc", (object?)edit.FamilyLocations);
-            if (edit.ContactName != null)        Add("ContactName", "cname", (object?)edit.ContactName);
-            if (edit.ContactEmail != null)       Add("ContactEmail", "cemail", (object?)edit.ContactEmail);
-            if (edit.UserDefined != null)        Add("UserDefined", "ud", (object?)edit.UserDefined);
+            if (edit.MaternalHaplogroup != null) Add("MaternalHaplogroup", "matHap", edit.MaternalHaplogroup);
+            if (edit.PaternalHaplogroup != null) Add("PaternalHaplogroup", "patHap", edit.PaternalHaplogroup);
+            if (edit.Ethnicity != null)          Add("Ethnicity", "eth", edit.Ethnicity);
+            if (edit.SurnameList != null)        Add("SurnameList", "sur", edit.SurnameList);
+            if (edit.FamilyLocations != null)    Add("FamilyLocations", "loc", edit.FamilyLocations);
+            if (edit.ContactName != null)        Add("ContactName", "cname", edit.ContactName);
+            if (edit.ContactEmail != null)       Add("ContactEmail", "cemail", edit.ContactEmail);
+            if (edit.UserDefined != null)        Add("UserDefined", "ud", edit.UserDefined);
 
             // With nothing to set, no statement is sent.
             if (sets.Count == 0) return 0;
