@@ -95,7 +95,6 @@ public sealed partial class PeopleRepository
     public Task<string> GetOrCreateFromTreeAsync(string sourceKind, string treeKey, string externalPersonId, string? treeName, PersonFields seed, CancellationToken ct = default) =>
         db.WriteInTransactionAsync(async (conn, _) =>
         {
-            long existing = 0;
             var linked = await conn.ExecuteScalarAsync<string>(new CommandDefinition(
                 """
                 SELECT PersonGuid FROM DGC_PersonSourceLink
@@ -105,11 +104,10 @@ public sealed partial class PeopleRepository
             // is created, and the stale link is replaced below.
             if (linked is not null && await PersonUpsertRepository.ResolveGuidAsync(conn, linked, ct).ConfigureAwait(false) is { } guidId)
             {
-                existing = guidId;
                 // Returns the guid now on the resolved row, falling back to the stored link guid
                 // if that read gives null.
                 return await conn.ExecuteScalarAsync<string>(new CommandDefinition(
-                    "SELECT PersonGuid FROM Relatives WHERE Id = @existing", new { existing }, cancellationToken: ct)).ConfigureAwait(false) ?? linked;
+                    "SELECT PersonGuid FROM Relatives WHERE Id = @existing", new { existing = guidId }, cancellationToken: ct)).ConfigureAwait(false) ?? linked;
             }
 
             var guid = Guid.NewGuid().ToString();
