@@ -56,9 +56,9 @@ public sealed class PersonAdminRepository : IPersonAdminRepository
             // A person referenced by a Profiles row is a proband and is never deleted; the method
             // returns false and changes nothing.
             const string checkProbandSql = "SELECT COUNT(*) FROM Profiles WHERE RelativeId = @relativeId";
-            var isProband = await conn.ExecuteScalarAsync<long>(
+            var probandRows = await conn.ExecuteScalarAsync<long>(
                 new CommandDefinition(checkProbandSql, new { relativeId }, cancellationToken: ct));
-            if (isProband > 0) return false;
+            if (probandRows > 0) return false;
 
             // The proband check runs before the transaction opens, so it is not part of the atomic
             // delete.
