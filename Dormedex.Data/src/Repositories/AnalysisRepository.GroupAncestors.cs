@@ -43,13 +43,13 @@ public sealed partial class AnalysisRepository : IAnalysisRepository
                     // Ahnentafel numbers pair as 2n and 2n+1, so even and odd neighbours swap: 6
                     // pairs with 7, 7 with 6. Numbers 1 and below have no partner, and 0 marks
                     // that.
-                    var parentSeq = seq <= 1 ? 0 : (seq % 2 == 0 ? seq + 1 : seq - 1);
+                    var spouseSeq = seq <= 1 ? 0 : (seq % 2 == 0 ? seq + 1 : seq - 1);
                     // The paired name stays null when there is no partner or that number is absent
                     // for this relative.
-                    var parentName = parentSeq > 0 && nameBySeq.TryGetValue((rid, parentSeq), out var pn) ? pn : null;
+                    var spouseName = spouseSeq > 0 && nameBySeq.TryGetValue((rid, spouseSeq), out var pn) ? pn : null;
                     var path = string.Join(" → ", AhnentafelMath.LineOfAscent(seq));
                     // A relative without a name falls back to "#" and the id, for example "#42".
-                    return new GroupCompareRow(rid, (string?)r.RelativeName ?? $"#{rid}", (string?)r.AncestorName ?? "", parentName, path, seq,
+                    return new GroupCompareRow(rid, (string?)r.RelativeName ?? $"#{rid}", (string?)r.AncestorName ?? "", spouseName, path, seq,
                         AhnentafelMath.SideCode(seq), SqlConvert.NullableLong(r.BirthYear), (string?)r.BirthPlace,
                         SqlConvert.NullableLong(r.DeathYear), (string?)r.DeathPlace);
                 }).ToList();

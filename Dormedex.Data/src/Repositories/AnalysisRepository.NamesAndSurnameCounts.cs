@@ -21,7 +21,7 @@ public sealed partial class AnalysisRepository : IAnalysisRepository
         }, ct);
 
     /// <summary>
-    /// Distribuição agregada de sobrenomes (campo StdSurname) no perfil inteiro, já com a flag IsOwn.
+    /// Surname distribution (the StdSurname field) over the whole profile, with the IsOwn flag set.
     /// </summary>
     public Task<IReadOnlyList<SurnameCountRow>> GetSurnameDistributionAsync(long profileId, CancellationToken ct = default) =>
         _db.ReadAsync(async conn =>
@@ -48,7 +48,7 @@ public sealed partial class AnalysisRepository : IAnalysisRepository
                     "GROUP BY a.StdSurname\r\n" +
                     "ORDER BY Cnt DESC, a.StdSurname",
                     new { profileId }, cancellationToken: ct)))
-                .Select(r => (SurnameCountRow)new SurnameCountRow((string)r.Surname, (int)(long)r.Cnt, own.Contains((string)r.Surname)))
+                .Select(r => new SurnameCountRow((string)r.Surname, (int)(long)r.Cnt, own.Contains((string)r.Surname)))
                 .ToList();
         }, ct);
 }

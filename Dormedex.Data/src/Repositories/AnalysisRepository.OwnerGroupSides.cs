@@ -14,18 +14,18 @@ public sealed partial class AnalysisRepository : IAnalysisRepository
             // entry.
             var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-            var ownerOrdinal = await conn.QueryFirstOrDefaultAsync<long?>(
+            var ownerId = await conn.QueryFirstOrDefaultAsync<long?>(
                 new CommandDefinition("SELECT RelativeId FROM Profiles WHERE Id = @profileId",
                     new { profileId }, cancellationToken: ct));
             // A missing profile or a null RelativeId yields an empty map rather than an error.
-            if (ownerOrdinal is null) return (IReadOnlyDictionary<string, string>)map;
+            if (ownerId is null) return (IReadOnlyDictionary<string, string>)map;
 
             foreach (var row in await conn.QueryAsync(new CommandDefinition(
                          @"SELECT GroupName, MIN(Seq) AS MinSeq
 FROM Ahnentafels
 WHERE RelativeId = @oid AND GroupName IS NOT NULL AND GroupName <> ''
 GROUP BY GroupName",
-                         new { oid = ownerOrdinal.Value }, cancellationToken: ct)))
+                         new { oid = ownerId.Value }, cancellationToken: ct)))
             {
                 string g = (string)row.GroupName;
                 // Guards against empty names despite the SQL filter.

@@ -30,19 +30,19 @@ public sealed partial class AnalysisRepository : IAnalysisRepository
             {
                 // Dynamic row values go through SqlConvert so numeric columns convert consistently
                 // whatever the stored type.
-                int rowChr = (int)SqlConvert.Int(r.Chr);
-                double rowStart = (double)SqlConvert.Double(r.StartPoint);
-                double rowEnd = (double)SqlConvert.Double(r.EndPoint);
+                int rowChr = SqlConvert.Int(r.Chr);
+                double rowStart = SqlConvert.Double(r.StartPoint);
+                double rowEnd = SqlConvert.Double(r.EndPoint);
                 // Filtering happens after LIMIT, so fewer than limit rows can come back even when
                 // more segments exist.
                 if (exclude.Count > 0 && FalsePositiveFilter.IsExcluded(rowChr, rowStart, rowEnd, exclude))
                     continue;
-                string? fgNullable = (string?)r.FamilyGroup;
+                string? familyGroup = (string?)r.FamilyGroup;
                 // A missing relative name falls back to "#" plus the id, e.g. "#42".
                 list.Add(new SegmentAnalysisRow((long)r.RelativeId,
                     (string)(r.RelativeName ?? $"#{r.RelativeId}"), rowChr, rowStart, rowEnd,
-                    (double)SqlConvert.Double(r.cMs), (string)r.Side, fgNullable,
-                    GroupColorPalette.ColorFor(fgNullable, colors)));
+                    (double)SqlConvert.Double(r.cMs), (string)r.Side, familyGroup,
+                    GroupColorPalette.ColorFor(familyGroup, colors)));
             }
             return list;
         }, ct);

@@ -57,8 +57,8 @@ public sealed partial class AnalysisRepository : IAnalysisRepository
             // than failing the load; a later duplicate name overwrites an earlier one.
             if (!string.IsNullOrEmpty(group) && color is { } c) result[group] = c.ToHex();
         }
-        // The cast to the read-only interface keeps callers from adding entries, though the
-        // underlying object stays a mutable Dictionary.
-        return (IReadOnlyDictionary<string, string>)result;
+        // Callers see the read-only interface, though the underlying object stays a mutable
+        // Dictionary.
+        return result;
     }
 }

@@ -69,7 +69,7 @@ public sealed partial class AnalysisRepository : IAnalysisRepository
         foreach (var row in rows)
         {
             var id = ((long)row.RelativeId).ToString();
-            string? db = (string?)row.Side;
+            string? side = (string?)row.Side;
             // A missing RelativeName falls back to "#" plus the id, so every match has a display
             // name.
             result[id] = new CL_Match
@@ -80,8 +80,8 @@ public sealed partial class AnalysisRepository : IAnalysisRepository
                 LongestBlock = SqlConvert.Decimal(row.LargestSegment),
                 SharedSegments = SqlConvert.Int(row.Segments),
                 Notes = (string?)row.MRCANote,
-                Paternal = HasSide(db, "Pat"),
-                Maternal = HasSide(db, "Mat"),
+                Paternal = HasSide(side, "Pat"),
+                Maternal = HasSide(side, "Mat"),
             };
         }
         return result;
