@@ -36,7 +36,7 @@ public sealed partial class AncestralHubRepository
     // --------------------------------------------- per-person common ancestors
 
     /// <summary>Replaces stored common ancestors for the pair (unordered), promoting each candidate ancestor.</summary>
-    public async Task<bool> ReplaceCommonAncestorsAsync(SqliteConnection conn, SqliteTransaction a, string personGuidA, string personGuidB, IReadOnlyList<SharedAncestor> ancestors, CancellationToken ct)
+    public async Task<bool> ReplaceCommonAncestorsAsync(SqliteConnection conn, SqliteTransaction tx, string personGuidA, string personGuidB, IReadOnlyList<SharedAncestor> ancestors, CancellationToken ct)
     {
         var pa = await PersonUpsertRepository.ResolveGuidAsync(conn, personGuidA, ct).ConfigureAwait(false);
         var pb = await PersonUpsertRepository.ResolveGuidAsync(conn, personGuidB, ct).ConfigureAwait(false);
@@ -48,7 +48,7 @@ public sealed partial class AncestralHubRepository
         await conn.ExecuteAsync(new CommandDefinition("DELETE FROM PersonCommonAncestor\nWHERE Provider = @Provider AND ((PersonIdA = @a AND PersonIdB = @b) OR (PersonIdA = @b AND PersonIdB = @a))", new { a = pa, b = pb, Provider }, cancellationToken: ct)).ConfigureAwait(false);
         // One stamp is shared by every row of this replacement, so they all carry the same
         // ComputeDate.
-        var now = ts.Stamp();
+        var now = clock.Stamp();
         foreach (var anc in ancestors)
         {
             // Ancestors without a WikiTreeId cannot be promoted to a Relatives row, so they are

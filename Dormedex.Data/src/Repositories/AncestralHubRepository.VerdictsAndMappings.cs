@@ -17,7 +17,7 @@ public sealed partial class AncestralHubRepository
     /// the WikiTree id onto the person. Returns false when the candidate does not exist.
     /// </summary>
     public Task<bool> ConfirmCandidateAsync(long candidateId, CancellationToken ct = default)
-        => awy.WriteInTransactionAsync(async (conn, _) =>
+        => db.WriteInTransactionAsync(async (conn, _) =>
         {
             // The Provider filter makes a candidate of another provider count as missing.
             var row = await conn.QueryFirstOrDefaultAsync(new CommandDefinition(
@@ -47,7 +47,7 @@ public sealed partial class AncestralHubRepository
 
     /// <summary>Rejects one candidate (a durable negative verdict).</summary>
     public Task<int> RejectCandidateAsync(long candidateId, CancellationToken ct = default)
-        => awy.WriteInTransactionAsync((conn, _) => conn.ExecuteAsync(new CommandDefinition(
+        => db.WriteInTransactionAsync((conn, _) => conn.ExecuteAsync(new CommandDefinition(
             """
             UPDATE PersonIdentityCandidate SET Status = @Rejected WHERE Id = @candidateId AND Provider = @Provider
             """,
@@ -58,7 +58,7 @@ public sealed partial class AncestralHubRepository
     /// "waiting to draft" set.</summary>
     public Task<List<(string Guid, string Name)>> ListWithoutIdentityAsync(
         CancellationToken ct = default)
-        => awy.ReadAsync(async conn => (await conn.QueryAsync<(string Guid, string Name)>(new CommandDefinition(
+        => db.ReadAsync(async conn => (await conn.QueryAsync<(string Guid, string Name)>(new CommandDefinition(
             """
             SELECT r.PersonGuid, coalesce(r.RelativeName, '')
             FROM Relatives r
@@ -76,7 +76,7 @@ public sealed partial class AncestralHubRepository
     /// </summary>
     public Task<List<IdentityMapping>> ListMappingsAsync(
         IReadOnlyCollection<string>? alsoGuids = null, CancellationToken ct = default)
-        => awy.ReadAsync(async conn =>
+        => db.ReadAsync(async conn =>
         {
             // Dapper splits each row at the PersonId column: earlier columns fill the mapping,
             // later ones the person. Rows where either side is null become null and are dropped by
