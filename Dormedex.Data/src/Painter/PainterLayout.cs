@@ -4,15 +4,15 @@ using System.Linq;
 
 namespace Dormedex.Data.Painter;
 
-// The pure arithmetic behind the chromosome view (doc §12–§17), kept free of any UI type so it
-// is unit-testable. Built across the §17 stages; stage 1 carried the parsers and "Both sides".
+// The pure arithmetic behind the chromosome view, kept free of any UI type so it
+// is unit-testable.
 //
 // The two-flank placement (paternal above, maternal below) is the ONLY place the lab side is
 // carried as P/M; the "Both sides" computation reads just the two sides internally and never
-// duplicates or stores that split, per the final ruling (doc §13).
+// duplicates or stores that split.
 public static class PainterLayout
 {
-    // Resolve a lab-colour code to a side (doc §14.4). The code's first letter decides; anything
+    // Resolve a lab-colour code to a side. The code's first letter decides; anything
     // unrecognised is PainterSide.Unassigned.
     public static PainterSide SideOf(string? code)
     {
@@ -30,7 +30,7 @@ public static class PainterLayout
         };
     }
 
-    // Canonical 1-letter code round-trip (doc §14.4).
+    // Canonical 1-letter code round-trip.
     public static string Code(PainterSide side) => side switch
     {
         PainterSide.Paternal => "P",
@@ -39,7 +39,7 @@ public static class PainterLayout
         _ => "?",
     };
 
-    // Unit convention (doc §16.6). Landmark prefill and hover tooltips display in MEGABASES, and
+    // Unit convention. Landmark prefill and hover tooltips display in MEGABASES, and
     // only there. ProDigger .tmap spans are already MEGABASES when imported (the BuildImport
     // conversion divides by a factor of a million), but the migrated data carries
     // Chromosome_Lengths_tmap.int in BASE PAIRS (e.g. chromosome 1 = 213,054,000 bp = 213.054 Mb).
@@ -49,7 +49,7 @@ public static class PainterLayout
     public static double ToMegabases(double position) =>
         Math.Abs(position) >= 1000.0 ? position / 1_000_000.0 : position;
 
-    // Synchronised-chromosomes computation (doc §12.3.2): per-flank interval intersection, merged.
+    // Synchronised-chromosomes computation: per-flank interval intersection, merged.
     // "Both" segments are added as they stand, since they already cover both flanks.
     public static IReadOnlyList<(double Start, double End)> BothSides(IEnumerable<PainterSegment> segments)
     {
@@ -77,7 +77,7 @@ public static class PainterLayout
     }
 
     // Greedy interval-graph row assignment for stacking overlap rows within one flank band
-    // (doc §13.5). Reads spans directly; returns a 0-based row index per span, in input order.
+    // Reads spans directly; returns a 0-based row index per span, in input order.
     public static int[] StackRows(IReadOnlyList<(double Start, double End)> spans)
     {
         var rows = new int[spans.Count];
@@ -101,9 +101,8 @@ public static class PainterLayout
         var acc = new List<(double Start, double End)>();
         // Sorting by Start is what lets each span be compared only against the last accumulated
         // interval.
-        foreach (var (s, e0) in spans.Where(s => s.End > s.Start).OrderBy(s => s.Start))
+        foreach (var (s, e) in spans.Where(s => s.End > s.Start).OrderBy(s => s.Start))
         {
-            double e = e0;
             // The <= joins abutting spans as well: (0,5),(5,8) becomes (0,8).
             if (acc.Count > 0 && s <= acc[^1].End) acc[^1] = (acc[^1].Start, Math.Max(acc[^1].End, e));
             else acc.Add((s, e));
@@ -113,5 +112,5 @@ public static class PainterLayout
 }
 
 // One profile (an analysis) — a distribution over chromosomes. The chromosomes themselves are
-// carried by their PainterSegment rows, keyed off the profile id (CD Painter.Profile, doc §15).
+// carried by their PainterSegment rows, keyed off the profile id.
 public sealed record PainterProfile(long ProfileId, string Name, int SegmentCount);

@@ -9,13 +9,13 @@ namespace Dormedex.Data.Painter;
 /// </summary>
 public sealed class SegmentPainterRepository
 {
-    private readonly DormedexDatabase bdz;
+    private readonly DormedexDatabase _db;
 
-    public SegmentPainterRepository(DormedexDatabase db) => bdz = db;
+    public SegmentPainterRepository(DormedexDatabase db) => _db = db;
 
     /// <summary>Profiles that have at least one autosomal segment (chr 1-23).</summary>
     public Task<IReadOnlyList<PainterProfile>> GetProfilesAsync(CancellationToken ct = default) =>
-        bdz.ReadAsync<IReadOnlyList<PainterProfile>>(async conn =>
+        _db.ReadAsync<IReadOnlyList<PainterProfile>>(async conn =>
         {
             // The inner joins drop profiles with no segments on chromosomes 1-23. Segs also counts
             // hidden links, so it can be larger than the GetSegmentsAsync result.
@@ -39,7 +39,7 @@ public sealed class SegmentPainterRepository
     /// Segments of one profile, chromosomes 1-23, ordered biologically; hidden links are skipped.
     /// </summary>
     public Task<IReadOnlyList<PainterSegment>> GetSegmentsAsync(long profileId, CancellationToken ct = default) =>
-        bdz.ReadAsync<IReadOnlyList<PainterSegment>>(async conn =>
+        _db.ReadAsync<IReadOnlyList<PainterSegment>>(async conn =>
         {
             // l.Id breaks ties so segments with identical coordinates keep a stable order. The
             // LEFT JOIN keeps links whose relative row is missing.
@@ -82,7 +82,7 @@ public sealed class SegmentPainterRepository
         var group = (groupName ?? "").Trim();
         // A blank group name returns zero, so ungrouped segments are never set as one block.
         if (group.Length == 0) return Task.FromResult(0);
-        return bdz.WriteInTransactionAsync(async (conn, tx) =>
+        return _db.WriteInTransactionAsync(async (conn, tx) =>
         {
             const string sql = """
                 UPDATE ProfileToMatches SET Side = @code
@@ -111,7 +111,7 @@ public sealed class SegmentPainterRepository
         // Blank names and self-merges return zero without writing. Merging into itself would
         // otherwise report every row as changed.
         if (from.Length == 0 || into.Length == 0 || from == into) return Task.FromResult(0);
-        return bdz.WriteInTransactionAsync(async (conn, tx) =>
+        return _db.WriteInTransactionAsync(async (conn, tx) =>
         {
             const string sql = """
                 UPDATE ProfileToMatches SET GroupName = @into
@@ -127,7 +127,7 @@ public sealed class SegmentPainterRepository
     {
         // An empty selection opens no transaction and reports zero.
         if (segments.Count == 0) return Task.FromResult(0);
-        return bdz.WriteInTransactionAsync(async (conn, tx) =>
+        return _db.WriteInTransactionAsync(async (conn, tx) =>
         {
             // A row hit by two keys in the same selection is counted twice, so the total can
             // exceed the number of distinct rows changed.
