@@ -83,7 +83,7 @@ public sealed class CommonAncestorService
             var promotedByKey = new Dictionary<string, long>();
             // This maps each tree's Seq numbers to their entries for the parent lookup below. A
             // repeated Seq keeps the last entry.
-            var seqsBy = trees.ToDictionary(t => t.TreeRoot, t =>
+            var entriesBySeqByTree = trees.ToDictionary(t => t.TreeRoot, t =>
             {
                 var entriesBySeq = new Dictionary<long, AncestorEntry>();
                 foreach (var x in t.Entries) entriesBySeq[x.Seq] = x;
@@ -181,7 +181,7 @@ public sealed class CommonAncestorService
                 }
             }
 
-            // ---- 9a1 derivation: promoted ancestors -> parent relationships ---------
+            // ---- derivation: promoted ancestors -> parent relationships ---------
             // Per promoted ancestor and per tree it sits in (seq*2 -> father,
             // seq*2+1 -> mother); an edge is kept only when the parent is promoted too.
             var relationships = new HashSet<(long Child, long Parent, string Type)>();
@@ -190,7 +190,7 @@ public sealed class CommonAncestorService
                 if (!promotedByKey.TryGetValue(key, out var childId)) continue;
                 foreach (var (root, seq) in e.Trees)
                 {
-                    var treeSeqs = seqsBy[root];
+                    var treeSeqs = entriesBySeqByTree[root];
                     // Ahnentafel numbering: the father of Seq n is 2n and the mother is 2n+1, e.g.
                     // Seq 5 has father 10 and mother 11.
                     foreach (var (parentSeq, relType) in new[]
