@@ -19,7 +19,7 @@ public sealed partial class KitImportWriter
     {
         var counts = new KitImportCounts();
         string dateAdded = _clock.Stamp();
-        string addedDate = _clock.ImportDate();
+        string importDate = _clock.ImportDate();
         // The comparer follows the source's case rule, so keys in the pair, segment and tree lists
         // find the match-list person regardless of case.
         var personByKey = new Dictionary<string, long>(
@@ -29,7 +29,7 @@ public sealed partial class KitImportWriter
         // Matches fill personByKey, and the later steps skip any key that is not in this kit's
         // match list.
         await EnsureSourceRowAsync(kit.Source, ct).ConfigureAwait(false);
-        await ImportMatchesAsync(kit, counts, personByKey, dateAdded, addedDate, ct).ConfigureAwait(false);
+        await ImportMatchesAsync(kit, counts, personByKey, dateAdded, importDate, ct).ConfigureAwait(false);
         await ImportIcwPairsAsync(kit, counts, personByKey, dateAdded, ct).ConfigureAwait(false);
         await ImportSegmentsAsync(kit, counts, personByKey, dateAdded, ct).ConfigureAwait(false);
         await ImportTreesAsync(kit, counts, personByKey, ct).ConfigureAwait(false);
@@ -39,7 +39,7 @@ public sealed partial class KitImportWriter
     /// <summary>Matches: find-or-create persons, match links, relationships.
     /// Per chunk, committed before the next.</summary>
     private async Task ImportMatchesAsync(KitImport kit, KitImportCounts counts,
-        Dictionary<string, long> personByKey, string dateAdded, string addedDate, CancellationToken ct)
+        Dictionary<string, long> personByKey, string dateAdded, string importDate, CancellationToken ct)
     {
         // Read once, before any chunk runs, and keyed by the other person whichever column holds
         // the owner. It is updated in memory as rows are written, so a match listed twice never
@@ -126,7 +126,7 @@ public sealed partial class KitImportWriter
                     // A match without a key never enters personByKey, so its pairs, segments and
                     // tree are dropped as well.
                     if (string.IsNullOrEmpty(match.Key)) continue;
-                    long id = GetOrCreatePerson(conn, kit.Source, match, false, addedDate, counts);
+                    long id = GetOrCreatePerson(conn, kit.Source, match, false, importDate, counts);
                     // If a key appears twice, the later occurrence's mapping wins. Both
                     // occurrences resolve to the same person through MatchKeys.
                     personByKey[match.Key] = id;

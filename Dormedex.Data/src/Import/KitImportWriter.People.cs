@@ -11,7 +11,7 @@ public sealed partial class KitImportWriter
     /// still empty.
     /// </summary>
     private static long GetOrCreatePerson(SqliteConnection conn, int source, KitMatch match,
-        bool isProfileOwner, string addedDate, KitImportCounts counts)
+        bool isProfileOwner, string importDate, KitImportCounts counts)
     {
         var (key, upper, lower) = KeyForms(source, match.Key);
         // The same lookup as FindOwnerOfKitAsync, so both paths resolve a key to the same person.
@@ -26,7 +26,7 @@ public sealed partial class KitImportWriter
             counts.PersonsExisting++;
             // StatusDate is written only while it is empty.
             Execute(conn, "UPDATE Relatives SET StatusDate = $p0 WHERE Id = $p1 AND coalesce(StatusDate, '') = ''",
-                addedDate, id);
+                importDate, id);
             // Ethnicity and origin locations ride along on every upload: a match's
             // first appearance may have arrived without them.
             if (!string.IsNullOrWhiteSpace(match.Ethnicity) || !string.IsNullOrWhiteSpace(match.Locations))
@@ -66,7 +66,7 @@ public sealed partial class KitImportWriter
                     0, $p10, $p7, $p8, $p9, 0, nullif($p11, ''), nullif($p12, ''))
             """, match.Name, NormalizeSex(match.Sex), match.ContactName ?? "", match.Email ?? "",
             match.MaternalHaplogroup ?? "", match.PaternalHaplogroup ?? "", match.Surnames ?? "",
-            source, isProfileOwner ? 1 : 0, Guid.NewGuid().ToString(), addedDate,
+            source, isProfileOwner ? 1 : 0, Guid.NewGuid().ToString(), importDate,
             EthnicityText(match.Ethnicity), LocationsText(match.Locations));
         // The new person's Id comes from the same connection, just before its primary key row is
         // written.

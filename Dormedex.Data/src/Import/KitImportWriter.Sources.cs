@@ -1,4 +1,5 @@
 using Dormedex.Core;
+using Dormedex.Core.Import;
 using Dormedex.Data.Merge;
 using Microsoft.Data.Sqlite;
 
@@ -15,8 +16,8 @@ public sealed partial class KitImportWriter
     /// </summary>
     private static readonly Dictionary<int, LateSource> LateSources = new()
     {
-        [7] = new(8, "Genomelink", "GL", "&h00A08040", 0, 0),
-        [8] = new(9, "LivingDNA", "LD", "&h0000A0A0", 1, 1),
+        [VendorSource.Genomelink] = new(8, "Genomelink", "GL", "&h00A08040", 0, 0),
+        [VendorSource.LivingDna] = new(9, "LivingDNA", "LD", "&h0000A0A0", 1, 1),
     };
 
     /// <summary>

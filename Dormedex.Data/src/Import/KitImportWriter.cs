@@ -1,6 +1,7 @@
 using Dapper;
 using System.Runtime.CompilerServices;
 using Dormedex.Core;
+using Dormedex.Core.Import;
 using Dormedex.Data.Merge;
 using Microsoft.Data.Sqlite;
 
@@ -29,7 +30,7 @@ public sealed partial class KitImportWriter
     }
 
     /// <summary>Sources whose kit keys compare case-insensitively.</summary>
-    public static bool KeyIgnoresCase(int source) => source is 1 or 5;
+    public static bool KeyIgnoresCase(int source) => source is VendorSource.TwentyThreeAndMe or VendorSource.Ancestry;
 
     /// <summary>The lookup spelling of a key — upper-cased for the case-insensitive
     /// sources.</summary>
