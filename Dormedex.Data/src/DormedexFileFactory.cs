@@ -27,11 +27,11 @@ namespace Dormedex.Data
             {
                 // Bring the fresh file's schema current, then stamp the creator marker.
                 await DormedexSchemaEnsure.EnsureAsync(db, false, ct).ConfigureAwait(false);
-                await DormedexSchemaEnsure.SetInfoAsync(db, "CreatedBy", CreatedByClient, ct).ConfigureAwait(false);
+                await DormedexSchemaEnsure.SetInfoAsync(db, DormedexSchemaEnsure.InfoCreatedBy, CreatedByClient, ct).ConfigureAwait(false);
                 // A null, empty or whitespace version is not written, so CreatedByVersion stays
                 // absent rather than blank.
                 if (!string.IsNullOrWhiteSpace(clientVersion))
-                    await DormedexSchemaEnsure.SetInfoAsync(db, "CreatedByVersion", clientVersion, ct).ConfigureAwait(false);
+                    await DormedexSchemaEnsure.SetInfoAsync(db, DormedexSchemaEnsure.InfoCreatedByVersion, clientVersion, ct).ConfigureAwait(false);
                 return db;
             }
             catch
@@ -49,7 +49,7 @@ namespace Dormedex.Data
         /// <summary>True when the open database carries the client creator marker.</summary>
         public static async Task<bool> WasCreatedByClientAsync(DormedexDatabase db, CancellationToken ct = default)
         {
-            string? created = await DormedexSchemaEnsure.GetInfoAsync(db, "CreatedBy", ct).ConfigureAwait(false);
+            string? created = await DormedexSchemaEnsure.GetInfoAsync(db, DormedexSchemaEnsure.InfoCreatedBy, ct).ConfigureAwait(false);
             // Ordinal and case-sensitive. A missing marker (null) yields false.
             return string.Equals(created, CreatedByClient, System.StringComparison.Ordinal);
         }

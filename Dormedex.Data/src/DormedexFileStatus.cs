@@ -66,7 +66,7 @@ public static class DormedexCompatibility
 			// Keys match case-insensitively; when a key repeats, the last row returned wins.
 			var info = rows.GroupBy(r => r.Key, StringComparer.OrdinalIgnoreCase)
 				.ToDictionary(g => g.Key, g => g.Last().Value, StringComparer.OrdinalIgnoreCase);
-			info.TryGetValue("CreatedBy", out var createdBy);
+			info.TryGetValue(DormedexSchemaEnsure.InfoCreatedBy, out var createdBy);
 			info.TryGetValue(InfoDormedexSchemaLevel, out var levelText);
 			info.TryGetValue(InfoDormedexAppVersion, out var appVersion);
 
@@ -74,7 +74,7 @@ public static class DormedexCompatibility
 			int? level = int.TryParse(levelText, out var parsed) ? parsed : null;
 			// CreatedBy must match exactly, including case, unlike the keys.
 			return new DormedexFileStatus(
-				string.Equals(createdBy, "AlnoTroClient", StringComparison.Ordinal),
+				string.Equals(createdBy, DormedexFileFactory.CreatedByClient, StringComparison.Ordinal),
 				level,
 				string.IsNullOrWhiteSpace(appVersion) ? null : appVersion);
 		}, ct).ConfigureAwait(false);
