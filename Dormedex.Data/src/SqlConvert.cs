@@ -22,7 +22,7 @@ public static class SqlConvert
     {
         null or DBNull => null,
         double d => d,
-        float f => (double)f,
+        float f => f,
         long l => l,
         int i => i,
         decimal m => (double)m,

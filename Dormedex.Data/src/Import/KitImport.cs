@@ -61,7 +61,7 @@ public readonly record struct KitOwner(
     long ProfileId,
     bool PersonCreated);
 
-/// <summary>What one <see cref="KitImporter.Import"/> call did. The per-entity
+/// <summary>What one <see cref="KitImportWriter.ImportAsync"/> call did. The per-entity
 /// inserted/existing pairs are from the dedup primitives (the honest "N new, M
 /// already here"); <see cref="SegmentUserDataCarried"/> counts segments whose
 /// preserved user columns were carried verbatim from the files.</summary>

@@ -25,10 +25,10 @@ internal static class SqlRows
         {
             // Keys keep the reader's exact column names. If a result repeats a column name, the
             // later column overwrites the earlier one.
-            var g = new Dictionary<string, object?>(reader.FieldCount, StringComparer.Ordinal);
+            var row = new Dictionary<string, object?>(reader.FieldCount, StringComparer.Ordinal);
             for (int i = 0; i < reader.FieldCount; i++)
-                g[reader.GetName(i)] = reader.IsDBNull(i) ? null : reader.GetValue(i);  // SQLite storage class: long / double / string / null
-            rows.Add(g);
+                row[reader.GetName(i)] = reader.IsDBNull(i) ? null : reader.GetValue(i);  // SQLite storage class: long / double / string / null
+            rows.Add(row);
         }
         return rows;
     }
