@@ -21,7 +21,7 @@ public sealed partial class AnalysisRepository : IAnalysisRepository
         }, ct);
 
     /// <summary>
-    /// Surname distribution (the StdSurname field) over the whole profile, with the IsOwn flag set.
+    /// Surname distribution (the StdSurname field) over the whole profile, with the IsOwnSurname flag set.
     /// </summary>
     public Task<IReadOnlyList<SurnameCountRow>> GetSurnameDistributionAsync(long profileId, CancellationToken ct = default) =>
         _db.ReadAsync(async conn =>
