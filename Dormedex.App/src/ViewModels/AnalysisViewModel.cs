@@ -52,7 +52,7 @@ public sealed partial class AnalysisViewModel : WorkspaceViewModel
     [ObservableProperty] private string _status = "";
 
     /// <summary>Raised (possibly off the UI thread) with match-id pairs that share an ancestor.</summary>
-    public event Action<List<(string MatchId1, string MatchId2)>>? AncestorPairsReady;
+    public event Action<List<(string M1, string M2)>>? AncestorPairsReady;
 
     /// <summary>Raised once the ancestor overlay of a WIC run is complete.</summary>
     public event Action? AncestorsCompleted;
@@ -198,7 +198,7 @@ public sealed partial class AnalysisViewModel : WorkspaceViewModel
     });
 
     /// <summary>The match-id pairs of the last WIC run that share an ancestor, kept for a view made afterwards.</summary>
-    public List<(string MatchId1, string MatchId2)> WicAncestorPairs => _wic?.AncestorOverlay.Keys.ToList() ?? new();
+    public List<(string M1, string M2)> WicAncestorPairs => _wic?.AncestorOverlay.Keys.ToList() ?? new();
 
     /// <summary>The ordinal-ordered key the WIC lookups use for a pair of match ids.</summary>
     private static (string, string) PairKey(string a, string b) => string.CompareOrdinal(a, b) <= 0 ? (a, b) : (b, a);

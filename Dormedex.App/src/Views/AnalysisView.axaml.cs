@@ -79,7 +79,7 @@ public partial class AnalysisView : UserControl
     }
 
     private void OnAncestorPairsReady(
-        List<(string MatchId1, string MatchId2)> pairs)
+        List<(string M1, string M2)> pairs)
     {
         // Pair batches can arrive while results are still coming in, possibly off the UI thread,
         // so the heatmap is touched only through a UI-thread post; each batch is merged in.
