@@ -1,3 +1,4 @@
+using Dormedex.Core.Import;
 using Microsoft.Data.Sqlite;
 
 namespace Dormedex.Import.Client;
@@ -8,5 +9,5 @@ public sealed record ImportContext(
     ImportWriter Writer,
     long ProfileId,            // Person.Id of the test owner (== their Profile id)
     long KitRelativeId,        // self row id for this kit
-    Dormedex.Core.Import.ImportOptions Options,
-    Dormedex.Core.Import.ImportTally Tally);
+    ImportOptions Options,
+    ImportTally Tally);

@@ -12,7 +12,7 @@ public sealed class ImportWriter : IDisposable
     private readonly SqliteConnection _conn;
     private readonly SqliteTransaction _tx;
     private readonly SqliteCommand _insertPerson, _insertKey, _upsertMatchSummary, _insertSegment, _insertIcw,
-        _clearTree, _insertTree;
+        _clearTree, _insertAncestor;
     /// <summary>
     /// The key is scoped by source, so the same MatchKey from two sources maps to two different
     /// people.
@@ -64,7 +64,7 @@ public sealed class ImportWriter : IDisposable
 
         _clearTree = Prepare("DELETE FROM Ahnentafels WHERE RelativeId = $rid", "$rid");
 
-        _insertTree = Prepare(
+        _insertAncestor = Prepare(
             """
             INSERT INTO Ahnentafels (RelativeId, Seq, Surname, StdSurname, Name, Sex, BirthYear, BirthPlace, DeathYear, DeathPlace)
             VALUES ($rid, $seq, $sur, $std, $name, $sex, $by, $bp, $dy, $dp)
@@ -191,17 +191,17 @@ public sealed class ImportWriter : IDisposable
     public void InsertAncestor(long relativeId, long seq, string? name, string? surname, string? sex,
         long? birthYear, string? birthPlace, long? deathYear, string? deathPlace)
     {
-        Set(_insertTree, "$rid", relativeId);
-        Set(_insertTree, "$seq", seq);
-        Set(_insertTree, "$sur", surname);
-        Set(_insertTree, "$std", SurnameNormalizer.ToStdSurname(surname ?? ""));
-        Set(_insertTree, "$name", name);
-        Set(_insertTree, "$sex", sex);
-        Set(_insertTree, "$by", birthYear);
-        Set(_insertTree, "$bp", birthPlace);
-        Set(_insertTree, "$dy", deathYear);
-        Set(_insertTree, "$dp", deathPlace);
-        _insertTree.ExecuteNonQuery();
+        Set(_insertAncestor, "$rid", relativeId);
+        Set(_insertAncestor, "$seq", seq);
+        Set(_insertAncestor, "$sur", surname);
+        Set(_insertAncestor, "$std", SurnameNormalizer.ToStdSurname(surname ?? ""));
+        Set(_insertAncestor, "$name", name);
+        Set(_insertAncestor, "$sex", sex);
+        Set(_insertAncestor, "$by", birthYear);
+        Set(_insertAncestor, "$bp", birthPlace);
+        Set(_insertAncestor, "$dy", deathYear);
+        Set(_insertAncestor, "$dp", deathPlace);
+        _insertAncestor.ExecuteNonQuery();
     }
 
     public long? TryGetPerson(int source, string key)
@@ -236,6 +236,6 @@ public sealed class ImportWriter : IDisposable
         _insertSegment.Dispose();
         _insertIcw.Dispose();
         _clearTree.Dispose();
-        _insertTree.Dispose();
+        _insertAncestor.Dispose();
     }
 }

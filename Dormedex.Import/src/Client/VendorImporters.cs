@@ -1,3 +1,4 @@
+using Dormedex.Core.Import;
 using Microsoft.Data.Sqlite;
 
 namespace Dormedex.Import.Client;
@@ -7,15 +8,6 @@ namespace Dormedex.Import.Client;
 /// </summary>
 public static class VendorImporters
 {
-    /// <summary>
-    /// Numeric source ids stored with each person, segment and ICW row. The same vendor key under
-    /// another source id resolves to a different person.
-    /// </summary>
-    private const int SourceTwentyThreeAndMe = 1;
-    private const int SourceFtdna = 2;
-    private const int SourceGedMatch = 3;
-    private const int SourceAncestry = 5;
-    private const int SourceMyHeritage = 6;
     /// <summary>
     /// Chromosome 23 is X. It has its own minimum size and is the top of the accepted chromosome
     /// range.
@@ -43,17 +35,17 @@ public static class VendorImporters
         // Matches must be resolved before segments and ICWs. Those only look up people that
         // already exist and skip any they cannot find.
         Stream(c.Client, "SELECT kitb, shared, largest FROM GM_Match", r =>
-            ResolveMatch(c, SourceGedMatch, Str(r, 0),
+            ResolveMatch(c, VendorSource.GedMatch, Str(r, 0),
                 kits, Dbl(r, 1), Dbl(r, 2), null));
 
         // Columns are reordered so p1/p2 become start/end and cm follows them, matching the
         // ImportSegment parameter order.
         StreamP(c.Client, "SELECT kitb, chromosome, cm, p1, p2, snps FROM GM_Segment WHERE kita = $p", "$p", kitA,
-            r => ImportSegment(c, SourceGedMatch, Str(r, 0), Int(r, 1),
+            r => ImportSegment(c, VendorSource.GedMatch, Str(r, 0), Int(r, 1),
                 Dbl(r, 3), Dbl(r, 4), Dbl(r, 2), Long(r, 5)));
 
         Stream(c.Client, "SELECT kita, kitb, totalCM FROM GM_ICW", r =>
-            ImportIcw(c, SourceGedMatch, Str(r, 0), Str(r, 1), Dbl(r, 2), null));
+            ImportIcw(c, VendorSource.GedMatch, Str(r, 0), Str(r, 1), Dbl(r, 2), null));
     }
 
     /// <summary>Imports FamilyTreeDNA (Matches2 / Chromo2 / ICW2).</summary>
@@ -70,17 +62,17 @@ FROM FTDNA_Matches2",
                 // A NULL Female flag leaves sex unknown rather than defaulting it to "M".
                 string? sex = r.IsDBNull(2) ? null : (ToBool(r.GetValue(2)) ? "F" : "M");
                 var info = new PersonInfo(Str(r, 1), sex, Str(r, 3), Str(r, 4), Str(r, 5), Str(r, 6));
-                ResolveMatch(c, SourceFtdna, Str(r, 0), in info, Dbl(r, 7), Dbl(r, 8), null, Str(r, 9));
+                ResolveMatch(c, VendorSource.Ftdna, Str(r, 0), in info, Dbl(r, 7), Dbl(r, 8), null, Str(r, 9));
             });
 
         var kitA = ScalarString(c.Client, "SELECT eKit1 FROM FTDNA_Matches2 LIMIT 1");
 
         StreamP(c.Client, "SELECT eKit2, chromosome, cmfloat, p1, p2, snpsI FROM FTDNA_Chromo2 WHERE eKit1 = $p", "$p", kitA,
-            r => ImportSegment(c, SourceFtdna, Str(r, 0), Int(r, 1),
+            r => ImportSegment(c, VendorSource.Ftdna, Str(r, 0), Int(r, 1),
                 Dbl(r, 3), Dbl(r, 4), Dbl(r, 2), Long(r, 5)));
 
         Stream(c.Client, "SELECT eKitMatch1, eKitMatch2 FROM FTDNA_ICW2", r =>
-            ImportIcw(c, SourceFtdna, Str(r, 0), Str(r, 1), null, null));
+            ImportIcw(c, VendorSource.Ftdna, Str(r, 0), Str(r, 1), null, null));
     }
 
     /// <summary>Imports AncestryDNA (matchGroups / ICW).</summary>
@@ -95,11 +87,11 @@ FROM Ancestry_matchGroups",
             r =>
             {
                 var info = new PersonInfo(Str(r, 1), Str(r, 2), null, null, null, null);
-                ResolveMatch(c, SourceAncestry, Str(r, 0), in info, Dbl(r, 3), Dbl(r, 4), Long(r, 5), null);
+                ResolveMatch(c, VendorSource.Ancestry, Str(r, 0), in info, Dbl(r, 3), Dbl(r, 4), Long(r, 5), null);
             });
 
         Stream(c.Client, "SELECT matchid, icwid, sharedCentimorgans, numSharedSegments FROM Ancestry_ICW", r =>
-            ImportIcw(c, SourceAncestry, Str(r, 0), Str(r, 1), Dbl(r, 2), Long(r, 3)));
+            ImportIcw(c, VendorSource.Ancestry, Str(r, 0), Str(r, 1), Dbl(r, 2), Long(r, 3)));
     }
 
     /// <summary>Imports MyHeritage (Match / Triangulate / ICW).</summary>
@@ -113,17 +105,17 @@ FROM MH_Match",
             r =>
             {
                 var info = new PersonInfo(Str(r, 1), Str(r, 2), null, null, null, Str(r, 3));
-                ResolveMatch(c, SourceMyHeritage, Str(r, 0), in info,
+                ResolveMatch(c, VendorSource.MyHeritage, Str(r, 0), in info,
                     Dbl(r, 4), Dbl(r, 5), Long(r, 6), Str(r, 7));
             });
 
         // Unlike GEDmatch and FTDNA, these rows are not filtered to one profile kit.
         Stream(c.Client, "SELECT guid2, chromosome, cm, start, end, snps FROM MH_Triangulate", r =>
-            ImportSegment(c, SourceMyHeritage, Str(r, 0), Int(r, 1),
+            ImportSegment(c, VendorSource.MyHeritage, Str(r, 0), Int(r, 1),
                 Dbl(r, 3), Dbl(r, 4), Dbl(r, 2), Long(r, 5)));
 
         Stream(c.Client, "SELECT id1, id2, totalCM, num_segments FROM MH_ICW", r =>
-            ImportIcw(c, SourceMyHeritage, Str(r, 0), Str(r, 1), Dbl(r, 2), Long(r, 3)));
+            ImportIcw(c, VendorSource.MyHeritage, Str(r, 0), Str(r, 1), Dbl(r, 2), Long(r, 3)));
     }
 
     /// <summary>Imports 23andMe (Matches / ICW).</summary>
@@ -138,12 +130,12 @@ FROM MeAnd23W_Matches",
             r =>
             {
                 var info = new PersonInfo(Str(r, 1), Str(r, 2), null, Str(r, 6), Str(r, 7), Str(r, 3));
-                ResolveMatch(c, SourceTwentyThreeAndMe, Str(r, 0), in info,
+                ResolveMatch(c, VendorSource.TwentyThreeAndMe, Str(r, 0), in info,
                     Dbl(r, 4), null, Long(r, 5), Str(r, 8));
             });
 
         Stream(c.Client, "SELECT id1, id2, totalCM FROM MeAnd23W_ICW", r =>
-            ImportIcw(c, SourceTwentyThreeAndMe, Str(r, 0), Str(r, 1), Dbl(r, 2), null));
+            ImportIcw(c, VendorSource.TwentyThreeAndMe, Str(r, 0), Str(r, 1), Dbl(r, 2), null));
     }
 
     // ---- shared helpers ------------------------------------------------

@@ -71,7 +71,7 @@ public sealed class GedcomImporter
     {
         Individual? person = null;
         Family? family = null;
-        string? event1 = null;
+        string? eventTag = null;
         foreach (var line in lines)
         {
             var parts = line.Trim().Split(' ', 3);
@@ -83,7 +83,7 @@ public sealed class GedcomImporter
                 family = value == "FAM" ? families[parts[1]] = new Family() : null;
                 continue;
             }
-            if (level == 1) event1 = parts[1];
+            if (level == 1) eventTag = parts[1];
             if (person is not null)
                 switch (level, parts[1])
                 {
@@ -93,10 +93,10 @@ public sealed class GedcomImporter
                         break;
                     case (1, "SEX"): person.Sex = value; break;
                     case (1, "FAMC"): person.ChildOf ??= value; break;
-                    case (2, "DATE") when event1 == "BIRT": person.BirthDate = value; break;
-                    case (2, "PLAC") when event1 == "BIRT": person.BirthPlace = value; break;
-                    case (2, "DATE") when event1 == "DEAT": person.DeathDate = value; break;
-                    case (2, "PLAC") when event1 == "DEAT": person.DeathPlace = value; break;
+                    case (2, "DATE") when eventTag == "BIRT": person.BirthDate = value; break;
+                    case (2, "PLAC") when eventTag == "BIRT": person.BirthPlace = value; break;
+                    case (2, "DATE") when eventTag == "DEAT": person.DeathDate = value; break;
+                    case (2, "PLAC") when eventTag == "DEAT": person.DeathPlace = value; break;
                 }
             else if (family is not null && level == 1)
                 if (parts[1] == "HUSB") family.Husband = value;
