@@ -142,9 +142,9 @@ public sealed partial class ImportViewModel : WorkspaceViewModel
 
         // The importer only reads from a path, so pasted rows go through a temp file. The GUID
         // keeps repeated pastes from sharing a file.
-        string tmp = Path.Combine(Path.GetTempPath(), $"dormedex-paste-{Guid.NewGuid():N}.csv");
-        await File.WriteAllTextAsync(tmp, PasteText);
-        await RunCsvImportAsync(tmp, deleteAfter: true);
+        string tempPath = Path.Combine(Path.GetTempPath(), $"dormedex-paste-{Guid.NewGuid():N}.csv");
+        await File.WriteAllTextAsync(tempPath, PasteText);
+        await RunCsvImportAsync(tempPath, deleteAfter: true);
     }
 
     private async Task RunCsvImportAsync(string path, bool deleteAfter)
@@ -245,8 +245,7 @@ public sealed partial class ImportViewModel : WorkspaceViewModel
 
         await RunAsync("AlnoTro Client Database", async progress =>
         {
-            var importer = new AlnoTroClientImporter();
-            ImportResult result = await importer.ImportAsync(
+            ImportResult result = await new AlnoTroClientImporter().ImportAsync(
                 session.Database!, session.ActiveProfile!.Id, path, options, progress);
             // A failed import is not recorded in the history.
             return (Describe(result), result.Succeeded ? result.Tallies.Sum(Added) : null);
@@ -295,7 +294,7 @@ public sealed partial class ImportViewModel : WorkspaceViewModel
     private async Task RunAsync(string title, Func<IProgress<string>, Task<(string Summary, int? Added)>> work)
     {
         long profileId = session.ActiveProfile!.Id;
-        var elapsed = Stopwatch.StartNew();
+        var stopwatch = Stopwatch.StartNew();
         IsRunning = true;
         Summary = "";
         Progress = "Starting…";
@@ -309,7 +308,7 @@ public sealed partial class ImportViewModel : WorkspaceViewModel
             if (added is int count)
             {
                 await session.Profiles.AddImportHistoryAsync(profileId, title, clock.ImportDate(), count,
-                    (int)elapsed.Elapsed.TotalMinutes);
+                    (int)stopwatch.Elapsed.TotalMinutes);
             }
 
             Summary = result;

@@ -36,8 +36,7 @@ public sealed partial class MrcaGroupNodeViewModel : ObservableObject
         // Set before the await so that collapsing and re-expanding during the load cannot start a
         // second load and add every member twice.
         _loaded = true;
-        var members = await _loadMembers(GroupName);
-        foreach (var m in members) Members.Add(m);
+        foreach (var m in await _loadMembers(GroupName)) Members.Add(m);
     }
 
     [ObservableProperty] private string? _colorHex;

@@ -13,7 +13,7 @@ public partial class DashboardView : UserControl
         InitializeComponent();
     }
 
-    // Generic navigation hook: any stat tile can carry Tag="<TargetView>" and the
+    // Generic navigation hook: any stat tile can carry Tag="<workspace title>" and the
     // Dashboard jumps straight to it on double-click.
     private void OnTileDoubleTapped(object? sender, TappedEventArgs e)
     {

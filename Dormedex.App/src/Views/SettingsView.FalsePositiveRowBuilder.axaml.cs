@@ -8,10 +8,10 @@ namespace Dormedex.App.Views;
 
 public partial class SettingsView : UserControl
 {
-    private partial class SettingsLayoutBuilder
+    private partial class TemplateBuilders
     {
         // Row template for a false-positive region: chromosome, start/end (Mbp) and a delete button.
-        public static object BuildFalsePositiveRow(IServiceProvider serviceProvider)
+        public static object BuildFalsePositiveItem(IServiceProvider serviceProvider)
         {
             var row = new StackPanel
             {
