@@ -52,12 +52,12 @@ public static class DormedexCompatibility
 	{
 		return await db.ReadAsync<DormedexFileStatus>(async conn =>
 		{
-			var exists = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
+			var tableCount = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
 				"SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name='DGC_SchemaInfo'",
 				cancellationToken: ct)).ConfigureAwait(false);
 			// Without the table the file counts as not client-made and unversioned, so
 			// IsPeopleReady is false.
-			if (exists <= 0)
+			if (tableCount <= 0)
 				return new DormedexFileStatus(CreatedByClient: false, DormedexSchemaLevel: null, DormedexAppVersion: null);
 
 			var rows = await conn.QueryAsync<(string Key, string Value)>(new CommandDefinition(

@@ -190,7 +190,7 @@ public sealed class CommonAncestorService
                 if (!promotedByKey.TryGetValue(key, out var childId)) continue;
                 foreach (var (root, seq) in e.Trees)
                 {
-                    var treeSeqs = entriesBySeqByTree[root];
+                    var entriesBySeq = entriesBySeqByTree[root];
                     // Ahnentafel numbering: the father of Seq n is 2n and the mother is 2n+1, e.g.
                     // Seq 5 has father 10 and mother 11.
                     foreach (var (parentSeq, relType) in new[]
@@ -199,7 +199,7 @@ public sealed class CommonAncestorService
                                  (seq * 2 + 1, "mother")
                              })
                     {
-                        if (!treeSeqs.TryGetValue(parentSeq, out var parentEntry)) continue;
+                        if (!entriesBySeq.TryGetValue(parentSeq, out var parentEntry)) continue;
                         var parentKey = IdentityKey(parentEntry);
                         // A parent without an identity key, or one found in only one tree, was
                         // never promoted, so no edge is recorded for it.
@@ -269,10 +269,10 @@ public sealed class CommonAncestorService
         var rows = await conn.QueryAsync(new CommandDefinition(
             "SELECT RelativeId, DNAShared FROM ProfileToRelative WHERE ProfileId=@profileId",
             new { profileId }, cancellationToken: ct));
-        var d = new Dictionary<long, double>();
+        var sharedCm = new Dictionary<long, double>();
         // If a relative appears twice for the profile, the last row read sets its shared cM.
-        foreach (var r in rows) d[(long)r.RelativeId] = SqlConvert.Double(r.DNAShared);
-        return d;
+        foreach (var r in rows) sharedCm[(long)r.RelativeId] = SqlConvert.Double(r.DNAShared);
+        return sharedCm;
     }
 
     private static async Task<Dictionary<string, long>> LoadPromotedIndexAsync(DbConnection conn, CancellationToken ct)
@@ -283,11 +283,11 @@ public sealed class CommonAncestorService
             cancellationToken: ct));
         // Lookups ignore case so stored GUID text matches the lower-case form that Guid.ToString
         // produces.
-        var d = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
+        var promotedByGuid = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
         foreach (var r in rows)
             if (r.PersonGuid is string g)
-                d[g] = (long)r.Id;
-        return d;
+                promotedByGuid[g] = (long)r.Id;
+        return promotedByGuid;
     }
 
     private static async Task<(long Id, bool IsNew)> PromoteAsync(

@@ -145,6 +145,6 @@ public sealed partial class KitImportWriter
 
     /// <summary>The (person, chromosome, start, end) identity of a segment,
     /// positions rounded to a tenth.</summary>
-    private static (long, int, long, long) SegmentKey(long matchId, int chr, double start, double end)
-        => (matchId, chr, (long)Math.Round(start * 10), (long)Math.Round(end * 10));
+    private static (long, int, long, long) SegmentKey(long personId, int chr, double start, double end)
+        => (personId, chr, (long)Math.Round(start * 10), (long)Math.Round(end * 10));
 }

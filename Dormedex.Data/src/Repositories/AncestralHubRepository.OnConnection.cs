@@ -74,7 +74,7 @@ public sealed partial class AncestralHubRepository
     public async Task<List<SharedAncestor>> GetCommonAncestorsAsync(SqliteConnection conn, string personGuid, string? otherGuid, CancellationToken ct)
     {
         var pa = await PersonUpsertRepository.ResolveGuidAsync(conn, personGuid, ct).ConfigureAwait(false);
-        var pb = otherGuid is null ? (long?)null : await PersonUpsertRepository.ResolveGuidAsync(conn, otherGuid, ct).ConfigureAwait(false);
+        var pb = otherGuid is null ? null : await PersonUpsertRepository.ResolveGuidAsync(conn, otherGuid, ct).ConfigureAwait(false);
         // An unknown other guid returns nothing instead of widening to every partner. Only a null
         // otherGuid means "all pairs".
         if (!pa.HasValue || (otherGuid is not null && !pb.HasValue)) return new List<SharedAncestor>();

@@ -111,7 +111,7 @@ ORDER BY a.Depth, a.TreeName", new { source, kitKey, Provider }, cancellationTok
                 Id = (long)r.Id,
                 PersonId = (long)r.PersonId,
                 AncestorWikiTreeId = r.AncestorWikiTreeId as string,
-                AncestorPersonId = SqlConvert.NullableInt64(r.AncestorPersonId),
+                AncestorPersonId = SqlConvert.NullableLong(r.AncestorPersonId),
                 Depth = (int)r.Depth,
                 TreeName = r.TreeName as string,
                 Confidence = (int)r.Confidence
@@ -201,14 +201,14 @@ ORDER BY h.MinGeneration DESC, h.MemberCount DESC, h.TopSharedCm DESC NULLS LAST
             return rows.Select(r => new AncestorHub
             {
                 Id = (long)r.Id,
-                AncestorPersonId = SqlConvert.NullableInt64(r.AncestorPersonId),
+                AncestorPersonId = SqlConvert.NullableLong(r.AncestorPersonId),
                 AncestorWikiTreeId = r.AncestorWikiTreeId as string,
                 AncestorName = r.AncestorName as string,
-                BirthYear = SqlConvert.NullableInt32(r.BirthYear),
-                DeathYear = SqlConvert.NullableInt32(r.DeathYear),
+                BirthYear = SqlConvert.NullableInt(r.BirthYear),
+                DeathYear = SqlConvert.NullableInt(r.DeathYear),
                 Sex = r.Sex as string,
-                MemberCount = SqlConvert.NullableInt32(r.MemberCount) ?? 0,
-                MinGeneration = SqlConvert.NullableInt32(r.MinGeneration) ?? 0,
+                MemberCount = SqlConvert.NullableInt(r.MemberCount) ?? 0,
+                MinGeneration = SqlConvert.NullableInt(r.MinGeneration) ?? 0,
                 TopSharedCm = SqlConvert.NullableDouble(r.TopSharedCm)
             }).ToList();
         }, ct);

@@ -19,7 +19,7 @@ public sealed class MaintenanceRepository(DormedexDatabase db) : IMaintenanceRep
     ];
 
     /// <summary>
-    /// Rebuilds <see cref="Entities.Ahnentafel.GroupName"/> for every tree the
+    /// Rebuilds <see cref="AhnentafelEntry.GroupName"/> for every tree the
     /// profile touches.
     /// </summary>
     public async Task<int> RecomputeFamilyGroupsAsync(

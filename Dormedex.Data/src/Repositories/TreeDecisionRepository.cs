@@ -246,8 +246,7 @@ WHERE NOT EXISTS (SELECT 1 FROM DGC_SurnameVariant
                 // ExecuteAsync returns rows affected: 1 when inserted, 0 when NOT EXISTS skipped
                 // the pair. A pair repeated within one batch is seen by its later insert in the
                 // same transaction, so it is counted once. Empty input returns 0.
-                int rows = await conn.ExecuteAsync(new CommandDefinition(sql, new { primary, alternate = alt, source, now }, cancellationToken: ct)).ConfigureAwait(false);
-                added += rows;
+                added += await conn.ExecuteAsync(new CommandDefinition(sql, new { primary, alternate = alt, source, now }, cancellationToken: ct)).ConfigureAwait(false);
             }
             return added;
         }, ct: ct);
