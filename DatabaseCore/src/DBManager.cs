@@ -503,13 +503,13 @@ WHERE Name IS NOT NULL AND Name != ''");
             return await dbConnection.QueryAsync<MH_Ancestors>(sql);
         }
 
-        public async Task AddAncestryProfile(Ancestry_Profiles obj)
+        public async Task AddAncestryProfile(Ancestry_Profiles profile)
         {
             // The guid is normalised (quotes removed, upper-cased) before the existence check, and
-            // the same value is written back onto obj so that the stored row matches later
+            // the same value is written back onto profile so that the stored row matches later
             // upper(guid) lookups.
-            string strId = obj.guid.Replace("\"", string.Empty).ToUpper();
-            obj.guid = strId;
+            string strId = profile.guid.Replace("\"", string.Empty).ToUpper();
+            profile.guid = strId;
             try
             {
                 string sql = "select COUNT(*) from Ancestry_Profiles where upper(guid)=? limit 1";
@@ -529,7 +529,7 @@ WHERE Name IS NOT NULL AND Name != ''");
             }
             
             // Any exception from the insert goes to the caller, unlike the check above.
-            await dbConnection.InsertAsync(obj);
+            await dbConnection.InsertAsync(profile);
         }
 
         // Delete all matchTree rows for a given match guid (used before re-scraping a match tree)
@@ -567,25 +567,25 @@ WHERE Name IS NOT NULL AND Name != ''");
         // Inserts a set of match tree nodes
         public async Task AddMatchTreeItems(List<Ancestry_matchTrees> items)
         {
-            foreach (var x in items)
+            foreach (var item in items)
             {
-                string strMatchId = (x.matchid ?? "").Replace("\"", string.Empty).ToUpper();
+                string strMatchId = (item.matchid ?? "").Replace("\"", string.Empty).ToUpper();
                 await dbConnection.ExecuteAsync(
                     "INSERT OR REPLACE INTO Ancestry_matchTrees (matchid, personId, surname, given, subjectGender, birthdate, birthplace, deathdate, deathplace, fatherId, motherId, source, created_date, relid, loginUsername, sync) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)",
-                    strMatchId, x.personId, x.surname, x.given, x.subjectGender, x.birthdate, x.birthplace,
-                    x.deathdate, x.deathplace, x.fatherId, x.motherId, x.source, x.created_date, x.relid,
-                    x.loginUsername, x.sync);
+                    strMatchId, item.personId, item.surname, item.given, item.subjectGender, item.birthdate, item.birthplace,
+                    item.deathdate, item.deathplace, item.fatherId, item.motherId, item.source, item.created_date, item.relid,
+                    item.loginUsername, item.sync);
             }
         }
 
         // Inserts a match tree node, skipping duplicates
-        public async Task AddMatchTreeItem(Ancestry_matchTrees obj)
+        public async Task AddMatchTreeItem(Ancestry_matchTrees item)
         {
             // The stored matchid has double quotes removed and is upper-cased, matching how the
             // lookups below and DeleteMatchTreeData compare it. A null matchid throws here, before
             // any duplicate check runs.
-            string strId = obj.matchid.Replace("\"", string.Empty).ToUpper();
-            obj.matchid = strId;
+            string strId = item.matchid.Replace("\"", string.Empty).ToUpper();
+            item.matchid = strId;
 
             // check for duplicate by matchid + personId
             try
@@ -593,7 +593,7 @@ WHERE Name IS NOT NULL AND Name != ''");
                 // The first check skips the insert when the same match already holds this
                 // personId. The row that is already stored stays as it is.
                 string sql = "select COUNT(*) from Ancestry_matchTrees where upper(matchid)=? and personid=? limit 1";
-                int existing = await dbConnection.ExecuteScalarAsync<int>(sql, strId, obj.personId);
+                int existing = await dbConnection.ExecuteScalarAsync<int>(sql, strId, item.personId);
                 if (existing > 0)
                     return;
             }
@@ -613,9 +613,9 @@ WHERE Name IS NOT NULL AND Name != ''");
                 // keeps at most one person per relid and the newest insert wins. This comes after
                 // the personId check, so a duplicate person never deletes anything.
                 string sqlRel = "select COUNT(*) from Ancestry_matchTrees where upper(matchid)=? and relid=? limit 1";
-                int existingRel = await dbConnection.ExecuteScalarAsync<int>(sqlRel, strId, obj.relid);
+                int existingRel = await dbConnection.ExecuteScalarAsync<int>(sqlRel, strId, item.relid);
                 if (existingRel > 0)
-                    await dbConnection.ExecuteAsync("delete from Ancestry_matchTrees where upper(matchid)=? and relid=?", strId, obj.relid);
+                    await dbConnection.ExecuteAsync("delete from Ancestry_matchTrees where upper(matchid)=? and relid=?", strId, item.relid);
             }
             catch (OperationCanceledException)
             {
@@ -628,13 +628,13 @@ WHERE Name IS NOT NULL AND Name != ''");
 
             // Every row inserted through this method is stamped with the current Username and sync
             // "0", whatever the caller put in those fields.
-            obj.loginUsername = Username;
-            obj.sync = "0";
+            item.loginUsername = Username;
+            item.sync = "0";
             try
             {
                 // A failed insert is logged and swallowed, so callers never learn that the node
                 // was not stored.
-                await dbConnection.InsertAsync(obj);
+                await dbConnection.InsertAsync(item);
             }
             catch (OperationCanceledException)
             {
@@ -652,8 +652,8 @@ WHERE Name IS NOT NULL AND Name != ''");
             matchGuid = matchGuid.ToUpper();
             // date('now') is the UTC date from SQLite. matchguid is compared exactly against the
             // upper-cased value, so rows stored in another case are not updated.
-            string strSql = "update Ancestry_matchGroups set treeRunDate=date('now') where matchguid=?";
-            await dbConnection.ExecuteAsync(strSql, matchGuid);
+            string sql = "update Ancestry_matchGroups set treeRunDate=date('now') where matchguid=?";
+            await dbConnection.ExecuteAsync(sql, matchGuid);
         }
 
     }
