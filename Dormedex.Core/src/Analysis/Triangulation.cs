@@ -1,3 +1,5 @@
+using Dormedex.Core.Dna;
+
 namespace Dormedex.Core.Analysis;
 
 /// <summary>
@@ -27,7 +29,7 @@ public static class Triangulation
         IEnumerable<MatchSegment> segments,
         IReadOnlySet<(long, long)> icw,
         int minGroupSize = 3,
-        double slack = Dormedex.Core.Dna.SegmentGeometry.DefaultOverlapSlack)
+        double slack = SegmentGeometry.DefaultOverlapSlack)
     {
         // A pair may be recorded in either order.
         bool AreIcw(long a, long b) => icw.Contains((a, b)) || icw.Contains((b, a));
@@ -47,7 +49,7 @@ public static class Triangulation
             for (int i = 0; i < n; i++)
                 for (int j = i + 1; j < n; j++)
                 {
-                    if (!Dormedex.Core.Dna.SegmentGeometry.Overlaps(segs[i].Start, segs[i].End, segs[j].Start, segs[j].End, slack))
+                    if (!SegmentGeometry.Overlaps(segs[i].Start, segs[i].End, segs[j].Start, segs[j].End, slack))
                         continue;
                     if (!AreIcw(segs[i].RelativeId, segs[j].RelativeId))
                         continue;

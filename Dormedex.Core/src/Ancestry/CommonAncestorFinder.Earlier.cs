@@ -55,7 +55,7 @@ public static class CommonAncestorFinder
     private static bool IsUsableSurname(string s) =>
         !string.IsNullOrWhiteSpace(s) && !string.Equals(s, "Unknown", StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>Step 4: locations compatible when one is empty or they are equal.</summary>
+    /// <summary>Locations compatible when one is empty or they are equal.</summary>
     private static bool PlacesCompatible(string a, string b) =>
         a.Length == 0 || b.Length == 0 || a == b;
 
@@ -70,7 +70,7 @@ public static class CommonAncestorFinder
         IReadOnlyList<AncestorEntry> match,
         int birthYearTolerance = 2)
     {
-        // Profile ancestors grouped by StdSurname (step 1 & 2: usable, known birth year).
+        // Profile ancestors grouped by StdSurname (usable, known birth year).
         var byName = new Dictionary<string, List<AncestorEntry>>(StringComparer.OrdinalIgnoreCase);
         // Each group keeps profile order, and that order decides the winner when birth-year
         // differences are equal.

@@ -84,7 +84,7 @@ public static class CommonAncestorFinder
 
             // A candidate must have a compatible birthplace; a missing place on
             // either side counts as compatible.
-            var m = PlaceKey(entry.BirthPlace);
+            var matchPlace = PlaceKey(entry.BirthPlace);
             // Null means no candidate passed both the year and place tests; such match entries are
             // skipped.
             AncestorEntry? best = null;
@@ -96,24 +96,24 @@ public static class CommonAncestorFinder
                 var delta = Math.Abs(candidate.BirthYear!.Value - entry.BirthYear.Value);
                 // Tolerance is inclusive: with the default 2, a profile year 1850 accepts match
                 // years 1848 through 1852.
-                if (delta > birthYearTolerance || !PlacesCompatible(PlaceKey(candidate.BirthPlace), m)) continue;
+                if (delta > birthYearTolerance || !PlacesCompatible(PlaceKey(candidate.BirthPlace), matchPlace)) continue;
                 // Strict less-than keeps the earliest candidate in profile order when two birth
                 // years are equally close.
                 if (delta < bestDelta) { best = candidate; bestDelta = delta; }
             }
 
             if (best is null) continue;
-            var a = best.Value;
+            var ancestor = best.Value;
             // Dedup is keyed on the profile seq, so the first match entry to pick a given profile
             // ancestor wins; later match entries that resolve to the same seq are dropped,
             // whatever their own seq or delta.
-            if (!seenSeqs.Add(a.Seq)) continue; // already reported this commonality via another descendant
+            if (!seenSeqs.Add(ancestor.Seq)) continue; // already reported this commonality via another descendant
 
             shared.Add(new SharedAncestor(
-                Canonical: a,
-                ProfileSeq: a.Seq,
+                Canonical: ancestor,
+                ProfileSeq: ancestor.Seq,
                 MatchSeq: entry.Seq,
-                ProfileGeneration: GenerationOf(a.Seq),
+                ProfileGeneration: GenerationOf(ancestor.Seq),
                 MatchGeneration: GenerationOf(entry.Seq)));
         }
 

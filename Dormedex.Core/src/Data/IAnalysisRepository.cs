@@ -25,7 +25,7 @@ public interface IAnalysisRepository
     Task<Dictionary<string, CL_Match>> GetWicMatchesAsync(long profileId, double minCm, double maxCm, int topN,
         int? source = null, CancellationToken ct = default);
 
-    /// <summary>The intra-chromosomal (ICW) segments of these matches (either side) within the source — GUI3's restricted list.</summary>
+    /// <summary>The in-common-with (ICW) links among these matches (both ends in the set) within the source — GUI3's restricted list.</summary>
     Task<List<CL_ICW>> GetWicIcwAsync(IReadOnlyCollection<long> memberIds, int? source = null,
         CancellationToken ct = default);
 

@@ -132,9 +132,9 @@ public static class AncestorOverlayBuilder
             string matchId = ancestor.MatchID;
             string groupName = GetAncestorNameKey(ancestor);
             AncestorStatEntry? statEntry = null;
-            if (ancestorGroups.TryGetValue(groupName, out var groupList2))
+            if (ancestorGroups.TryGetValue(groupName, out var rowsForKey))
             {
-                foreach (var tup in groupList2)
+                foreach (var tup in rowsForKey)
                 {
                     if (tup.Item1 == ancestor) { statEntry = tup.Item2; break; }
                 }
@@ -142,10 +142,10 @@ public static class AncestorOverlayBuilder
             if (statEntry == null) continue; // should not happen
 
             // The value found is a matchesByIndex key, which is also the key of indexToCluster.
-            if (matchIdToIndex.TryGetValue(matchId, out int orderedLeafIdx))
+            if (matchIdToIndex.TryGetValue(matchId, out int matchIndex))
             {
                 // Update stats
-                if (indexToCluster.TryGetValue(orderedLeafIdx, out int clusterNum))
+                if (indexToCluster.TryGetValue(matchIndex, out int clusterNum))
                 {
                     string clusterStr = clusterNum.ToString();
                     if (!statEntry.ClusterNumbers.Contains(clusterStr))
@@ -157,7 +157,7 @@ public static class AncestorOverlayBuilder
                 string matchName = adminName ?? matchId;
                 // A match with no cluster is labelled "Cluster -1 - name", and a null AdminName
                 // falls back to the MatchID.
-                string clusterName = $"Cluster {indexToCluster.GetValueOrDefault(orderedLeafIdx, -1)} - {matchName}";
+                string clusterName = $"Cluster {indexToCluster.GetValueOrDefault(matchIndex, -1)} - {matchName}";
                 if (!statEntry.MatchNames.Contains(clusterName))
                     statEntry.MatchNames.Add(clusterName);
             }

@@ -16,7 +16,7 @@ public static class AncestorOverlayBuilder
     /// <summary>
     /// Builds the match-pair overlay and the per-ancestor stat entries.
     /// </summary>
-    public static (Dictionary<(string, string), List<string>> Overlay, Dictionary<CL_Ancestor, AncestorStatEntry> Original) Build(
+    public static (Dictionary<(string M1, string M2), List<string>> Overlay, Dictionary<CL_Ancestor, AncestorStatEntry> CompactAncestors) Build(
         List<CL_Ancestor> ancestors,
         List<LeafNode> orderedLeaves,
         List<int> clusterAssignments,
@@ -27,10 +27,10 @@ public static class AncestorOverlayBuilder
         int batchSize = 100)
     {
         var overlay = new Dictionary<(string M1, string M2), List<string>>();
-        var original = new Dictionary<CL_Ancestor, AncestorStatEntry>();
+        var compactAncestors = new Dictionary<CL_Ancestor, AncestorStatEntry>();
 
         if (ancestors.Count == 0)
-            return (overlay, original);
+            return (overlay, compactAncestors);
 
         // Numeric index -> match id (TestGuid).
         var indexToMatchId = new Dictionary<int, string>();
@@ -58,23 +58,23 @@ public static class AncestorOverlayBuilder
         progressCallback?.Invoke($"Processing {filteredAncestors.Length} ancestor records...");
 
         // Pre-create one stat entry per ancestor row, grouped by ancestor key.
-        var ancestorDic = new Dictionary<string, List<(CL_Ancestor Row, AncestorStatEntry Entry)>>();
+        var entriesByKey = new Dictionary<string, List<(CL_Ancestor Row, AncestorStatEntry Entry)>>();
         foreach (var a in filteredAncestors)
         {
             var key = KeyOf(a);
             // The same row object listed twice gets only one entry.
             bool rowPresent = false;
-            if (ancestorDic.TryGetValue(key, out var group))
+            if (entriesByKey.TryGetValue(key, out var group))
                 foreach (var g in group)
                     if (ReferenceEquals(g.Row, a)) { rowPresent = true; break; }
             if (rowPresent) continue;
 
             var entry = new AncestorStatEntry();
-            original[a] = entry;
+            compactAncestors[a] = entry;
             if (group == null)
             {
                 group = new List<(CL_Ancestor, AncestorStatEntry)>();
-                ancestorDic[key] = group;
+                entriesByKey[key] = group;
             }
             group.Add((a, entry));
         }
@@ -116,7 +116,7 @@ public static class AncestorOverlayBuilder
             var ancestorKey = KeyOf(ancestor);
 
             AncestorStatEntry? entry = null;
-            if (ancestorDic.TryGetValue(ancestorKey, out var rows))
+            if (entriesByKey.TryGetValue(ancestorKey, out var rows))
             foreach (var g in rows)
                 if (ReferenceEquals(g.Row, ancestor)) { entry = g.Entry; break; }
 
@@ -192,6 +192,6 @@ public static class AncestorOverlayBuilder
         if (progressCallback != null)
             progressCallback($"Found {overlay.Count} match pairs with shared ancestors");
 
-        return (overlay, original);
+        return (overlay, compactAncestors);
     }
 }

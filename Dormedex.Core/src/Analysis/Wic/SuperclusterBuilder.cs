@@ -158,7 +158,7 @@ public static class SuperclusterBuilder
     /// <summary>
     /// Builds lookup arrays from superclusters. Used by the figure renderer.
     /// </summary>
-    public static (List<int> clusterToSc, List<int> leafToSc) BuildAssignments(
+    public static (List<int> ClusterIdPerLeaf, List<int> SuperclusterIdPerLeaf) BuildAssignments(
         List<LeafNode> orderedLeaves,
         List<Node> primaryClusters,
         List<Supercluster> superclusters)

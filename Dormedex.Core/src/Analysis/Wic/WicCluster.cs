@@ -28,10 +28,10 @@ namespace Dormedex.Core.Analysis.Wic
         /// <summary>Per-match chromatin correlation coords (overlap-filtered).</summary>
         public ConcurrentDictionary<int, float[]> CorrelationMatrix { get; set; } = new();
 
-        /// <summary>Cluster number per leaf (1-based), parallel to OrderedLeaves.</summary>
+        /// <summary>Cluster number per leaf (0-based, -1 = not in any), parallel to OrderedLeaves.</summary>
         public List<int> ClusterAssignments { get; set; } = new();
 
-        /// <summary>Supercluster number per leaf (0 = not in any, 1-based), parallel to OrderedLeaves.</summary>
+        /// <summary>Supercluster number per leaf (0-based, -1 = not in any), parallel to OrderedLeaves.</summary>
         public List<int> SuperclusterAssignments { get; set; } = new();
 
         /// <summary>ICW shared cM lookup: (MatchID, ICWID) bidirectional → cM.</summary>

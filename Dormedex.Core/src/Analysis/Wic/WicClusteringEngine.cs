@@ -181,7 +181,7 @@ public class WicClusteringEngine
 
         // Initialize the link count dictionary
         var removedMatches = new HashSet<string>();
-        var sharedNoDict = new Dictionary<string, double>();
+        var linkScores = new Dictionary<string, double>();
 
         foreach (var item in localClusterList)
         {
@@ -191,7 +191,7 @@ public class WicClusteringEngine
                     ? icwMatchIds.Count(mid => localClusterSet.Contains(mid))
                     : 0;
                 // Score = in-set ICW links + 1; the +1 is taken off again in the threshold test.
-                sharedNoDict.Add(item, icwCount + 1);
+                linkScores.Add(item, icwCount + 1);
             }
         }
 
@@ -202,7 +202,7 @@ public class WicClusteringEngine
         {
             needToRecount = false;
 
-            if (sharedNoDict.Count == 0)
+            if (linkScores.Count == 0)
             {
                 return null;
             }
@@ -210,7 +210,7 @@ public class WicClusteringEngine
             // Find the match with the fewest common ancestry hits
             string? minKey = null;
             double minValue = double.MaxValue;
-            foreach (var kvp in sharedNoDict)
+            foreach (var kvp in linkScores)
             {
                 if (kvp.Value < minValue)
                 {
@@ -224,24 +224,24 @@ public class WicClusteringEngine
 
             // Drops the weakest match while its links fall below the weight times the other
             // members. Example: with 11 members at 0.5, fewer than 5 links is dropped.
-            if (sharedNoDict[minKey] - 1 < (localClusterList.Count - 1) * thresholdWeight)
+            if (linkScores[minKey] - 1 < (localClusterList.Count - 1) * thresholdWeight)
             {
                 needToRecount = true;
 
                 // Remove this match from the local cluster
                 removedMatches.Add(minKey);
-                sharedNoDict.Remove(minKey);
+                linkScores.Remove(minKey);
 
                 // Update common ancestry hits for connected matches
                 if (_icwByIcwId.TryGetValue(minKey, out var icwMatchIds))
                 {
                     foreach (var mid in icwMatchIds)
                     {
-                        if (sharedNoDict.ContainsKey(mid))
+                        if (linkScores.ContainsKey(mid))
                         {
                             // Each removal lowers the scores of its neighbours, so the loop
                             // repeats until every member meets the bar.
-                            sharedNoDict[mid] -= 1;
+                            linkScores[mid] -= 1;
                         }
                     }
                 }
@@ -253,7 +253,7 @@ public class WicClusteringEngine
                 if (localClusterList.Count == 1)
                 {
                     // Ordered by score, then by shared cM, highest first.
-                    return sharedNoDict
+                    return linkScores
                         .OrderByDescending(x => x.Value)
                         .ThenByDescending(x => matches[x.Key].SharedCM)
                         .Select(x => x.Key)
@@ -262,7 +262,7 @@ public class WicClusteringEngine
             }
         }
 
-        return sharedNoDict
+        return linkScores
             .OrderByDescending(x => x.Value)
             .ThenByDescending(x => matches[x.Key].SharedCM)
             .Select(x => x.Key)

@@ -43,7 +43,7 @@ namespace Dormedex.Core.Analysis.Wic
             // Step 1: Adapt data
             var adapter = new SharedClusteringDataAdapter();
             // Also returns the ICW cM lookup that the matrix builder uses to weight correlations.
-            var (clusterableMatches, icwSharedCmLookup) = await adapter.ConvertToClusterableMatches(
+            var (clusterableMatches, icwSharedCm) = await adapter.ConvertToClusterableMatches(
                 matches, icwData, progress, ct);
 
             // Without any clusterable matches the later steps have nothing to work on, so only the
@@ -82,7 +82,7 @@ namespace Dormedex.Core.Analysis.Wic
                 superclusterCandidates,
                 progress,
                 ct,
-                icwSharedCmLookup);
+                icwSharedCm);
 
             ct.ThrowIfCancellationRequested();
 
@@ -127,7 +127,7 @@ namespace Dormedex.Core.Analysis.Wic
 
             // The assignment lists run parallel to orderedLeaves and line up only while that list
             // is not reordered afterwards.
-            var (clusterAssignments, superClusterAssignments) =
+            var (clusterAssignments, superclusterAssignments) =
                 SuperclusterBuilder.BuildAssignments(orderedLeaves, primaryClusters, superclusters);
 
             ct.ThrowIfCancellationRequested();
@@ -165,7 +165,7 @@ namespace Dormedex.Core.Analysis.Wic
                 OrderedLeaves = orderedLeaves,
                 CorrelationMatrix = correlationMatrix,
                 ClusterAssignments = clusterAssignments,
-                SuperclusterAssignments = superClusterAssignments,
+                SuperclusterAssignments = superclusterAssignments,
                 IcwSharedCmLookup = icwCmMap,
                 Stats = stats,
                 RawMatches = matches,
